@@ -1,0 +1,87 @@
+using System.Collections;
+using UnityEngine;
+
+public class FieldInputHandler : MonoBehaviour
+{
+    [SerializeField]
+    private FieldMenu fieldMenu;
+
+    private bool isOpening;
+
+    private void Update()
+    {
+        HandleFieldMenuInput();
+    }
+
+    private void HandleFieldMenuInput()
+    {
+        if (KeyBindingManager.Instance.IsPressed(KeyBindingManager.GameAction.FieldMenu))
+        {
+            RequestFieldMenuToggle();
+        }
+    }
+
+    public void RequestFieldMenuToggle()
+    {
+        if (TransitionManager.Instance != null && TransitionManager.Instance.InTransition)
+        {
+            return;
+        }
+
+        // An open shop or recruit screen takes priority: one press closes it and does not toggle
+        // the field menu.
+        if (ShopMenu.Instance != null && ShopMenu.Instance.IsShowing)
+        {
+            ShopMenu.Instance.Hide();
+            return;
+        }
+
+        if (RecruitMenuController.Instance != null && RecruitMenuController.Instance.IsShowing)
+        {
+            RecruitMenuController.Instance.HideRecruit();
+            return;
+        }
+
+        ToggleFieldMenu();
+    }
+
+    public void ToggleFieldMenu()
+    {
+        if (fieldMenu == null)
+        {
+            Debug.LogWarning("[InputHandler] FieldMenu is not assigned.");
+            return;
+        }
+
+        // When SlayRecruitSceneTransition reports it handled the toggle, the normal open or close
+        // below is skipped.
+        if (SlayRecruitSceneTransition.Instance != null &&
+            SlayRecruitSceneTransition.Instance.TryToggleFieldMenu(fieldMenu))
+        {
+            return;
+        }
+
+        if (fieldMenu.gameObject.activeInHierarchy)
+        {
+            fieldMenu.Close();
+        }
+        else
+        {
+            // isOpening blocks a second open while the blur backdrop is still being prepared;
+            // otherwise repeated presses would start overlapping open routines.
+            if (!isOpening) StartCoroutine(OpenFieldMenuRoutine());
+        }
+    }
+
+    private IEnumerator OpenFieldMenuRoutine()
+    {
+        isOpening = true;
+
+        // The backdrop must be ready before Open so the menu appears over the blurred map.
+        yield return fieldMenu.PrepareSlayMapBlurBackdrop();
+
+        fieldMenu.Open();
+
+        isOpening = false;
+    }
+}
