@@ -201,6 +201,19 @@ public abstract class BattleActor : BattleUnitViewBase
         }
     }
 
+    /// <summary>Only party figures carry a turn marker (see BattlePlayerActor); others have none to show.</summary>
+    public override void SetTurnMarker(bool on)
+    {
+    }
+
+    /// <summary>Reloads the enemy's sprite sheet; party figures reload their job's (BattlePlayerActor).</summary>
+    public override void RefreshAppearance()
+    {
+        if (unit is BattleEnemy enemy && animator != null)
+            animator.Initialize(SpriteSheetLibrary.GetBattleSpritesForEnemy(enemy.enemyMember.EnemyID),
+                SpriteSheetLibrary.GetSharedBattleClips());
+    }
+
     public void RefreshSpriteForJob(string jobId)
     {
         if (animator == null || string.IsNullOrEmpty(jobId))

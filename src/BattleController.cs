@@ -10,7 +10,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
 
-public class BattleController : MonoBehaviour, IBattleController, IBattleState, IBattleCommands
+public partial class BattleController : MonoBehaviour, IBattleController, IBattleState, IBattleCommands
 {
     [Header("References")]
     [SerializeField] public List<BattlePlayer> playerUnits;
@@ -104,7 +104,9 @@ public class BattleController : MonoBehaviour, IBattleController, IBattleState, 
         IMMUNE,
         MAGIC,
         HEAL,
-        TRUE
+        TRUE,
+        NORMAL,
+        OTHER
     }
 
     private void Awake()
@@ -245,6 +247,7 @@ public class BattleController : MonoBehaviour, IBattleController, IBattleState, 
     {
         yield return presenter.PlayIntro();
         presenter.ShowScreenUI();
+        PostHandShown = true;
         UpdateForecast();
         BattleLog.Add(BattleLog.Kind.Battle, "Battle start");
         BattleLog.Add(BattleLog.Kind.Unit, "Party: " + BattleLog.List(playerUnits));
@@ -290,8 +293,10 @@ public class BattleController : MonoBehaviour, IBattleController, IBattleState, 
 
         // Ascension modifiers run after the party's own battle-start effects.
         yield return Ascension.RunBattleStart();
+        FinishedApplyingStatuses = true;
 
         battleInProgress = true;
+        HasFightStarted = true;
         UpdateForecast();
         StartCoroutine(BattleLoop());
     }
@@ -1175,6 +1180,7 @@ public class BattleController : MonoBehaviour, IBattleController, IBattleState, 
         {
             ExitTargetSelection();
             presenter.OnActionBegin(action.caster);
+            BattleLog.ActionUsed(action);
             HandlePreAction(action);
             if (action.targets is { Count: > 0 })
             {

@@ -43,6 +43,8 @@ public class BattleCursorNavigator : MonoBehaviour
     }
 
     public IHoverTarget CurrentHover => currentHover;
+    /// <summary>Which phase the battle under this cursor is in.</summary>
+    public BattleState BattleState => BattleState.Of(BattleController.Instance);
     IHoverTarget currentHover;
     BaseInputModule inputModule;
 
@@ -814,7 +816,7 @@ public class BattleCursorNavigator : MonoBehaviour
         return best;
     }
 
-    void Hover(IHoverTarget t)
+    void Hover(IHoverTarget t, bool notify = true)
     {
         var mb = t as MonoBehaviour;
         // Non-MonoBehaviour targets are ignored because positions and selection both need a
@@ -849,7 +851,7 @@ public class BattleCursorNavigator : MonoBehaviour
         // UI targets change selection via SetSelectedGameObject above; a second
         // OnHovered() would double-play nav sfx and desync InfoTextPanel. Actors
         // are not selected nodes, so OnHovered stays the only animation driver.
-        if (ui == null || alreadySelectedUi)
+        if (notify && (ui == null || alreadySelectedUi))
             currentHover.OnHovered();
         UsingKeyboard = true;
         if (inputModule != null) inputModule.enabled = false;
@@ -883,15 +885,26 @@ public class BattleCursorNavigator : MonoBehaviour
 
     /// <summary>
     /// Forces a specific IHoverTarget as the current hover target.
-    /// Ignored in mouse mode unless <paramref name="allowFromMouseMode"/> is set.
+    /// Ignored in mouse mode unless <paramref name="allowFromMouseMode"/> (or
+    /// <paramref name="allowMouseModeFocus"/>) is set. Without the arrow the cursor only follows
+    /// a hover the caller already shows; without callbacks the target is not told it is hovered.
     /// </summary>
-    public void ForceHover(IHoverTarget t, bool allowFromMouseMode = false)
+    public void ForceHover(IHoverTarget t, bool allowFromMouseMode = false, bool notifyCallbacks = true,
+        bool showArrow = true, bool allowMouseModeFocus = false, bool playSound = false)
     {
         if (t == null) return;
         // Only the keyboard/gamepad pipeline should promote hover.
         bool navActive = CursorModeService.IsKeyboardMode || UsingKeyboard;
-        if (!navActive && !allowFromMouseMode)
+        if (!navActive && !allowFromMouseMode && !allowMouseModeFocus)
             return;
+        if (!showArrow)
+        {
+            if (currentHover != t) currentHover?.OnUnhovered();
+            currentHover = t;
+            return;
+        }
+        if (playSound && t != currentHover)
+            UiSounds.Cursor();
 
         // Re-arms the gates so a confirm key held while forcing a hover does not immediately
         // activate the new target.
@@ -903,7 +916,7 @@ public class BattleCursorNavigator : MonoBehaviour
         CursorModeService.RequestKeyboardMode(true);
         ClearMouseHover();
         UsingKeyboard = true;
-        Hover(t);
+        Hover(t, notifyCallbacks);
     }
 
     /// <summary>Clears the IHoverTarget hover state so the mouse becomes usable again.</summary>

@@ -71,6 +71,23 @@ public abstract class BattleUnit
     /// </summary>
     public BattleUnit UnpreviewedUnit;
     internal bool InfusionProcActive;
+    /// <summary>
+    /// Share of the physical damage reduction that hits on this unit ignore, as last set by the
+    /// before-hit hooks.
+    /// </summary>
+    public float InfusionDefensePenetration;
+    /// <summary>Statuses (id, power) this unit applies to whatever its hits land on.</summary>
+    public Dictionary<string, float> InfuseStatusesOnHit { get; } = new Dictionary<string, float>();
+    /// <summary>The 3D figure a placeholder stage made for this unit, if any.</summary>
+    public UnityEngine.Object heroView;
+    /// <summary>The party member behind this unit; null for enemies.</summary>
+    public PartyMember Party => member as PartyMember;
+    /// <summary>
+    /// The slot in the formation: a party member's own slot (which in-battle row swaps leave
+    /// alone), an enemy's battle slot.
+    /// </summary>
+    public BattlePosition FormationPosition => member is PartyMember ? member.Position : Position;
+    public float getFinalStat(string stat) => GetFinalStat(stat);
 
     /// <summary>Mark this unit as off-stage (e.g. swapped to reserve at
     /// battle completion).</summary>

@@ -1,6 +1,7 @@
 using System.Collections;
 using MoonSharp.Interpreter;
 using UnityEngine;
+using Coroutine = UnityEngine.Coroutine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 

@@ -122,6 +122,9 @@ public static class CursorModeService
         if (wasMouseMode) keyboardModeActivated?.Invoke();
     }
 
+    /// <summary>Keyboard mode without ignoring the next mouse move.</summary>
+    public static void RequestKeyboardMode() => RequestKeyboardMode(false);
+
     /// <summary>
     /// Switches back to mouse mode and re-shows the system cursor. Ignored while keyboard
     /// mode suppresses mouse mode until the mouse actually moves.

@@ -36,9 +36,9 @@ public class FieldInputHandler : MonoBehaviour
             return;
         }
 
-        if (RecruitMenuController.Instance != null && RecruitMenuController.Instance.IsShowing)
+        if (RecruitSlayMenuController.Instance != null && RecruitSlayMenuController.Instance.IsShowing)
         {
-            RecruitMenuController.Instance.HideRecruit();
+            RecruitSlayMenuController.Instance.HideRecruit();
             return;
         }
 

@@ -558,6 +558,18 @@ public static partial class HarnessAscension
         return (total, routes.Max(r => r.Item1), routes.Min(r => r.Item2));
     }
 
+    /// <summary>The most and the fewest elites on any route from <paramref name="node"/> to the end,
+    /// the node included, remembered per point.</summary>
+    static (int, int) RouteElites(Map.Node node, Dictionary<Vector2Int, Map.Node> byPoint, Dictionary<Vector2Int, (int, int)> memo)
+    {
+        if (memo.TryGetValue(node.point, out var known)) return known;
+        int here = node.nodeType == Map.NodeType.EliteEnemy ? 1 : 0;
+        var onward = node.outgoing.Where(byPoint.ContainsKey).Select(p => RouteElites(byPoint[p], byPoint, memo)).ToList();
+        var result = onward.Count == 0 ? (here, here) : (here + onward.Max(r => r.Item1), here + onward.Min(r => r.Item2));
+        memo[node.point] = result;
+        return result;
+    }
+
     /// <summary>The picker's header text, or null when the picker isn't up.</summary>
     static string PickerHeader()
     {
@@ -681,7 +693,7 @@ public static partial class HarnessAscension
         StatusInstance status = unit.member.AllStatuses.Values
                                      .FirstOrDefault(s => s.Header.Json.id == "asc_fury");
         // -1 means no Fury status, which falls outside every range checked above.
-        return status == null ? -1 : status.RemainingTurns;
+        return status == null ? -1 : status.RemainingTurns ?? -1;
     }
 
     /// <summary>Every prompt line that is up right now, in screen order: the title and all the rows.</summary>

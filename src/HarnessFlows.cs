@@ -18,7 +18,7 @@ using UnityEngine.SceneManagement;
 ///   - open screens with their real keys and buttons, not by setting flags
 ///   - wait on what happens — a panel appearing — never on a number of frames
 /// </summary>
-public static class HarnessFlows
+public static partial class HarnessFlows
 {
     /// <summary>
     /// Party turns the headless sweep plays before it stops a fight.
@@ -599,17 +599,19 @@ public static class HarnessFlows
     }
 
     /// <summary>
-    /// Moves the cursor until it rests on a named button, then presses Confirm.
+    /// Moves the cursor until it rests on a named button, then presses Confirm (or
+    /// <paramref name="confirm"/>).
     /// </summary>
     public static IEnumerator Activate(HarnessContext ctx, string buttonName,
-        KeyBindingManager.GameAction direction = KeyBindingManager.GameAction.NavigateDown)
+        KeyBindingManager.GameAction direction = KeyBindingManager.GameAction.NavigateDown,
+        KeyBindingManager.GameAction confirm = KeyBindingManager.GameAction.Confirm)
     {
         // Bounded, so an unreachable name cannot walk forever.
         for (int i = 0; i < 10 && CurrentHoverName() != buttonName; i++)
             yield return ctx.Press(direction);
         if (!ctx.Check(CurrentHoverName() == buttonName, "cursor reaches " + buttonName,
             "on " + (CurrentHoverName() ?? "nothing"))) yield break;
-        yield return ctx.Press(KeyBindingManager.GameAction.Confirm);
+        yield return ctx.Press(confirm);
     }
 
     /// <summary>Moves the battle command cursor to a command and activates it.</summary>

@@ -40,8 +40,8 @@ public static partial class HarnessScenarios
         BattleController bc = BattleController.Instance;
         // Only living units are expected to start Sharpened.
         List<BattleUnit> party = bc.playerUnits.Cast<BattleUnit>().Where(u => u.IsAlive()).ToList();
-        ctx.Check(party.Count > 0 && party.All(IsSharpened), "every party member starts Sharpened",
-            string.Join(", ", party.Select(u => $"{u.UnitName} {IsSharpened(u)}")));
+        ctx.Check(party.Count > 0 && party.All(Infused), "every party member starts Sharpened",
+            string.Join(", ", party.Select(u => $"{u.UnitName} {Infused(u)}")));
 
         BattleUnit attacker = bc.currentUnit;
         // A crit chance of 100 or more means the first attack is certain to crit.
@@ -60,18 +60,18 @@ public static partial class HarnessScenarios
         // This first wait ends as soon as Sharpened is spent, the turn moves on or the battle
         // ends. A slow or stuck attack therefore fails as "the attack resolves" before the
         // turn-passing wait below is reached.
-        yield return ctx.WaitUntil(() => !IsSharpened(attacker) || bc.currentUnit != attacker || HarnessFlows.BattleOver(), 15f,
+        yield return ctx.WaitUntil(() => !Infused(attacker) || bc.currentUnit != attacker || HarnessFlows.BattleOver(), 15f,
             "the attack resolves", sharedCamera: true);
         yield return ctx.WaitUntil(() => bc.currentUnit != attacker || HarnessFlows.BattleOver(), 15f,
             "the turn passes", sharedCamera: true);
-        ctx.Check(!IsSharpened(attacker),
+        ctx.Check(!Infused(attacker),
             $"{attacker.UnitName}'s first attack crit and spent Sharpened");
 
         // Living members are filtered again here because enemy turns between the two checks may
         // have killed someone. Only survivors are expected to keep Sharpened.
         List<BattleUnit> others = party.Where(u => u != attacker && u.IsAlive()).ToList();
-        ctx.Check(others.All(IsSharpened), "the rest of the party keeps theirs",
-            string.Join(", ", others.Select(u => $"{u.UnitName} {IsSharpened(u)}")));
+        ctx.Check(others.All(Infused), "the rest of the party keeps theirs",
+            string.Join(", ", others.Select(u => $"{u.UnitName} {Infused(u)}")));
 
         yield return ctx.Screenshot("after_first_attack");
         if (!ctx.Passed) yield break;
@@ -184,13 +184,13 @@ public static partial class HarnessScenarios
                     // A jumper counts as landed once it has been seen airborne and is no longer
                     // airborne. A jumper that dies also counts as landed, so a death cannot keep
                     // the loop running to the deadline.
-                    if (IsAirborne(unit)) wentUp.Add(unit);
+                    if (SuperJumping(unit)) wentUp.Add(unit);
                     else if (wentUp.Contains(unit) || !unit.IsAlive()) landed.Add(unit);
                 }
                 BattleUnit actor = bc.isTakingTurn ? bc.currentUnit : null;
                 // Comparing against lastActor records each turn once, not once per frame for as
                 // long as the turn lasts.
-                if (actor != null && actor != lastActor && !actor.IsEnemy && IsAirborne(actor))
+                if (actor != null && actor != lastActor && !actor.IsEnemy && SuperJumping(actor))
                     turnsMidAir.Add($"{actor.UnitName} (readiness {actor.Rp:0.##}, charging {actor.PendingCharge?.Id ?? "nothing"})");
                 lastActor = actor;
 
@@ -210,7 +210,7 @@ public static partial class HarnessScenarios
 
             ctx.Check(wentUp.Count == jumpers.Count,
                 $"{label}: {caster.UnitName}'s Super Jump sends the whole party up",
-                $"up: {UnitNames(wentUp)}; party: {UnitNames(jumpers)}");
+                $"up: {Names(wentUp)}; party: {Names(jumpers)}");
             ctx.Check(turnsMidAir.Count == 0, $"{label}: nobody gets a turn mid-air",
                 turnsMidAir.Count == 0 ? null : string.Join("; ", turnsMidAir));
             // This is an exact float comparison, so a readiness of even 0.01 at charge start
@@ -219,7 +219,7 @@ public static partial class HarnessScenarios
                 $"{label}: every Jump starts charging at readiness 0",
                 string.Join(", ", jumpers.Select(u => $"{u.UnitName} {(rpAtCharge.TryGetValue(u, out float rp) ? rp.ToString("0.##") : "never charged")}")));
             ctx.Check(landed.Count == jumpers.Count, $"{label}: every jumper lands",
-                $"landed: {UnitNames(landed)}; battle over {HarnessFlows.BattleOver()}");
+                $"landed: {Names(landed)}; battle over {HarnessFlows.BattleOver()}");
             // No further cast can happen once the battle has ended.
             if (HarnessFlows.BattleOver()) yield break;
 

@@ -56,17 +56,17 @@ public static partial class HarnessScenarios
         // Each entry is dumped as time (right-aligned in 6), kind (left-aligned in 9), then two
         // spaces per depth. Depth 2 gives four spaces.
         ctx.Log("combat log:\n" + string.Join("\n", log.Select(e =>
-            $"{BattleLog.Seconds(e.Time),6} {e.Kind,-9} {new string(' ', 2 * e.Depth)}{Plain(e.Text)}")));
+            $"{BattleLog.Seconds(e.Time),6} {e.Kind,-9} {new string(' ', 2 * e.Depth)}{Strip(e.Text)}")));
         ctx.Check(log.Count > 0 && log[0].Kind == BattleLog.Kind.Battle,
-            "the log opens with the battle's start", log.Count > 0 ? Plain(log[0].Text) : "empty");
+            "the log opens with the battle's start", log.Count > 0 ? Strip(log[0].Text) : "empty");
         ctx.Check(log.Any(e => e.Kind == BattleLog.Kind.Turn), "turns are logged");
-        ctx.Check(log.Any(e => e.Kind == BattleLog.Kind.Action && Plain(e.Text).Contains("Attack")),
+        ctx.Check(log.Any(e => e.Kind == BattleLog.Kind.Action && Strip(e.Text).Contains("Attack")),
             "the party's attacks are logged");
         ctx.Check(log.Any(e => e.Kind == BattleLog.Kind.Damage || e.Kind == BattleLog.Kind.Miss),
             "hits (or misses) are logged");
         // An enemy's action is recognised by its text starting with that enemy's UnitName.
         ctx.Check(log.Any(e => e.Kind == BattleLog.Kind.Action
-            && controller.enemyUnits.Any(u => Plain(e.Text).StartsWith(u.UnitName))),
+            && controller.enemyUnits.Any(u => Strip(e.Text).StartsWith(u.UnitName))),
             "the enemies' actions are logged");
 
         // Everything it recorded is in time order: the log is a timeline.
@@ -81,7 +81,7 @@ public static partial class HarnessScenarios
             .Where(g => g.Count() > 1).Select(g => g.Key).ToList();
         // The fallback text makes the letter check fail with a readable detail when no Enemies
         // line was logged.
-        var enemiesLine = log.Select(e => Plain(e.Text)).FirstOrDefault(t => t.StartsWith("Enemies:")) ?? "no Enemies line";
+        var enemiesLine = log.Select(e => Strip(e.Text)).FirstOrDefault(t => t.StartsWith("Enemies:")) ?? "no Enemies line";
         // Runs only when at least two enemies share a name, and only the first such name is
         // checked. With all names distinct there is nothing to tell apart.
         if (names.Count > 0)

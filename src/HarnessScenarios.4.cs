@@ -23,28 +23,29 @@ public static partial class HarnessScenarios
             { "combat_log", CombatLog },
             { "controls_rebind", ControlsRebind },
             { "victory_pause", VictoryPause },
-            { "diag_battle", DiagBattle },
+            { "diag_battle", BattleLifecycle },
             { "sounds", Sounds },
             { "config_menu", ConfigMenu },
-            { "shop_reentry", ShopReentry },
-            { "recruit_job_preference", RecruitJobPreference },
+            { "shop_reentry", ShopCanBeRevisited },
+            { "recruit_job_preference", RecruitNeverRepeats },
             { "battle_replay", BattleReplay },
             { "retry_battle_start", RetryBattleStart },
             { "field_menu_exit", FieldMenuExit },
             { "replay_sweep", ReplaySweep },
-            { "sleep_duration", SleepDuration },
+            { "sleep_duration", SleepRunsItsCourse },
             { "whetstone_canteen", WhetstoneCanteen },
-            { "mindleech_osmose", MindleechOsmose },
+            { "mindleech_osmose", Osmose },
             { "burn_text_phoenix", ctx => BurnText(ctx, "firebird", new[] { 6, 4 }) },
             { "burn_text_weapon_master", ctx => BurnText(ctx, "gilgamesh", new[] { 5 }) },
             { "coiled_spring", CoiledSpring },
-            { "spellblade_big_picture", SpellbladeBigPicture },
+            { "spellblade_big_picture", MultiTargetCureStoresOnce },
             { "stage_swap", StageSwap },
             { "stage_placeholder_ui", StagePlaceholderUi },
-            { "command_menu_nav", CommandMenuNav },
-            { "field_menu_subscreen_to_items", FieldMenuSubscreenToItems },
+            { "stage_proof", StageProof },
+            { "command_menu_nav", Navigation },
+            { "field_menu_subscreen_to_items", PartyListSlides },
             { "cast_time_entries", CastTimeEntries },
-            { "tutorial_tips", TutorialTipsScenario },
+            { "tutorial_tips", Walkthrough },
             { "super_jump_turns", SuperJumpTurns },
             { "ascension", HarnessAscension.Scenario },
             { "elite_stats", HarnessAscension.EliteStats },
@@ -453,6 +454,12 @@ public static partial class HarnessScenarios
         Canvas c = e.GetComponent<Canvas>();
         // An entry's flash counts as visible only while its own Canvas overrides sorting.
         return c != null && c.overrideSorting;
+    }
+
+    /// <summary>Which navigator a walk over the battle's targets follows.</summary>
+    public class NavState
+    {
+        public BattleCursorNavigator nav;
     }
 
     private static MonoBehaviour HoverMB(ref HarnessScenarios.NavState h)

@@ -113,7 +113,7 @@ public static partial class HarnessScenarios
         if (!ctx.Passed) yield break;
 
         var nav = BattleCursorNavigator.Instance;
-        MonoBehaviour Hovered() => nav.CurrentHover;
+        MonoBehaviour Hovered() => nav.CurrentHover as MonoBehaviour;
         var commandMenu = BattleView.Instance.CommandMenuRoot.GetComponent<CommandMenu>();
         var routes = new[] { GameAction.NavigateUp, GameAction.NavigateDown,
             GameAction.NavigateLeft, GameAction.NavigateRight };
@@ -303,7 +303,7 @@ public static partial class HarnessScenarios
                 HarnessFlows.Click(entries[pick].gameObject);
             }
 
-            HarnessFlows.Click(Dim("Equip"));
+            HarnessFlows.Click(Dim("Equip").gameObject);
             // A few frames let EQUIP enter member picking before a card is clicked.
             yield return ctx.Frames(3);
             PickMember();
@@ -323,7 +323,7 @@ public static partial class HarnessScenarios
                 yield return ctx.Screenshot("equipment");
             }
 
-            HarnessFlows.Click(Dim("Items"));
+            HarnessFlows.Click(Dim("Items").gameObject);
             yield return ctx.WaitUntil(() => menu.ItemsScreen.IsOpen,
                 3f, $"{pickLabel}: ITEMS opens Items");
             if (!ctx.Passed) yield break;

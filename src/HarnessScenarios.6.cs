@@ -174,7 +174,7 @@ public static partial class HarnessScenarios
         var previous = BattleController.Instance;
         BattleSceneLoader.LoadBattle();
         yield return ctx.WaitUntil(() =>
-            BattleSceneController.Instance != null && BattleController.Instance != previous
+            BattleSceneLoader.Instance != null && BattleController.Instance != previous
             && BattleController.Instance.FinishedApplyingStatuses,
             60f, "the Mindleech Nest fight starts");
         if (!ctx.Passed) yield break;
@@ -183,7 +183,7 @@ public static partial class HarnessScenarios
         var leeches = bc.enemyUnits.Where(e => e.enemyMember?.EnemyID == "mindleech")
             .Cast<BattleUnit>().ToList();
         ctx.Check(leeches.Count == 2, "two Mindleeches", string.Join(",", bc.enemyUnits.Select(e => e.enemyMember?.EnemyID)));
-        ctx.Check(leeches.All(HasManaHungerRule), "every Mindleech shows its Mana Hunger rule");
+        ctx.Check(leeches.All(ManaHunger), "every Mindleech shows its Mana Hunger rule");
 
         var party2 = bc.playerUnits.Cast<BattleUnit>().ToList();
         // The mana each member had just before the Osmose landed.

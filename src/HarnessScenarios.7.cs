@@ -313,7 +313,7 @@ public static partial class HarnessScenarios
         var alive = party.Where(u => u.IsAlive()).ToList();
         // This is the baseline of stored Cures for each member. The checks compare counts against
         // it and not against zero.
-        var before = party.ToDictionary(u => u, StoredCureCount);
+        var before = party.ToDictionary(u => u, InfusionCount);
 
         IEnumerator AimCure()
         {
@@ -327,7 +327,7 @@ public static partial class HarnessScenarios
             yield return ctx.WaitUntil(() => done() || HarnessFlows.BattleOver(), 30f, what, true);
         }
 
-        string Stored() => string.Join(", ", party.Select(u => u.UnitName + ": " + StoredCureCount(u)));
+        string Stored() => string.Join(", ", party.Select(u => u.UnitName + ": " + InfusionCount(u)));
 
         float mpBefore = first.CurrMP;
         yield return AimCure();
@@ -348,9 +348,9 @@ public static partial class HarnessScenarios
         yield return ctx.WaitUntil(() => first.IsCharging, 5f, "Cure starts charging", true);
         // This waits only until every weapon has gone up. The next check then rejects any weapon
         // that went up by more than one.
-        yield return WaitFor(() => alive.All(u => StoredCureCount(u) > before[u]), "Cure is stored in every weapon");
+        yield return WaitFor(() => alive.All(u => InfusionCount(u) > before[u]), "Cure is stored in every weapon");
         ctx.Log("stored after the multi-target Cure: " + Stored());
-        ctx.Check(alive.All(u => StoredCureCount(u) == before[u] + 1), "each member stores exactly one Cure", Stored());
+        ctx.Check(alive.All(u => InfusionCount(u) == before[u] + 1), "each member stores exactly one Cure", Stored());
         float spent = mpBefore - first.CurrMP;
         ctx.Check(spent > 0f, first.UnitName + " pays for one Cure",
             string.Format("{0} -> {1}", mpBefore, first.CurrMP));
@@ -367,7 +367,7 @@ public static partial class HarnessScenarios
         second = bc.currentUnit;
         // Take a new baseline, so that the Cures already stored by the first cast don't count
         // again.
-        before = party.ToDictionary(u => u, StoredCureCount);
+        before = party.ToDictionary(u => u, InfusionCount);
         yield return AimCure();
         if (!ctx.Passed) yield break;
 
@@ -377,12 +377,12 @@ public static partial class HarnessScenarios
         ctx.Check(!bc.currentAction.IsMultiTargetToggled, "a fresh Cure starts single-target", null);
         yield return ctx.Press(KeyBindingManager.GameAction.Confirm, 3);
         yield return ctx.WaitUntil(() => second.IsCharging, 5f, "Cure starts charging", true);
-        yield return WaitFor(() => party.Any(u => StoredCureCount(u) > before[u]), "Cure is stored");
+        yield return WaitFor(() => party.Any(u => InfusionCount(u) > before[u]), "Cure is stored");
         ctx.Log("stored after the single-target Cure: " + Stored());
         // The party total must rise by exactly one and the aimed member must rise by one. Together
         // these show that no other member stored a Cure.
-        ctx.Check(party.Sum(StoredCureCount) == party.Sum(u => before[u]) + 1
-                  && StoredCureCount(aimed) == before[aimed] + 1,
+        ctx.Check(party.Sum(InfusionCount) == party.Sum(u => before[u]) + 1
+                  && InfusionCount(aimed) == before[aimed] + 1,
             string.Format("only {0} (slot {1}), the one aimed at, stores another Cure", aimed.UnitName, party.IndexOf(aimed)),
             Stored());
         yield return ctx.Screenshot("single_stored");

@@ -179,13 +179,13 @@ public static partial class HarnessScenarios
 
 		// Up to eight party turns; enemy turns in between may raise tips, which WaitCatchingTips
 		// records and clears.
-		for (int turn = 1; turn <= 8 && !FightIsOver(); turn++)
+		for (int turn = 1; turn <= 8 && !BattleOver(); turn++)
 		{
-			yield return ctx.WaitUntil(() => FightIsOver() || HarnessFlows.IsPlayerTurn(), 120f,
+			yield return ctx.WaitUntil(() => BattleOver() || HarnessFlows.IsPlayerTurn(), 120f,
 				"party turn " + turn + " (or the fight ends)");
 			if (!ctx.Passed) yield break;
 			yield return HarnessFlows.WaitCatchingTips(ctx, shot, 0.6f);
-			if (FightIsOver() || !HarnessFlows.IsPlayerTurn()) continue;
+			if (BattleOver() || !HarnessFlows.IsPlayerTurn()) continue;
 
 			// One swing wins.
 			var alive = bc.enemyUnits.Where(e => e.IsAlive() && !e.IsRemovedFromBattle).ToList();
@@ -265,7 +265,7 @@ public static partial class HarnessScenarios
 			TutorialTips.CurrentTipId ?? "queued");
 
 		// Each node block is skipped, not aborted, when the seed's map lacks that node type.
-		var shopNode = FindNode(Map.NodeType.Store);
+		var shopNode = GetMapEvent(Map.NodeType.Store);
 		if (ctx.Check(shopNode != null, "the map has a shop"))
 		{
 			tracker.ReenterNode(shopNode.Node.point);
@@ -279,12 +279,12 @@ public static partial class HarnessScenarios
 			yield return ctx.Wait(0.3f);
 			ctx.Check(ShopShowing(), "the Cancel that closed the tip left the shop open");
 			yield return ctx.Press(KeyBindingManager.GameAction.Cancel);
-			yield return ctx.WaitUntil(() => !ShopUI.Instance.isOpen && !ShopUI.Instance.gameObject.activeSelf, 5f,
+			yield return ctx.WaitUntil(() => !ShopMenu.Instance.IsShowing && !ShopMenu.Instance.gameObject.activeSelf, 5f,
 				"Cancel leaves the shop");
 			if (!ctx.Passed) yield break;
 		}
 
-		var innNode = FindNode(Map.NodeType.RestSite);
+		var innNode = GetMapEvent(Map.NodeType.RestSite);
 		if (ctx.Check(innNode != null, "the map has an inn"))
 		{
 			tracker.ReenterNode(innNode.Node.point);
@@ -302,7 +302,7 @@ public static partial class HarnessScenarios
 			if (!ctx.Passed) yield break;
 		}
 
-		var chestNode = FindNode(Map.NodeType.Treasure);
+		var chestNode = GetMapEvent(Map.NodeType.Treasure);
 		if (ctx.Check(chestNode != null, "the map has a chest"))
 		{
 			tracker.ReenterNode(chestNode.Node.point);
@@ -313,7 +313,7 @@ public static partial class HarnessScenarios
 			if (!ctx.Passed) yield break;
 		}
 
-		var recruitNode = FindNode(Map.NodeType.Recruit);
+		var recruitNode = GetMapEvent(Map.NodeType.Recruit);
 		if (ctx.Check(recruitNode != null, "the map has a recruit node"))
 		{
 			int partyBefore = ExpeditionState.Instance.party.PartyMembers.Count;
@@ -378,20 +378,20 @@ public static partial class HarnessScenarios
 			yield return ctx.Wait(0.15f);
 			yield return ctx.Press(KeyBindingManager.GameAction.Confirm);
 			// soft: false makes a stalled turn a hard failure rather than a soft one.
-			yield return ctx.WaitUntil(() => bc.currentUnit != turnUnit || FightIsOverForTutorials(), 10f,
+			yield return ctx.WaitUntil(() => bc.currentUnit != turnUnit || BattleOver(), 10f,
 				"Defend ends the turn", soft: false);
 		}
 		foreach (string tip in new[] { "rows", "interrupts", "diminishing_returns" })
 			ctx.Check(shot.Contains(tip), "the '" + tip + "' tip came up in the second fight",
 				string.Join(", ", shot));
 
-		for (int turn = 1; turn <= 8 && !FightIsOverForTutorials(); turn++)
+		for (int turn = 1; turn <= 8 && !BattleOver(); turn++)
 		{
-			yield return ctx.WaitUntil(() => FightIsOverForTutorials() || HarnessFlows.IsPlayerTurn(), 120f,
+			yield return ctx.WaitUntil(() => BattleOver() || HarnessFlows.IsPlayerTurn(), 120f,
 				"finishing the second fight, turn " + turn);
 			if (!ctx.Passed) yield break;
 			yield return HarnessFlows.WaitCatchingTips(ctx, shot, 0.6f);
-			if (FightIsOverForTutorials() || !HarnessFlows.IsPlayerTurn()) continue;
+			if (BattleOver() || !HarnessFlows.IsPlayerTurn()) continue;
 
 			var alive = bc.enemyUnits.Where(e => e.IsAlive() && !e.IsRemovedFromBattle).ToList();
 			foreach (var extra in alive.Skip(1))
@@ -448,20 +448,20 @@ public static partial class HarnessScenarios
 		yield return ctx.Press(KeyBindingManager.GameAction.NavigateDown);
 		ctx.Check(HarnessFlows.HoverName() == "TutorialTips", "Down twice from Sound reaches Tutorial Tips",
 			"on " + HarnessFlows.HoverName());
-		ctx.Check(TextOn("TutorialTips") == "ON", "it reads ON", TextOn("TutorialTips"));
+		ctx.Check(RosterValue("TutorialTips") == "ON", "it reads ON", RosterValue("TutorialTips"));
 		// Right and Confirm both toggle the setting, so Right turns it off and Confirm turns it
 		// back on.
 		yield return ctx.Press(KeyBindingManager.GameAction.NavigateRight);
-		ctx.Check(!TutorialTips.Enabled && TextOn("TutorialTips") == "OFF", "Right switches tips off",
-			TextOn("TutorialTips"));
+		ctx.Check(!TutorialTips.Enabled && RosterValue("TutorialTips") == "OFF", "Right switches tips off",
+			RosterValue("TutorialTips"));
 		yield return ctx.Press(KeyBindingManager.GameAction.Confirm);
-		ctx.Check(TutorialTips.Enabled && TextOn("TutorialTips") == "ON", "Confirm switches them back on",
-			TextOn("TutorialTips"));
+		ctx.Check(TutorialTips.Enabled && RosterValue("TutorialTips") == "ON", "Confirm switches them back on",
+			RosterValue("TutorialTips"));
 		yield return ctx.Press(KeyBindingManager.GameAction.NavigateDown);
 		ctx.Check(HarnessFlows.HoverName() == "ResetTips", "Down reaches Reset Tips", "on " + HarnessFlows.HoverName());
 		yield return ctx.Press(KeyBindingManager.GameAction.Confirm);
-		ctx.Check(!TutorialTips.HasSeen("map") && TextOn("ResetTips") == "DONE", "Reset Tips forgets every tip",
-			TextOn("ResetTips"));
+		ctx.Check(!TutorialTips.HasSeen("map") && RosterValue("ResetTips") == "DONE", "Reset Tips forgets every tip",
+			RosterValue("ResetTips"));
 		yield return ctx.Wait(0.3f);
 		yield return ctx.Screenshot("config_tips");
 
@@ -499,7 +499,7 @@ public static partial class HarnessScenarios
 		}
 		forced = false;
 
-		var eventNode = FindNode(Map.NodeType.Mystery);
+		var eventNode = GetMapEvent(Map.NodeType.Mystery);
 		if (ctx.Check(eventNode != null, "the map has a ? node"))
 		{
 			// Only checks that a Mystery node raises the event tip; the walkthrough ends there.

@@ -290,7 +290,7 @@ public static partial class HarnessScenarios
         yield return ctx.WaitUntil(HarnessFlows.FieldMenuOpen, 5, "menu key opens the field menu");
         if (!ctx.Passed) yield break;
         yield return ctx.Wait(0.6f);
-        ctx.Check(LastButtonLabel() == "Main Menu", "the last button reads Main Menu", LastButtonLabel() ?? "missing");
+        ctx.Check(ExitLabel() == "Main Menu", "the last button reads Main Menu", ExitLabel() ?? "missing");
         yield return ctx.Screenshot("field_menu");
 
         yield return HarnessFlows.Activate(ctx, "Exit", KeyBindingManager.GameAction.NavigateDown);
@@ -298,17 +298,17 @@ public static partial class HarnessScenarios
         yield return ctx.Wait(0.3f);
         // The first activation of Exit only relabels the button to "Confirm?" and leaves the menu
         // open.
-        ctx.Check(HarnessFlows.FieldMenuOpen() && LastButtonLabel() == "Confirm?", "the first press only asks", LastButtonLabel());
+        ctx.Check(HarnessFlows.FieldMenuOpen() && ExitLabel() == "Confirm?", "the first press only asks", ExitLabel());
         yield return ctx.Wait(2.5f);
         yield return ctx.Screenshot("field_menu_confirm");
         yield return ctx.Press(KeyBindingManager.GameAction.NavigateUp);
         // Moving the cursor off Exit must reset the question, so the next press asks again instead
         // of leaving.
-        ctx.Check(LastButtonLabel() == "Main Menu", "moving off takes the question back", LastButtonLabel());
+        ctx.Check(ExitLabel() == "Main Menu", "moving off takes the question back", ExitLabel());
         yield return ctx.Press(KeyBindingManager.GameAction.NavigateDown);
         ctx.Check(HarnessFlows.HoverName() == "Exit", "back on it", HarnessFlows.HoverName());
         yield return ctx.Press(KeyBindingManager.GameAction.Confirm);
-        ctx.Check(HarnessFlows.FieldMenuOpen() && LastButtonLabel() == "Confirm?", "it asks again", LastButtonLabel());
+        ctx.Check(HarnessFlows.FieldMenuOpen() && ExitLabel() == "Confirm?", "it asks again", ExitLabel());
         // Only a press while "Confirm?" is showing goes through to the title screen.
         yield return ctx.Press(KeyBindingManager.GameAction.Confirm);
         yield return ctx.WaitUntil(() => UnityEngine.Object.FindAnyObjectByType<StartScreen>() != null,
@@ -334,7 +334,7 @@ public static partial class HarnessScenarios
         yield return ctx.Press(KeyBindingManager.GameAction.FieldMenu);
         yield return ctx.WaitUntil(HarnessFlows.FieldMenuOpen, 5, "the field menu opens again");
         yield return ctx.Wait(0.6f);
-        ctx.Check(LastButtonLabel() == "Main Menu", "still reading Main Menu", LastButtonLabel() ?? "missing");
+        ctx.Check(ExitLabel() == "Main Menu", "still reading Main Menu", ExitLabel() ?? "missing");
     }
 
     private static bool ShopShowing() => ShopMenu.Instance != null && ShopMenu.Instance.IsShowing;

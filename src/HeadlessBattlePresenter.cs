@@ -122,6 +122,8 @@ public class HeadlessBattlePresenter : IBattlePresenter
 
     public IEnumerator ShowMissText(BattleUnit unit) => inner.ShowMissText(unit);
 
+    public void PlayDodgeText(BattleUnit unit) => inner.PlayDodgeText(unit);
+
     public IEnumerator PlayHitAnimation(BattleUnit unit, float duration, int damage, BattleController.HitType hitType, bool isCrit) =>
         inner.PlayHitAnimation(unit, duration, damage, hitType, isCrit);
 

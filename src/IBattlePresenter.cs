@@ -44,6 +44,8 @@ public interface IBattlePresenter {
     void FlashScreen(Color color);
     IEnumerator PlayHealAnimation(BattleUnit unit, float duration, int amount, bool isCrit);
     IEnumerator ShowMissText(BattleUnit unit);
+    /// <summary>Shows a miss over the unit without holding up the hit that missed.</summary>
+    void PlayDodgeText(BattleUnit unit);
     IEnumerator PlayHitAnimation(BattleUnit unit, float duration, int damage, BattleController.HitType hitType, bool isCrit);
     void AddUnit(BattleEnemy enemy);
     void PlayUnitIntroAsync(BattleEnemy enemy);

@@ -56,7 +56,7 @@ public interface IBattleUnitView : IHoverTarget
     /// </summary>
     void RemoveOutlinePulse(string id);
     void SetHoverTint(bool on);
-    void SetHoverRaise(bool on);
+    void SetHoverRaise(bool raised);
     void SetTargetHighlight(bool on);
     void SetTurnMarker(bool on);
 

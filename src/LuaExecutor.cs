@@ -6,6 +6,7 @@ using System.Linq;
 using MoonSharp.Interpreter;
 using MoonSharp.Interpreter.Debugging;
 using UnityEngine;
+using Coroutine = UnityEngine.Coroutine;
 
 [MoonSharpUserData]
 public class LuaExecutor : MonoBehaviour

@@ -1112,4 +1112,19 @@ public static class LuaHookDispatcher
         yield return new UnityEngine.WaitUntil(() => done);
         onComplete(anim);
     }
+
+    /// <summary>
+    /// Runs a hook on the executor from the next frame on, so a crit's hook and sound fire after
+    /// the hit that raised them has resolved rather than in the middle of it.
+    /// </summary>
+    public static void Defer(Func<IEnumerator> hook)
+    {
+        LuaExecutor.Instance.Run(Deferred(hook));
+    }
+
+    private static IEnumerator Deferred(Func<IEnumerator> hook)
+    {
+        yield return null;
+        yield return hook();
+    }
 }

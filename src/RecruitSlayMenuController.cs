@@ -17,9 +17,12 @@ public class RecruitSlayMenuController : MonoBehaviour
 
     public bool IsShowing => isShowing;
     public RecruitSlayMenu Menu => recruitMenu;
+    /// <summary>The offer controller that woke last, which the field menu key closes first.</summary>
+    public static RecruitSlayMenuController Instance { get; private set; }
 
     private void Awake()
     {
+        Instance = this;
         if (recruitMenu == null)
         {
             recruitMenu = GetComponentInChildren<RecruitSlayMenu>(true);
@@ -46,6 +49,7 @@ public class RecruitSlayMenuController : MonoBehaviour
 
     private void OnDestroy()
     {
+        if (Instance == this) Instance = null;
         if (recruitMenu != null)
         {
             recruitMenu.RecruitClicked -= AcceptRecruit;

@@ -87,7 +87,7 @@ public class RoomPlayerController : MonoBehaviour
 
         // Movement and confirm are read only when no menu, transition or console is open.
         bool fieldMenuClosed = FieldMenu.Instance == null || !FieldMenu.Instance.isActiveAndEnabled;
-        bool recruitClosed = RecruitMenuController.Instance == null || !RecruitMenuController.Instance.IsShowing;
+        bool recruitClosed = RecruitSlayMenuController.Instance == null || !RecruitSlayMenuController.Instance.IsShowing;
         bool shopClosed = ShopMenu.Instance == null || !ShopMenu.Instance.IsShowing;
 
         if (!isMoving && fieldMenuClosed && recruitClosed && shopClosed &&

@@ -20,8 +20,9 @@ public static class RunLauncher
     /// <summary>
     /// Begin a run. Bootstrap builds a run from nothing.
     /// </summary>
-    public static void BeginRun(bool launchSlayMap, string forcedSeed = null, int ascension = 0)
+    public static void BeginRun(bool launchSlayMap, string forcedSeed = null, int ascension = 0, string seed = null)
     {
+        forcedSeed ??= seed;
         // Bootstraps run for a new run, while PrepareResume turns them off when loading a save.
         BootstrapSettings.DisableBootstraps = false;
         BootstrapSettings.LaunchSlayMap = launchSlayMap;

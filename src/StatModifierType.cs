@@ -5,5 +5,7 @@ public enum StatModifierType
 {
     Flat,
     Percent,
-    Multiplier
+    Multiplier,
+    /// <summary>The battle side's name for Flat: added before percents and multipliers.</summary>
+    Additive = Flat
 }

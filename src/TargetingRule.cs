@@ -34,5 +34,10 @@ public enum TargetingRule
     /// <summary>
     /// No target is chosen.
     /// </summary>
-    None
+    None,
+    SingleAlly,
+    SingleAllyOrSelf,
+    SingleUnitFrontWalls,
+    SingleUnitBackWalls,
+    AllAlliesExceptSelf
 }

@@ -325,6 +325,11 @@ public class UnityBattlePresenter : IBattlePresenter
         return BattleView.Instance.ShowCombatNumberTextBlocking(unit, "MISS");
     }
 
+    public void PlayDodgeText(BattleUnit unit)
+    {
+        BattleView.Instance?.StartCoroutine(ShowMissText(unit));
+    }
+
     public IEnumerator PlayHitAnimation(BattleUnit unit, float duration, int damage,
                                         BattleController.HitType hitType, bool isCrit)
     {
@@ -454,8 +459,8 @@ public class UnityBattlePresenter : IBattlePresenter
 
     // Victory / defeat
     public void OnVictory(
-        List<(PartyMember member, int amount)> xpAllocations,
-        List<(PartyMember member, int amount)> jpAllocations,
+        List<(PartyMember member, int xpAwarded)> xpAllocations,
+        List<(PartyMember member, int jpAwarded)> jpAllocations,
         int totalXp,
         int totalJp,
         int totalGold,

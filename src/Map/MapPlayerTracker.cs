@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using MoonSharp.Interpreter;
 using UnityEngine;
+using Coroutine = UnityEngine.Coroutine;
 using UnityEngine.SceneManagement;
 
 namespace Map
@@ -18,6 +19,10 @@ namespace Map
         public MapView view;
         public static MapPlayerTracker Instance;
         private bool _locked;
+
+        /// <summary>True once the view has laid out the nodes of the map this tracker walks.</summary>
+        public bool LayoutBuilt => view != null && mapManager?.CurrentMap != null && view.Map == mapManager.CurrentMap
+                                   && view.MapNodes.Count > 0;
 
         /// <summary>
         /// Every step handler sets Locked while its screen is open and clears it when done. Only a
@@ -266,13 +271,13 @@ namespace Map
         /// Glides the map so the player's current node sits at viewport center, either
         /// animated or immediately.
         /// </summary>
-        public void CenterOnCurrentNode(bool animate)
+        public void CenterOnCurrentNode(bool animate = true, bool instant = false)
         {
             MapNode currentNode = GetCurrentMapNode();
             if (currentNode == null || view?.Scroll == null)
                 return;
 
-            if (animate)
+            if (animate && !instant)
                 view.Scroll.CenterOnAnimated(currentNode.transform.position, centerOnNodeDuration);
             else
                 view.Scroll.CenterOnImmediate(currentNode.transform.position);

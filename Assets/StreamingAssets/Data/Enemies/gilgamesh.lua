@@ -1,0 +1,15 @@
+-- Gilgamesh (boss): cleaves the party every third turn, else attacks a random hero.
+local enemy = {}
+
+function enemy.onTurn(behavior)
+    local self = behavior:getSelf()
+    local turn = (self:GetUnitBattleVar("turn") or 0) + 1
+    self:SetUnitBattleVar("turn", turn)
+    if turn % 3 == 0 then
+        behavior:StartChargingAction(self, "cleave", behavior:GetLivingEnemiesOf(self))
+    else
+        behavior:StartChargingAction(self, "attack", { behavior:GetRandomEnemyOf(self) })
+    end
+end
+
+return enemy

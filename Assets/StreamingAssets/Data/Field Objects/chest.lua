@@ -1,0 +1,2 @@
+-- Chest: a field object without hooks of its own.
+return {}

@@ -1,0 +1,2 @@
+-- Hallway: a plain room with no scripted behaviour.
+return {}

@@ -1,0 +1,2 @@
+-- Overrides of event_pools.json: each entry replaces a whole pool. None are needed yet.
+return {}

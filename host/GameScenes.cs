@@ -1,0 +1,144 @@
+using System;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+/// <summary>
+/// Unity's part of each scene the game loads: puts the scene's root objects in place with the
+/// components the game finds there (through Instance, FindObjectOfType or GetSceneByName), and
+/// gives Bootstrap the persistent-data prefab. No scene content is written here: what a scene
+/// would wire is left to the stand-in's blank placeholders.
+/// </summary>
+public static class GameScenes
+{
+    /// <summary>The scene the game starts on: the title screen.</summary>
+    public const string First = "StartScene";
+
+    private static GameObject persistentData;
+
+    /// <summary>Registers every scene's builder with the stand-in's SceneManager.</summary>
+    public static void RegisterAll()
+    {
+        SceneManager.Register("StartScene", BuildStartScene);
+        SceneManager.Register("Bootstrap", BuildBootstrap);
+        SceneManager.Register("SlayMapScene", BuildSlayMapScene);
+        SceneManager.Register("Battle", BuildBattle);
+        SceneManager.Register("SlayRecruit", BuildSlayRecruit);
+    }
+
+    /// <summary>
+    /// The managers that survive scene loads, which Bootstrap instantiates once per run. Options
+    /// sit after MasterSettings, whose values they read.
+    /// </summary>
+    public static GameObject PersistentData
+    {
+        get
+        {
+            if (persistentData != null) return persistentData;
+            persistentData = Engine.Prefab("PersistentData",
+                typeof(MasterSettings), typeof(GameDatabase), typeof(ExpeditionState), typeof(LuaExecutor),
+                typeof(KeyBindingManager), typeof(OptionsManager), typeof(FieldCursorNavigator),
+                typeof(GameFlowController), typeof(TransitionManager), typeof(ZoomTransition));
+            CodeUIBuilder.Wire(persistentData.GetComponent<TransitionManager>(), "effects",
+                new System.Collections.Generic.List<MonoBehaviour> { persistentData.GetComponent<ZoomTransition>() });
+            return persistentData;
+        }
+    }
+
+    private static void BuildStartScene()
+    {
+        Engine.PlaceRoot<Camera>("Main Camera");
+        Engine.PlaceRoot<StartScreen>();
+    }
+
+    private static void BuildBootstrap()
+    {
+        Engine.PlaceRoot<Bootstrap>(setup: b => b.persistentDataPrefab = PersistentData);
+    }
+
+    private static void BuildSlayMapScene()
+    {
+        Engine.PlaceRoot<Camera>("Main Camera");
+        var view = Engine.PlaceRoot<Map.MapView>();
+        // The map's layout comes from its JSON config; a blank config would hide it.
+        var manager = Engine.PlaceRoot<Map.MapManager>(setup: m => m.view = view);
+        manager.config = null;
+        Engine.PlaceRoot<Map.MapPlayerTracker>(setup: t =>
+        {
+            t.mapManager = manager;
+            t.view = view;
+        });
+        Engine.PlaceRoot<SlayRecruitSceneTransition>();
+        Engine.PlaceRoot<FloorCounterUI>();
+        PlaceFieldMenu();
+        Engine.PlaceRoot<ShopMenu>();
+    }
+
+    private static void BuildBattle()
+    {
+        CodeUIBuilder.EnsureEventSystem();
+        Engine.PlaceRoot<Camera>("Main Camera");
+        var fieldMenu = Engine.PlaceRoot<FieldMenu>();
+        var controller = Engine.PlaceRoot<BattleController>(setup: c => CodeUIBuilder.Wire(c, "fieldMenu", fieldMenu));
+        Engine.PlaceRoot<InfoBoxController>(setup: box => box.gameObject.AddComponent<SmoothScaler>());
+        Engine.PlaceRoot<CombatNumberManager>();
+        Engine.PlaceRoot<PlaceholderBattleStage>();
+        GameObject party = BattleRow("LowerPartyEntry", "Name", "MP/Fill", "MP/Value", "HP/Fill", "HP/Value",
+            "RP/Fill", "RP/CpFill", "RP/Value", "RP/Text");
+        GameObject enemy = BattleRow("LowerEnemyEntry", "Name", "MainBar/Fill", "MainBar/CpFill", "MainBar/Value",
+            "MainBar/Text");
+        Engine.PlaceRoot<BattleView>(setup: v =>
+        {
+            CodeUIBuilder.Wire(v, "lowerPartyEntry", party);
+            CodeUIBuilder.Wire(v, "lowerEnemyEntry", enemy);
+        });
+        Engine.PlaceRoot<BattleSceneLoader>(setup: l => CodeUIBuilder.Wire(l, "controller", controller));
+        Engine.PlaceRoot<ScreenFlashManager>();
+        Engine.PlaceRoot<BattleHoverPrompts>();
+        var hud = Engine.PlaceRoot<WorldBoundsHudInset>();
+        hud.gameObject.AddComponent<FastForwardButton>();
+        hud.gameObject.AddComponent<BattleMenuButton>();
+        hud.gameObject.AddComponent<BattleLogButton>();
+    }
+
+    private static void BuildSlayRecruit()
+    {
+        Engine.PlaceRoot<Camera>("Main Camera");
+        var root = new GameObject("SlayRecruit", typeof(RectTransform));
+        var menu = new GameObject("RecruitMenu", typeof(RectTransform));
+        menu.transform.SetParent(root.transform, false);
+        menu.AddComponent<RecruitSlayMenu>();
+        root.AddComponent<RecruitSlayMenuController>();
+        root.AddComponent<SlayRecruitSceneController>();
+        PlaceFieldMenu();
+    }
+
+    /// <summary>The field menu and the key handler that opens it.</summary>
+    private static void PlaceFieldMenu()
+    {
+        var menu = Engine.PlaceRoot<FieldMenu>();
+        Engine.PlaceRoot<FieldInputHandler>("FieldInput", h => CodeUIBuilder.Wire(h, "fieldMenu", menu));
+    }
+
+    /// <summary>A battle-row prefab with the bars and labels BattleView looks up by path.</summary>
+    private static GameObject BattleRow(string name, params string[] paths)
+    {
+        var row = Engine.Prefab(name, typeof(RectTransform), typeof(LowerEntryUI));
+        foreach (string path in paths)
+        {
+            Transform parent = row.transform;
+            foreach (string part in path.Split('/'))
+            {
+                Transform child = parent.Find(part);
+                if (child == null)
+                {
+                    child = new GameObject(part, typeof(RectTransform)).transform;
+                    child.SetParent(parent, false);
+                }
+                parent = child;
+            }
+            if (path.EndsWith("Fill")) parent.gameObject.AddComponent<UnityEngine.UI.Image>();
+            else parent.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+        }
+        return row;
+    }
+}

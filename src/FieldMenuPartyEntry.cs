@@ -1,0 +1,98 @@
+using System.Collections;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+/// <summary>
+/// A party member's card in the field menu's party list: hovering lights it, clicking picks the
+/// member for the menu. In the battle scene's readout the list disables its buttons, and then the
+/// card does nothing when clicked.
+/// </summary>
+public class FieldMenuPartyEntry : FieldMenuBaseMemberEntry, IHoverTarget, IPointerClickHandler
+{
+    private static readonly Color HoverColor = new Color(0.3f, 0.3f, 0.4f, 0.95f);
+
+    private FieldMenuPartyList list;
+    private Coroutine slide;
+
+    public PartyMember partyMember => member as PartyMember;
+    /// <summary>The member the card shows.</summary>
+    public PartyMember Member => partyMember;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        if (GetComponent<Button>() == null) gameObject.AddComponent<Button>();
+        // The inner button covers the card, as the clickable part the battle readout switches off.
+        Image hit = CodeUIBuilder.CreatePanel(transform, "Button", Color.clear, true, true);
+        hit.gameObject.AddComponent<Button>().onClick.AddListener(Click);
+        CodeUIBuilder.MakeSelectable(gameObject);
+    }
+
+    public void Initialize(FieldMenuPartyList owner)
+    {
+        list = owner;
+        var rect = (RectTransform)transform;
+        rect.anchorMin = new Vector2(0f, 1f);
+        rect.anchorMax = new Vector2(0f, 1f);
+        rect.pivot = new Vector2(0f, 1f);
+        rect.anchoredPosition = list.GetTargetPositionForEntry(this);
+    }
+
+    /// <summary>The card takes the member's name, so it can be found by it.</summary>
+    public void SetPartyMember(PartyMember value)
+    {
+        name = value.Name;
+        SetMember(value);
+    }
+
+    /// <summary>Slides the card to a slot of the list.</summary>
+    public void LerpToPosition(Vector2 target)
+    {
+        if (slide != null) StopCoroutine(slide);
+        var rect = (RectTransform)transform;
+        if (!isActiveAndEnabled)
+        {
+            rect.anchoredPosition = target;
+            return;
+        }
+        slide = StartCoroutine(Slide(rect, target));
+    }
+
+    private IEnumerator Slide(RectTransform rect, Vector2 target)
+    {
+        Vector2 start = rect.anchoredPosition;
+        for (float t = 0f; t < 1f; t += Time.unscaledDeltaTime / 0.15f)
+        {
+            rect.anchoredPosition = Vector2.Lerp(start, target, t);
+            yield return null;
+        }
+        rect.anchoredPosition = target;
+        slide = null;
+    }
+
+    public void OnHovered()
+    {
+        background.color = HoverColor;
+        FieldMenuPointerManager.Instance?.ShowPointer(transform as RectTransform);
+    }
+
+    public void OnUnhovered()
+    {
+        background.color = CardColor;
+        FieldMenuPointerManager.Instance?.ClearPointer(transform as RectTransform);
+    }
+
+    public void OnPointerClick(PointerEventData eventData)
+    {
+        if (eventData != null && eventData.button != PointerEventData.InputButton.Left) return;
+        Click();
+    }
+
+    private void Click()
+    {
+        Button button = GetComponent<Button>();
+        if (button != null && !button.enabled) return;
+        FieldMenu.For(this)?.OnPartyEntryClicked(this);
+    }
+}

@@ -1,0 +1,78 @@
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Tilemaps;
+
+/// <summary>
+/// The field room the player walks: its tilemaps, the objects placed in it, which cells can be
+/// entered and how many steps the player has taken on this floor.
+/// </summary>
+public class FloorController : MonoBehaviour
+{
+    public static FloorController Instance { get; private set; }
+
+    public Tilemap groundTilemap;
+    public Tilemap collisionTilemap;
+    public List<Tilemap> collisionTilemaps = new List<Tilemap>();
+    /// <summary>Cells per second.</summary>
+    public float movementSpeed = 6f;
+    public List<RoomObjectInstance> roomObjects = new List<RoomObjectInstance>();
+    public int stepCount;
+
+    private SimpleMapGenerator.GeneratedMap layout;
+    private Vector2Int playerCell;
+
+    private void Awake()
+    {
+        Instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (Instance == this)
+            Instance = null;
+    }
+
+    /// <summary>Takes the room layout and where the player starts; the floor's step count carries on.</summary>
+    public void Build(SimpleMapGenerator.GeneratedMap map, Vector2Int playerStart)
+    {
+        layout = map;
+        playerCell = playerStart;
+        stepCount = ExpeditionState.Instance != null ? ExpeditionState.Instance.floorStepCount : 0;
+    }
+
+    /// <summary>Whether the player can step onto the cell.</summary>
+    public bool IsCellWalkable(int x, int y) => IsCellWalkable(x, y, null, false);
+
+    /// <summary>
+    /// Whether the cell can be entered. For the player (nothing ignored) walls and field objects
+    /// block, while formations can be walked into, which starts their fight. For a moving object
+    /// (ignored holds the object itself) every other object blocks, and only a formation may step
+    /// onto the player.
+    /// </summary>
+    public bool IsCellWalkable(int x, int y, HashSet<RoomObjectInstance> ignored, bool ignoreIsFormation)
+    {
+        if (layout != null && !layout.IsWalkable(x, y))
+            return false;
+        bool objectMoving = ignored != null;
+        if (objectMoving && !ignoreIsFormation && playerCell.x == x && playerCell.y == y)
+            return false;
+        foreach (RoomObjectInstance other in roomObjects)
+        {
+            if (other.x != x || other.y != y || (objectMoving && ignored.Contains(other)))
+                continue;
+            if (objectMoving || !other.isFormation)
+                return false;
+        }
+        return true;
+    }
+
+    /// <summary>Counts a step the player has committed to and shows the new count.</summary>
+    public void OnPlayerStep(Vector2Int cell)
+    {
+        playerCell = cell;
+        stepCount++;
+        if (ExpeditionState.Instance != null)
+            ExpeditionState.Instance.floorStepCount = stepCount;
+        StepCounterUI.UpdateAllDisplays(stepCount);
+    }
+}

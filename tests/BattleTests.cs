@@ -1,0 +1,227 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// Fights through BattleController as the game runs them: the Battle scene loaded by
+/// BattleSceneLoader over the run's party and formation, the headless presenter in place of a
+/// watching player, party turns given through the controller's own commands, and the enemies
+/// playing their Lua behaviours, on the shipped content and rules.
+/// </summary>
+public class BattleTests
+{
+    private static ExpeditionState StartRun(params string[] jobs)
+    {
+        Engine.Reset();
+        TutorialTips.ForceEnabled = false;
+        BootstrapSettings.DisableBootstraps = true;
+        var persistent = new GameObject("PersistentData");
+        persistent.AddComponent<LuaExecutor>();
+        persistent.AddComponent<MasterSettings>();
+        persistent.AddComponent<KeyBindingManager>();
+        persistent.AddComponent<GameDatabase>();
+        var state = persistent.AddComponent<ExpeditionState>();
+        state.ResetRunState();
+        state.seed = "battle-tests";
+        ExpeditionRNG.Initialize(state.seed);
+        foreach (var job in jobs)
+            state.AddPartyMember(PartyMemberGenerator.CreatePartyMemberWithDefaultStats(job));
+        return state;
+    }
+
+    /// <summary>A HUD row template with the parts BattleView looks up by path.</summary>
+    private static GameObject Row(string name, params string[] texts)
+    {
+        var row = new GameObject(name, typeof(RectTransform), typeof(LowerEntryUI));
+        foreach (var path in new[] { "Name", "MP/Fill", "MP/Value", "HP/Fill", "HP/Value", "RP/Fill", "RP/CpFill",
+                     "RP/Value", "RP/Text", "MainBar/Fill", "MainBar/CpFill", "MainBar/Value", "MainBar/Text" })
+        {
+            Transform parent = row.transform;
+            foreach (var part in path.Split('/'))
+                parent = parent.Find(part) ?? new GameObject(part, typeof(RectTransform)).transform.SetParentAnd(parent);
+            if (path.EndsWith("Fill")) parent.gameObject.AddComponent<Image>();
+            else parent.gameObject.AddComponent<TextMeshProUGUI>();
+        }
+        return row;
+    }
+
+    /// <summary>The Battle scene's roots: controller, loader, HUD, stage, info box and combat numbers.</summary>
+    private static void BuildBattleScene()
+    {
+        CodeUIBuilder.EnsureEventSystem();
+        var controller = Engine.PlaceRoot<BattleController>();
+        Engine.PlaceRoot<InfoBoxController>(setup: box => box.gameObject.AddComponent<SmoothScaler>());
+        Engine.PlaceRoot<CombatNumberManager>();
+        Engine.PlaceRoot<PlaceholderBattleStage>();
+        GameObject party = Row("LowerPartyEntry"), enemy = Row("LowerEnemyEntry");
+        Engine.PlaceRoot<BattleView>(setup: v =>
+        {
+            CodeUIBuilder.Wire(v, "lowerPartyEntry", party);
+            CodeUIBuilder.Wire(v, "lowerEnemyEntry", enemy);
+        });
+        Engine.PlaceRoot<BattleSceneLoader>(setup: l => CodeUIBuilder.Wire(l, "controller", controller));
+    }
+
+    /// <summary>Loads the fight against the formation and waits until its loop runs.</summary>
+    private static BattleController Fight(ExpeditionState state, string formation)
+    {
+        state.currentFormation = formation;
+        BattleController.PresenterOverride = new HeadlessBattlePresenter();
+        SceneManager.Register("Battle", BuildBattleScene);
+        BattleSceneLoader.LoadBattle();
+        Assert.True(Engine.RunUntil(() => BattleController.Instance != null && BattleController.Instance.battleInProgress, 600),
+            "the battle did not start");
+        return BattleController.Instance;
+    }
+
+    private static bool AwaitingCommand(BattleController bc) =>
+        bc.battleInProgress && ((HeadlessBattlePresenter)bc.Presenter).PlayerInputOpen && !bc.IsTargetSelecting
+        && !bc.isActionInProgress && bc.currentUnit is BattlePlayer;
+
+    /// <summary>The acting party member, once its command is awaited; null when the battle is over.</summary>
+    private static BattlePlayer AwaitPartyTurn(BattleController bc)
+    {
+        Assert.True(Engine.RunUntil(() => !bc.battleInProgress || AwaitingCommand(bc), 6000), "no party turn came");
+        return bc.battleInProgress ? (BattlePlayer)bc.currentUnit : null;
+    }
+
+    /// <summary>Chooses the action for the acting member and confirms the target, as the command menu does.</summary>
+    private static void Use(BattleController bc, string actionId, BattleUnit target)
+    {
+        BattleUnit actor = bc.currentUnit;
+        bc.BeginActionSelection(actionId);
+        Assert.True(Engine.RunUntil(() => bc.targetSelectorUI.IsSelecting || bc.currentUnit != actor, 60));
+        if (bc.targetSelectorUI.IsSelecting) bc.ConfirmSelectedTarget(target);
+        Assert.True(Engine.RunUntil(() => bc.currentUnit != actor || !bc.battleInProgress, 6000), actionId + " did not go off");
+    }
+
+    /// <summary>Plays on until the condition holds, the party guarding on each of its turns.</summary>
+    private static void GuardUntil(BattleController bc, Func<bool> done, string what)
+    {
+        for (int frame = 0; frame < 20000 && !done(); frame++)
+        {
+            if (AwaitingCommand(bc)) Use(bc, "defend", bc.currentUnit);
+            else Engine.Step();
+        }
+        Assert.True(done(), what);
+    }
+
+    private static BattleEnemy FirstLivingEnemy(BattleController bc) => bc.enemyUnits.First(e => e.IsAlive());
+
+    private static bool Logged(BattleLog.Kind kind, string text) =>
+        BattleLog.Entries.Any(e => e.Kind == kind && Plain(e.Text).Contains(text));
+
+    private static string Plain(string text) => System.Text.RegularExpressions.Regex.Replace(text, "<[^>]*>", "");
+
+    [Fact]
+    public void AttackingEveryTurnWinsAndPaysTheRewards()
+    {
+        var state = StartRun("fighter", "fighter");
+        int goldBefore = state.Gold;
+        var bc = Fight(state, "bunny_pair");
+        bool? victory = null;
+        bc.OnBattleResolved += won => victory = won;
+
+        for (var player = AwaitPartyTurn(bc); player != null; player = AwaitPartyTurn(bc))
+            Use(bc, "attack", FirstLivingEnemy(bc));
+        Assert.True(Engine.RunUntil(() => victory.HasValue, 600));
+
+        Assert.True(victory);
+        Assert.All(bc.enemyUnits, e => Assert.True(e.HasDied && !e.IsAlive()));
+        int gold = bc.enemyUnits.Sum(e => e.enemyMember.enemyHeader.Json.gold);
+        Assert.Equal(goldBefore + Mathf.FloorToInt(gold * MasterSettings.Instance.gameBalance.Rewards.gold), state.Gold);
+        Assert.All(state.party.PartyMembers, m => Assert.True(m.Exp > 0));
+        // The battle's HP is what the party carries out of it.
+        Assert.All(bc.playerUnits, p => Assert.Equal(p.CurrHP, p.partyMember.CurrHP));
+        Assert.True(Logged(BattleLog.Kind.Action, "uses Attack"));
+        Assert.Equal("Victory", BattleLog.Entries.Last().Text);
+    }
+
+    [Fact]
+    public void APartyKnockedOutLosesTheBattle()
+    {
+        var state = StartRun("fighter");
+        state.party.PartyMembers[0].CurrHP = 1;
+        var bc = Fight(state, "bunny_pair");
+        bool? victory = null;
+        bc.OnBattleResolved += won => victory = won;
+
+        GuardUntil(bc, () => victory.HasValue, "the battle did not end");
+
+        Assert.False(victory);
+        BattlePlayer hero = bc.playerUnits.Single();
+        Assert.True(hero.HasDied);
+        Assert.DoesNotContain(hero, bc.readyQueue);
+        Assert.True(Logged(BattleLog.Kind.Death, hero.UnitName + " is knocked out"));
+        Assert.Equal("Defeat", BattleLog.Entries.Last().Text);
+    }
+
+    [Fact]
+    public void PummelStunsItsTargetWhichThenLosesItsTurn()
+    {
+        var state = StartRun("monk");
+        state.party.PartyMembers[0].LearnActive("pummel");
+        var bc = Fight(state, "soldier_butterfly_bunny");
+        BattleEnemy soldier = bc.enemyUnits.First(e => e.enemyMember.EnemyID == "soldier");
+
+        // Nine hits in ten land; a miss gets another try on the next turn.
+        for (int turn = 0; turn < 3 && !Logged(BattleLog.Kind.Status, "gains Stun"); turn++)
+        {
+            Assert.NotNull(AwaitPartyTurn(bc));
+            Use(bc, "pummel", soldier);
+        }
+
+        string soldierName = Plain(BattleLog.Name(soldier));
+        Assert.True(Logged(BattleLog.Kind.Status, soldierName + " gains Stun"));
+        GuardUntil(bc, () => Logged(BattleLog.Kind.Info, soldierName + " can't act"), "the stunned soldier still acted");
+        Assert.False(soldier.IsCharging);
+    }
+
+    [Fact]
+    public void AnEnemyActsByItsBehaviour()
+    {
+        var state = StartRun("fighter");
+        var bc = Fight(state, "bunny_pair");
+        BattlePlayer hero = bc.playerUnits.Single();
+        float full = hero.CurrHP;
+
+        // The hero only guards, so every hit it takes comes from a bunny's own turn.
+        GuardUntil(bc, () => BattleLog.Entries.Any(e => e.Kind == BattleLog.Kind.Damage), "no bunny attacked");
+
+        var bunny = bc.enemyUnits.First(e => Logged(BattleLog.Kind.Action, Plain(BattleLog.Name(e)) + " readies Attack"));
+        Assert.True(Logged(BattleLog.Kind.Action, Plain(BattleLog.Name(bunny)) + " uses Attack"));
+        Assert.True(Logged(BattleLog.Kind.Damage, Plain(BattleLog.Name(bunny)) + " hits " + hero.UnitName));
+        Assert.True(hero.CurrHP < full);
+    }
+
+    [Fact]
+    public void TheForecastNamesTurnsInTheOrderTheyArePlayed()
+    {
+        var state = StartRun("fighter", "fighter");
+        var bc = Fight(state, "bunny_pair");
+        AwaitPartyTurn(bc);
+        // Taken on a party turn: the acting member heads it, its turn line already written.
+        var forecast = new TurnForecaster().GetForecast(bc.Roster.ToList(), 6, false, true)
+            .Where(e => !e.IsChargeCompletion).Select(e => Plain(BattleLog.Name(e.Unit))).ToList();
+        int from = BattleLog.Entries.FindLastIndex(e => e.Kind == BattleLog.Kind.Turn);
+
+        List<string> Played() => BattleLog.Entries.Skip(from).Where(e => e.Kind == BattleLog.Kind.Turn)
+            .Select(e => Plain(e.Text).Replace("'s turn", "")).ToList();
+        GuardUntil(bc, () => Played().Count >= forecast.Count, "the turns did not come");
+        Assert.Equal(forecast, Played().Take(forecast.Count));
+    }
+}
+
+internal static class TransformTestExtensions
+{
+    public static Transform SetParentAnd(this Transform child, Transform parent)
+    {
+        child.SetParent(parent, false);
+        return child;
+    }
+}

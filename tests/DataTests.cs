@@ -1,0 +1,134 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using MoonSharp.Interpreter;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The data layer on the shipped content: GameDatabase loads every database cleanly and answers
+/// through its own lookups, a job draws only sigils a member still lacks, a scripted description
+/// wins over the card's, and a potion used outside battle heals through its Lua.
+/// </summary>
+public class DataTests
+{
+    private static GameObject StartGame()
+    {
+        Engine.Reset();
+        var persistent = new GameObject("PersistentData");
+        persistent.AddComponent<LuaExecutor>();
+        persistent.AddComponent<GameDatabase>();
+        persistent.AddComponent<ExpeditionState>().ResetRunState();
+        return persistent;
+    }
+
+    [Fact]
+    public void GameDatabaseLoadsEveryShippedDefinition()
+    {
+        var problems = new List<string>();
+        Action<string, string> record = (kind, text) => { if (kind != "Log") problems.Add(kind + ": " + text); };
+        Debug.Logged += record;
+        try
+        {
+            StartGame();
+        }
+        finally
+        {
+            Debug.Logged -= record;
+        }
+        Assert.Empty(problems);
+
+        GameDatabase db = GameDatabase.Instance;
+        // Every card of a scripted folder became a header, so no Lua file was skipped.
+        Assert.Equal(CardCount(db.ActionDb.RootPath), db.ActionDb.All.Count());
+        Assert.Equal(CardCount(db.EnemyDb.RootPath), db.EnemyDb.All.Count());
+        Assert.Equal(CardCount(db.StatusDb.RootPath), db.StatusDb.All.Count());
+
+        Assert.Equal("Fighter", db.GetJob("fighter").displayName);
+        Assert.Equal(ActionType.Spell, db.GetAction("fireball").Type);
+        Assert.Equal(TargetingRule.Enemy, db.GetAction("attack").Targeting);
+        Assert.NotNull(db.GetPassive("tough").Table.Get("onCalculateStat").Function);
+        Assert.True(db.GetEnemy("storm_eagle").HasTag("Elite"));
+        Assert.True(db.GetHeader<ConsumableJson, ConsumableHeader>("consumable:potion").HasBattleEffect);
+        Assert.True(db.GetStatus("stun").Json.usesDiminishingReturns);
+        Assert.Equal("hallway", db.GetRoom("hallway").Json.battleBackground);
+        Assert.NotNull(db.GetMovement("chaser").Table.Get("GetNextCell").Function);
+        Assert.NotNull(db.GetEvent("wishing_well").Table.Get("run").Function);
+        Assert.Equal("gilgamesh", db.GetFormation("gilgamesh").Json.enemySlots.Single().enemyId);
+        Assert.NotNull(db.GetFieldObject("chest"));
+        Assert.Equal("sword", db.GetWeapon("bronze_sword").category);
+        Assert.NotNull(db.GetOffhand("buckler"));
+        Assert.NotNull(db.GetChest("leather_vest"));
+        Assert.NotNull(db.GetRelic("lucky_charm"));
+        Assert.Equal("whetstone_effect", db.GetKeyItem("whetstone").keyItemEffects.Single());
+        Assert.Equal(99, db.GetCoreStat("heart").max);
+        Assert.Equal(30, db.GetDerivedStat("maxhp").defaultValue);
+        // The flat lookup finds gear by its bare id, and items of every kind as ItemJson.
+        Assert.IsType<WeaponJson>(db.Get<EquipmentJson>("bronze_sword"));
+        Assert.Equal("Potion", db.Get<ItemJson>("potion").displayName);
+        Assert.NotEmpty(db.PersonalityDb.GetAllPersonalities());
+        Assert.NotEmpty(db.BackstoryDb.GetAllBackstories());
+    }
+
+    private static int CardCount(string rootPath) =>
+        Directory.GetFiles(Path.Combine(Application.dataPath, rootPath), "*.json", SearchOption.AllDirectories).Length;
+
+    [Fact]
+    public void AJobDrawsOnlySigilsTheMemberLacks()
+    {
+        StartGame();
+        PartyMember member = PartyMemberGenerator.CreatePartyMemberWithDefaultStats("fighter");
+        JobJson fighter = GameDatabase.Instance.GetJob("fighter");
+
+        Assert.Equal(new[] { "power_strike", "tough" }, fighter.GetRandomSigils(member, 5).OrderBy(id => id));
+        Assert.Equal(new[] { "tough" }, fighter.GetRandomSigils(member, 5, id => id != "power_strike"));
+
+        member.LearnActive("power_strike");
+        Assert.Equal(new[] { "tough" }, fighter.GetRandomSigils(member, 5));
+        member.LearnPassive("tough");
+        Assert.Empty(fighter.GetRandomSigils(member, 5));
+    }
+
+    [Fact]
+    public void AScriptedDescriptionWinsOverTheCard()
+    {
+        StartGame();
+        ActionHeader cure = GameDatabase.Instance.GetAction("cure");
+        PartyMember priest = PartyMemberGenerator.CreatePartyMemberWithDefaultStats("priest");
+
+        string live = LuaJsonOverrides.GetDescription(cure, new ActionLua(ActionInstance.FromAbilityForDescription(cure, priest)));
+        Assert.Contains($"for {Mathf.FloorToInt(priest.GetFinalStat("magicattack") * 2)} HP", live);
+
+        // Without a caster the script gives nothing, so the card's text stands.
+        string card = LuaJsonOverrides.GetDescription(cure, new ActionLua(ActionInstance.FromAbilityForDescription(cure, null)));
+        Assert.Equal(cure.Json.description, card);
+    }
+
+    [Fact]
+    public void APotionUsedOutsideBattleHealsItsTargetUpToMax()
+    {
+        StartGame();
+        ConsumableHeader potion = GameDatabase.Instance.GetConsumable("potion");
+        PartyMember member = PartyMemberGenerator.CreatePartyMemberWithDefaultStats("fighter");
+        float max = member.GetFinalStat("maxhp");
+
+        member.CurrHP = 1;
+        Use(potion, member);
+        Assert.Equal(Mathf.Min(31f, max), member.CurrHP);
+
+        // A second potion overshoots and stops at max HP.
+        Use(potion, member);
+        Assert.Equal(max, member.CurrHP);
+    }
+
+    /// <summary>Runs the item's effect as the party menu does, with the member as its context.</summary>
+    private static void Use(ConsumableHeader item, PartyMember member)
+    {
+        bool done = false;
+        DynValue context = DynValue.FromObject(item.Script, new FieldItemContextLua(item, member));
+        LuaExecutor.Instance.StartCoroutine(LuaExecutor.Instance.RunLua(item.OnExecute, item.Script, _ => done = true, null, context));
+        Assert.True(Engine.RunUntil(() => done, 60), "the item's effect did not finish");
+    }
+}

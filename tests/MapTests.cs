@@ -1,0 +1,208 @@
+using System.Collections.Generic;
+using System.Linq;
+using Map;
+using MoonSharp.Interpreter;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+/// <summary>
+/// The map, its seeds and the way into what a node holds, through the game's own classes on the
+/// shipped map config and formation pools. The map scene is registered under a test name
+/// ("MapTestScene"); "Battle" is registered as an empty scene so a fight can be entered and left.
+/// </summary>
+public class MapTests
+{
+    private const string MapTestScene = "MapTestScene";
+
+    private static MapConfig ShippedConfig()
+    {
+        FormationPools.Initialize();
+        MapConfig config = MapConfigJsonLoader.LoadFromStreamingAssets("Settings/slaymap_config.json");
+        Assert.NotNull(config);
+        return config;
+    }
+
+    private static string Describe(Map.Map map)
+    {
+        return map.bossFormationId + ";" + string.Join(";", map.nodes.Select(n =>
+            $"{n.point}:{n.nodeType}:{n.blueprintName}:{n.position}:{string.Join(",", n.outgoing)}"));
+    }
+
+    /// <summary>Loads a map scene for a new run on the seed, the way the game does, and returns its tracker.</summary>
+    private static MapPlayerTracker StartMap(string seed)
+    {
+        Engine.Reset();
+        TutorialTips.ForceEnabled = false;
+        var state = new GameObject("ExpeditionState").AddComponent<ExpeditionState>();
+        state.seed = seed;
+        ExpeditionRNG.Initialize(seed);
+        ShippedConfig();
+        SceneManager.Register("Battle", () => { });
+        SceneManager.Register(MapTestScene, () =>
+        {
+            var view = new GameObject("MapView").AddComponent<MapView>();
+            var manager = new GameObject("MapManager").AddComponent<MapManager>();
+            manager.view = view;
+            var tracker = new GameObject("MapPlayerTracker").AddComponent<MapPlayerTracker>();
+            tracker.mapManager = manager;
+            tracker.view = view;
+        });
+        SceneManager.LoadScene(MapTestScene);
+        Assert.True(Engine.RunUntil(() => MapPlayerTracker.Instance != null && MapPlayerTracker.Instance.LayoutBuilt, 5));
+        return MapPlayerTracker.Instance;
+    }
+
+    [Fact]
+    public void TheSameSeedGivesTheSameMap()
+    {
+        Engine.Reset();
+        MapConfig config = ShippedConfig();
+        string first = Describe(MapManager.GenerateForRun(config, "seed-a", 1));
+
+        Assert.Equal(first, Describe(MapManager.GenerateForRun(config, "seed-a", 1)));
+        Assert.NotEqual(first, Describe(MapManager.GenerateForRun(config, "seed-b", 1)));
+        Assert.NotEqual(first, Describe(MapManager.GenerateForRun(config, "seed-a", 2)));
+    }
+
+    [Fact]
+    public void TheSameSeedGivesTheSameDrawsAndStreamsStayApart()
+    {
+        var draws = new List<string>();
+        void OnDrawn(ExpeditionRNG.RNGType type, long index) => draws.Add($"{type}#{index}");
+        string Play(bool extraVisualDraw)
+        {
+            ExpeditionRNG.Initialize("replay");
+            int a = ExpeditionRNG.NextInt(ExpeditionRNG.RNGType.Combat, 0, 1000);
+            if (extraVisualDraw)
+                ExpeditionRNG.NextInt(ExpeditionRNG.RNGType.Visual, 0, 10);
+            return $"{a},{ExpeditionRNG.NextInt(ExpeditionRNG.RNGType.Combat, 0, 1000)},{ExpeditionRNG.NextFloat()}";
+        }
+
+        ExpeditionRNG.Drawn += OnDrawn;
+        try
+        {
+            string first = Play(false);
+            Assert.Equal(new[] { "Combat#0", "Combat#1", "General#0" }, draws);
+            draws.Clear();
+            Assert.Equal(first, Play(false));
+            Assert.Equal(new[] { "Combat#0", "Combat#1", "General#0" }, draws);
+            // A visual flourish in between must not change what the fight draws.
+            Assert.Equal(first, Play(true));
+        }
+        finally
+        {
+            ExpeditionRNG.Drawn -= OnDrawn;
+        }
+    }
+
+    [Fact]
+    public void ASavedDrawCountResumesTheSameSequence()
+    {
+        ExpeditionRNG.Initialize("resume");
+        ExpeditionRNG.NextInt(ExpeditionRNG.RNGType.Event, 0, 100);
+        Dictionary<string, long> saved = ExpeditionRNG.GetCallIndices();
+        int next = ExpeditionRNG.NextInt(ExpeditionRNG.RNGType.Event, 0, 1000000);
+
+        ExpeditionRNG.Initialize("resume");
+        ExpeditionRNG.RestoreCallIndices(saved);
+        Assert.Equal(next, ExpeditionRNG.NextInt(ExpeditionRNG.RNGType.Event, 0, 1000000));
+    }
+
+    [Fact]
+    public void EveryNodeLiesOnARouteFromTheFirstLayerToTheBoss()
+    {
+        Engine.Reset();
+        MapConfig config = ShippedConfig();
+        for (int i = 0; i < 20; i++)
+        {
+            Map.Map map = MapManager.GenerateForRun(config, "route-" + i, 1);
+            Node boss = map.GetBossNode();
+            Assert.NotNull(boss);
+            Assert.Single(map.nodes, n => n.nodeType == NodeType.Boss);
+            Assert.Contains(map.nodes, n => n.point.y == 0);
+            var byPoint = map.nodes.ToDictionary(n => n.point);
+            foreach (Node node in map.nodes)
+            {
+                // Each node is entered from the layer below (or is on the first layer) and leads to the boss.
+                Assert.True(node.point.y == 0 || node.incoming.Count > 0, $"{node.point} has no way in");
+                var seen = new HashSet<Vector2Int>();
+                var open = new Stack<Vector2Int>(new[] { node.point });
+                while (open.Count > 0)
+                {
+                    Vector2Int point = open.Pop();
+                    if (!seen.Add(point)) continue;
+                    foreach (Vector2Int next in byPoint[point].outgoing)
+                        open.Push(next);
+                }
+                Assert.True(seen.Contains(boss.point), $"{node.point} does not lead to the boss");
+            }
+        }
+    }
+
+    [Fact]
+    public void SelectingAFirstLayerFightMovesThePlayerAndStartsThatFight()
+    {
+        MapPlayerTracker tracker = StartMap("select");
+        ExpeditionState state = ExpeditionState.Instance;
+        MapNode node = MapView.Instance.MapNodes.First(n => n.Node.point.y == 0 && n.Node.nodeType == NodeType.MinorEnemy);
+        MapNode elsewhere = MapView.Instance.MapNodes.First(n => n.Node.point.y == 2);
+        Assert.False(tracker.CanSelectNode(elsewhere));
+
+        tracker.SelectNode(node);
+
+        Assert.Equal(new[] { node.Node.point }, state.currentSlayMap.path);
+        Assert.Equal(1, state.currentFloorNumber);
+        Assert.True(tracker.Locked);
+        Assert.Equal(NodeStates.Visited, node.State);
+        Assert.True(Engine.RunUntil(() => !string.IsNullOrEmpty(state.currentFormation), 120));
+        Assert.False(FormationPools.IsEliteFormation(state.currentFormation));
+        Assert.False(FormationPools.IsBossFormation(state.currentFormation));
+    }
+
+    [Theory]
+    [InlineData(NodeType.EliteEnemy)]
+    [InlineData(NodeType.Boss)]
+    public void AnEliteOrBossNodeStartsAFightOfItsKind(NodeType type)
+    {
+        MapPlayerTracker tracker = StartMap("kind-" + type);
+        ExpeditionState state = ExpeditionState.Instance;
+        Node node = type == NodeType.Boss ? tracker.mapManager.CurrentMap.GetBossNode()
+            : tracker.mapManager.CurrentMap.nodes.First(n => n.point.y == 3);
+        node.nodeType = type;
+        string boss = tracker.mapManager.CurrentMap.bossFormationId;
+        // The floor counter stands on the layer below, as if the player had walked up to the node.
+        state.currentFloorNumber = node.point.y;
+
+        Assert.True(tracker.ReenterNode(node.point));
+        Assert.True(Engine.RunUntil(() => !string.IsNullOrEmpty(state.currentFormation), 120));
+
+        if (type == NodeType.Boss)
+            Assert.Equal(boss, state.currentFormation);
+        else
+            Assert.True(FormationPools.IsEliteFormation(state.currentFormation), state.currentFormation);
+    }
+
+    [Fact]
+    public void ABattleHidesTheMapAndHandsItBackUnlocked()
+    {
+        MapPlayerTracker tracker = StartMap("round-trip");
+        var flow = new GameObject("GameFlowController").AddComponent<GameFlowController>();
+        GameObject mapRoot = MapView.Instance.MapRoot;
+        ExpeditionState.Instance.SetExpeditionVars("battle_return_scene", DynValue.NewString(MapTestScene));
+        tracker.Locked = true;
+        string formation = FormationPools.GetRandomSlayMapFormation(0).formationId;
+
+        flow.StartBattle(formation);
+        Assert.False(mapRoot.activeSelf);
+        Assert.False(tracker.isActiveAndEnabled);
+        Assert.Equal(formation, ExpeditionState.Instance.currentFormation);
+        Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "Battle", 10));
+
+        flow.EndBattle();
+        Assert.True(mapRoot.activeSelf);
+        Assert.False(tracker.Locked);
+        Assert.Equal(MapTestScene, SceneManager.GetActiveScene().name);
+        Assert.True(Engine.RunUntil(() => !SceneManager.GetSceneByName("Battle").isLoaded, 10));
+    }
+}

@@ -1,0 +1,243 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+/// <summary>
+/// The field menu, event, shop and recruit screens through the game's own classes, opened the way
+/// the game opens them, on the shipped data: a potion used from the items page, a job changed on
+/// the jobs page, gear put on, an event played, a shop visited, a recruit taken.
+/// </summary>
+public class UiTests
+{
+    /// <summary>The persistent objects, a run with the given party, and the map's menu and menu key.</summary>
+    private static FieldMenu StartMap(params string[] jobs)
+    {
+        Engine.Reset();
+        TutorialTips.ForceEnabled = false;
+        ProfileService.Folder = Path.Combine(Path.GetTempPath(), "rj-ui-" + Path.GetRandomFileName());
+        var persistent = new GameObject("PersistentData");
+        persistent.AddComponent<KeyBindingManager>();
+        persistent.AddComponent<FieldCursorNavigator>();
+        persistent.AddComponent<LuaExecutor>();
+        persistent.AddComponent<GameDatabase>();
+        persistent.AddComponent<ExpeditionState>().ResetRunState();
+        CodeUIBuilder.EnsureEventSystem();
+        foreach (string job in jobs)
+            ExpeditionState.Instance.AddPartyMember(PartyMemberGenerator.CreatePartyMemberWithDefaultStats(job));
+        return Engine.PlaceRoot<FieldMenu>();
+    }
+
+    /// <summary>The menu key, as FieldInputHandler takes it on the map.</summary>
+    private static void PressMenuKey(FieldMenu menu)
+    {
+        var input = Engine.PlaceRoot<FieldInputHandler>("FieldInput", h => CodeUIBuilder.Wire(h, "fieldMenu", menu));
+        input.RequestFieldMenuToggle();
+        Assert.True(Engine.RunUntil(() => menu.gameObject.activeInHierarchy, 10));
+    }
+
+    private static void Press(KeyBindingManager.GameAction action)
+    {
+        KeyBindingManager.Instance.InjectPress(action);
+        Engine.Step();
+        KeyBindingManager.Instance.InjectRelease(action);
+        Engine.Step();
+    }
+
+    /// <summary>Left-clicks the active object of that name under <paramref name="root"/>.</summary>
+    private static void Click(Component root, string name)
+    {
+        GameObject target = root.GetComponentsInChildren<Transform>(false).First(t => t.name == name).gameObject;
+        ExecuteEvents.Execute(target, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left },
+            ExecuteEvents.pointerClickHandler);
+        Engine.Step();
+    }
+
+    private static int Count(string itemId) =>
+        ExpeditionState.Instance.Inventory.GetAll().Where(s => s.itemId == itemId).Sum(s => s.count);
+
+    [Fact]
+    public void APotionUsedFromTheItemsPageHealsItsMemberAndIsSpent()
+    {
+        FieldMenu menu = StartMap("fighter");
+        PartyMember member = ExpeditionState.Instance.party.PartyMembers[0];
+        member.CurrHP = 1f;
+        ExpeditionState.Instance.Inventory.Add("consumable:potion", 1);
+        PressMenuKey(menu);
+
+        Click(menu, "Items");
+        Click(menu, "consumable:potion");
+        Click(menu, member.Name);
+
+        Assert.True(Engine.RunUntil(() => member.CurrHP > 1f, 60));
+        Assert.Equal(Mathf.Min(31f, member.GetFinalStat("maxhp")), member.CurrHP);
+        Assert.Equal(0, Count("consumable:potion"));
+    }
+
+    [Fact]
+    public void CancelStepsBackFromTheMemberPickThenCloses()
+    {
+        FieldMenu menu = StartMap("fighter");
+        PressMenuKey(menu);
+
+        Click(menu, "Equipment");
+        Assert.Equal(FieldMenu.FieldMenuState.Equipment, menu.pendingState);
+        Press(KeyBindingManager.GameAction.Cancel);
+        Assert.True(menu.gameObject.activeInHierarchy);
+        Assert.Equal(FieldMenu.FieldMenuState.Main, menu.currentState);
+        Assert.Null(menu.pendingState);
+        Press(KeyBindingManager.GameAction.Cancel);
+        Assert.False(menu.gameObject.activeInHierarchy);
+    }
+
+    /// <summary>Waits until the event screen asks something with a button of that name.</summary>
+    private static void AwaitPrompt(EventScreenController screen, string button) =>
+        Assert.True(Engine.RunUntil(() => screen.IsTakingInput
+            && screen.GetComponentsInChildren<CodeUIButton>(false).Any(b => b.name == button), 60));
+
+    [Fact]
+    public void AnEventRunsTheChosenOptionAndClosesWhenItEnds()
+    {
+        StartMap("fighter");
+        bool closed = false;
+        EventScreenController.Show("wishing_well", () => closed = true);
+        EventScreenController screen = EventScreenController.Instance;
+
+        AwaitPrompt(screen, "Choice0");
+        Click(screen, "Choice0");
+        AwaitPrompt(screen, "ContinueButton");
+        Assert.Equal(10, ExpeditionState.Instance.GetExpeditionVars("prebattle_formation_damage").Number);
+        Assert.False(closed);
+
+        Click(screen, "ContinueButton");
+        Assert.True(Engine.RunUntil(() => closed, 60));
+        Assert.False(screen.gameObject.activeInHierarchy);
+    }
+
+    [Fact]
+    public void AtTheInnTheJobsPageChangesTheJob()
+    {
+        FieldMenu menu = StartMap("fighter", "mage");
+        PartyMember fighter = ExpeditionState.Instance.party.PartyMembers[0];
+        bool closed = false;
+        EventScreenController.Show("rest_site", () => closed = true);
+        EventScreenController screen = EventScreenController.Instance;
+        AwaitPrompt(screen, "Choice0");
+        Click(screen, "Choice0");
+        Assert.True(Engine.RunUntil(() => menu.IsJobSwitchSession, 60));
+
+        Click(menu, fighter.Name);
+        JobEntry mage = menu.GetComponentsInChildren<JobEntry>(false).First(e => e.Job.jobId == "mage");
+        Click(mage, mage.name);
+        Assert.Equal("mage", fighter.currentJob.jobId);
+
+        // Leaving the menu ends the inn's job change, and with it the event.
+        Press(KeyBindingManager.GameAction.Cancel);
+        Assert.True(Engine.RunUntil(() => closed, 60));
+    }
+
+    [Fact]
+    public void FromTheMenuKeyTheJobsPageOnlyShowsJobs()
+    {
+        FieldMenu menu = StartMap("fighter", "mage");
+        PartyMember fighter = ExpeditionState.Instance.party.PartyMembers[0];
+        PressMenuKey(menu);
+
+        Click(menu, "Jobs");
+        Click(menu, fighter.Name);
+        JobEntry mage = menu.GetComponentsInChildren<JobEntry>(false).First(e => e.Job.jobId == "mage");
+        Click(mage, mage.name);
+
+        Assert.Equal("fighter", fighter.currentJob.jobId);
+        Assert.Contains("inn", menu.GetComponentInChildren<JobsPanel>().GetComponentInChildren<AdvancedTextDisplayer>().Text);
+    }
+
+    [Fact]
+    public void OnTheStatusPageAPointRaisesTheStatClicked()
+    {
+        FieldMenu menu = StartMap("fighter");
+        PartyMember fighter = ExpeditionState.Instance.party.PartyMembers[0];
+        fighter.UnspentStatPoints = 1;
+        PressMenuKey(menu);
+
+        Click(menu, "Status");
+        Click(menu, fighter.Name);
+        CoreStatEntry row = menu.GetComponentsInChildren<CoreStatEntry>(false).First();
+        float before = fighter.GetBaseStat(row.BaseStatKey);
+        Click(row, row.name);
+
+        Assert.Equal(before + 1f, fighter.GetBaseStat(row.BaseStatKey));
+        Assert.Equal(0, fighter.UnspentStatPoints);
+    }
+
+    [Fact]
+    public void TheEquipmentPagePutsGearOnAndTakesItOff()
+    {
+        FieldMenu menu = StartMap("fighter");
+        PartyMember fighter = ExpeditionState.Instance.party.PartyMembers[0];
+        ExpeditionState.Instance.Inventory.Add("weapon:bronze_sword", 2);
+        PressMenuKey(menu);
+
+        Click(menu, "Equipment");
+        Click(menu, fighter.Name);
+        Click(menu, "Mainhand");
+        Click(menu, "weapon:bronze_sword");
+        Assert.Equal("weapon:bronze_sword", fighter.Mainhand);
+        Assert.Equal(1, Count("weapon:bronze_sword"));
+
+        Click(menu, "Mainhand");
+        Click(menu, "Unequip");
+        Assert.Null(fighter.Mainhand);
+        Assert.Equal(2, Count("weapon:bronze_sword"));
+    }
+
+    [Fact]
+    public void TheShopSellsForGoldAndRefusesWhatTheGoldCannotCover()
+    {
+        StartMap("fighter");
+        ExpeditionState run = ExpeditionState.Instance;
+        ShopMenu shop = Engine.PlaceRoot<ShopMenu>();
+        shop.ShowForPool("act1_shop");
+        string key = run.floorShopItems.Keys.Single();
+        string first = run.floorShopItems[key][0];
+        int price = run.floorShopItemPrices[key][0];
+        int stocked = run.floorShopItems[key].Count;
+
+        run.Gold = price;
+        shop.GetComponentsInChildren<ShopBuyListEntry>(false)[0].OnPointerClick(null);
+        Assert.Equal(0, run.Gold);
+        Assert.Equal(1, Count(first));
+        Assert.Equal(stocked - 1, run.floorShopItems[key].Count);
+
+        Engine.Step();
+        string next = run.floorShopItems[key][0];
+        shop.GetComponentsInChildren<ShopBuyListEntry>(false)[0].OnPointerClick(null);
+        Assert.Equal(0, run.Gold);
+        Assert.Equal(0, Count(next));
+        Assert.Equal(stocked - 1, run.floorShopItems[key].Count);
+    }
+
+    [Fact]
+    public void TheRecruitSceneOffersAJobThePartyLacksAndAddsTheRecruit()
+    {
+        StartMap("fighter");
+        UnityEngine.SceneManagement.SceneManager.Register("SlayMapScene", () => { });
+        // The recruit scene's roots: the offer template under its controller, and the scene controller.
+        var root = new GameObject("RecruitScene");
+        var offer = new GameObject("RecruitMenu", typeof(RectTransform));
+        offer.transform.SetParent(root.transform, false);
+        offer.AddComponent<RecruitSlayMenu>();
+        root.AddComponent<RecruitSlayMenuController>();
+        var scene = root.AddComponent<SlayRecruitSceneController>();
+        Assert.True(Engine.RunUntil(() => scene.IsInitialized, 30));
+        Assert.Equal(2, Object.FindObjectsByType<RecruitSlayMenu>(FindObjectsSortMode.None).Length);
+
+        // The cursor starts on the left offer's RECRUIT.
+        Press(KeyBindingManager.GameAction.Confirm);
+
+        var party = ExpeditionState.Instance.party.PartyMembers;
+        Assert.Equal(2, party.Count);
+        Assert.NotEqual("fighter", party[1].currentJob.jobId);
+    }
+}
