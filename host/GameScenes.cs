@@ -47,6 +47,9 @@ public static class GameScenes
     private static void BuildStartScene()
     {
         Engine.PlaceRoot<Camera>("Main Camera");
+        // The title screen reads keys and moves its cursor before any run brings the persistent data.
+        Engine.PlaceRoot<KeyBindingManager>();
+        Engine.PlaceRoot<FieldCursorNavigator>();
         Engine.PlaceRoot<StartScreen>();
     }
 
@@ -57,6 +60,7 @@ public static class GameScenes
 
     private static void BuildSlayMapScene()
     {
+        CodeUIBuilder.EnsureEventSystem();
         Engine.PlaceRoot<Camera>("Main Camera");
         var view = Engine.PlaceRoot<Map.MapView>();
         // The map's layout comes from its JSON config; a blank config would hide it.
@@ -82,15 +86,7 @@ public static class GameScenes
         Engine.PlaceRoot<InfoBoxController>(setup: box => box.gameObject.AddComponent<SmoothScaler>());
         Engine.PlaceRoot<CombatNumberManager>();
         Engine.PlaceRoot<PlaceholderBattleStage>();
-        GameObject party = BattleRow("LowerPartyEntry", "Name", "MP/Fill", "MP/Value", "HP/Fill", "HP/Value",
-            "RP/Fill", "RP/CpFill", "RP/Value", "RP/Text");
-        GameObject enemy = BattleRow("LowerEnemyEntry", "Name", "MainBar/Fill", "MainBar/CpFill", "MainBar/Value",
-            "MainBar/Text");
-        Engine.PlaceRoot<BattleView>(setup: v =>
-        {
-            CodeUIBuilder.Wire(v, "lowerPartyEntry", party);
-            CodeUIBuilder.Wire(v, "lowerEnemyEntry", enemy);
-        });
+        Engine.PlaceRoot<BattleView>();
         Engine.PlaceRoot<BattleSceneLoader>(setup: l => CodeUIBuilder.Wire(l, "controller", controller));
         Engine.PlaceRoot<ScreenFlashManager>();
         Engine.PlaceRoot<BattleHoverPrompts>();
@@ -117,28 +113,5 @@ public static class GameScenes
     {
         var menu = Engine.PlaceRoot<FieldMenu>();
         Engine.PlaceRoot<FieldInputHandler>("FieldInput", h => CodeUIBuilder.Wire(h, "fieldMenu", menu));
-    }
-
-    /// <summary>A battle-row prefab with the bars and labels BattleView looks up by path.</summary>
-    private static GameObject BattleRow(string name, params string[] paths)
-    {
-        var row = Engine.Prefab(name, typeof(RectTransform), typeof(LowerEntryUI));
-        foreach (string path in paths)
-        {
-            Transform parent = row.transform;
-            foreach (string part in path.Split('/'))
-            {
-                Transform child = parent.Find(part);
-                if (child == null)
-                {
-                    child = new GameObject(part, typeof(RectTransform)).transform;
-                    child.SetParent(parent, false);
-                }
-                parent = child;
-            }
-            if (path.EndsWith("Fill")) parent.gameObject.AddComponent<UnityEngine.UI.Image>();
-            else parent.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
-        }
-        return row;
     }
 }

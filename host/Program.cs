@@ -44,7 +44,8 @@ public static class Program
 
     /// <summary>
     /// Runs one harness scenario from the title screen, as the harness's comments describe: a
-    /// host object that survives scene loads runs it as a coroutine while frames are stepped.
+    /// host object that survives scene loads runs it as a coroutine while frames are stepped. The
+    /// context prints each check as it is made; a closing line counts them.
     /// </summary>
     public static int RunScenario(string name, int frames)
     {
@@ -65,9 +66,6 @@ public static class Program
         if (!Engine.RunUntil(() => done, Math.Max(frames, 100000)))
             ctx.Check(false, "scenario finishes within the frame limit");
 
-        foreach (var check in ctx.Checks)
-            Console.WriteLine((check.Passed ? "PASS " : "FAIL ") + check.Name
-                + (string.IsNullOrEmpty(check.Detail) ? "" : " (" + check.Detail + ")"));
         int failed = ctx.Checks.Count(c => !c.Passed);
         Console.WriteLine($"{name}: {ctx.Checks.Count - failed} passed, {failed} failed");
         return ctx.Failed ? 1 : 0;

@@ -592,7 +592,7 @@ public abstract class BattleLua : ExpeditionLua
                         bool aoeCrit = false;
                         // Crits only roll on checked, non-magic hits. The chance grows with raw
                         // damage: 20 damage gives a 1.0 chance, so it always crits.
-                        if (!hasMagic && checkhit && UnityEngine.Random.value < rawDamage * .05f)
+                        if (!hasMagic && checkhit && ExpeditionRNG.Chance(ExpeditionRNG.RNGType.CombatCrit, rawDamage * .05f))
                         {
                             rawDamage = LuaPassiveHooks.ModifyCrit(caster.Source, rawDamage);
                             rawDamage *= caster.getFinalStat("critstrength");

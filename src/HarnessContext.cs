@@ -135,7 +135,7 @@ public class HarnessContext
     public IEnumerator Press(KeyBindingManager.GameAction action, int settle = 1)
     {
         var keys = KeyBindingManager.Instance;
-        if (!Check(keys != null, "press " + action, "no KeyBindingManager")) yield break;
+        if (!Check(keys != null, "press " + action, keys == null ? "no KeyBindingManager" : null)) yield break;
         keys.InjectPress(action);
         yield return null;
         keys.InjectRelease(action);
@@ -146,7 +146,7 @@ public class HarnessContext
     public IEnumerator Hold(KeyBindingManager.GameAction action, float seconds)
     {
         var keys = KeyBindingManager.Instance;
-        if (!Check(keys != null, "hold " + action, "no KeyBindingManager")) yield break;
+        if (!Check(keys != null, "hold " + action, keys == null ? "no KeyBindingManager" : null)) yield break;
         keys.InjectPress(action);
         yield return Wait(seconds);
         keys.InjectRelease(action);

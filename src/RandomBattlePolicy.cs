@@ -18,8 +18,10 @@ public class RandomBattlePolicy
     /// <summary>A usable action of the player, or null when it has none.</summary>
     public ActionInstance ChooseAction(BattlePlayer player)
     {
-        List<ActionInstance> usable = player.member.GetAllActiveActions()
-            .Select(a => player.GetOrCreateActionInstance(a.actionId))
+        // The command menu's own commands come first, then the abilities the member has learned.
+        List<ActionInstance> usable = new[] { "attack", "defend" }
+            .Concat(player.member.GetAllActiveActions().Select(a => a.actionId))
+            .Select(player.GetOrCreateActionInstance)
             .Where(a => a != null && IsUsable(player, a))
             .ToList();
         return usable.Count == 0 ? null : usable[random.Next(usable.Count)];

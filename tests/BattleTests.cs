@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
@@ -34,45 +32,12 @@ public class BattleTests
         return state;
     }
 
-    /// <summary>A HUD row template with the parts BattleView looks up by path.</summary>
-    private static GameObject Row(string name, params string[] texts)
-    {
-        var row = new GameObject(name, typeof(RectTransform), typeof(LowerEntryUI));
-        foreach (var path in new[] { "Name", "MP/Fill", "MP/Value", "HP/Fill", "HP/Value", "RP/Fill", "RP/CpFill",
-                     "RP/Value", "RP/Text", "MainBar/Fill", "MainBar/CpFill", "MainBar/Value", "MainBar/Text" })
-        {
-            Transform parent = row.transform;
-            foreach (var part in path.Split('/'))
-                parent = parent.Find(part) ?? new GameObject(part, typeof(RectTransform)).transform.SetParentAnd(parent);
-            if (path.EndsWith("Fill")) parent.gameObject.AddComponent<Image>();
-            else parent.gameObject.AddComponent<TextMeshProUGUI>();
-        }
-        return row;
-    }
-
-    /// <summary>The Battle scene's roots: controller, loader, HUD, stage, info box and combat numbers.</summary>
-    private static void BuildBattleScene()
-    {
-        CodeUIBuilder.EnsureEventSystem();
-        var controller = Engine.PlaceRoot<BattleController>();
-        Engine.PlaceRoot<InfoBoxController>(setup: box => box.gameObject.AddComponent<SmoothScaler>());
-        Engine.PlaceRoot<CombatNumberManager>();
-        Engine.PlaceRoot<PlaceholderBattleStage>();
-        GameObject party = Row("LowerPartyEntry"), enemy = Row("LowerEnemyEntry");
-        Engine.PlaceRoot<BattleView>(setup: v =>
-        {
-            CodeUIBuilder.Wire(v, "lowerPartyEntry", party);
-            CodeUIBuilder.Wire(v, "lowerEnemyEntry", enemy);
-        });
-        Engine.PlaceRoot<BattleSceneLoader>(setup: l => CodeUIBuilder.Wire(l, "controller", controller));
-    }
-
     /// <summary>Loads the fight against the formation and waits until its loop runs.</summary>
     private static BattleController Fight(ExpeditionState state, string formation)
     {
         state.currentFormation = formation;
         BattleController.PresenterOverride = new HeadlessBattlePresenter();
-        SceneManager.Register("Battle", BuildBattleScene);
+        GameScenes.RegisterAll();
         BattleSceneLoader.LoadBattle();
         Assert.True(Engine.RunUntil(() => BattleController.Instance != null && BattleController.Instance.battleInProgress, 600),
             "the battle did not start");
@@ -217,11 +182,3 @@ public class BattleTests
     }
 }
 
-internal static class TransformTestExtensions
-{
-    public static Transform SetParentAnd(this Transform child, Transform parent)
-    {
-        child.SetParent(parent, false);
-        return child;
-    }
-}

@@ -63,7 +63,7 @@ namespace UnityEngine
 
         /// <summary>A blank GameObject, a child of <paramref name="holder"/> (with a RectTransform when the
         /// holder has one), or a root of the current scene.</summary>
-        static GameObject NewBlankObject(string name, GameObject holder, int depth)
+        internal static GameObject NewBlankObject(string name, GameObject holder, int depth)
         {
             var go = new GameObject(name) { blankDepth = depth };
             if (holder == null) return go;

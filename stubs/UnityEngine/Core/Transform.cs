@@ -66,7 +66,9 @@ namespace UnityEngine
             for (int i = 0; i < children.Count; i++) yield return children[i];
         }
 
-        /// <summary>Finds a child (active or not) by name, or a descendant by a path such as "Panel/Label".</summary>
+        /// <summary>Finds a child (active or not) by name, or a descendant by a path such as "Panel/Label".
+        /// A blank placeholder object gives a blank child of that name when it has none, as it gives blank
+        /// components.</summary>
         public Transform Find(string n)
         {
             Transform current = this;
@@ -75,6 +77,8 @@ namespace UnityEngine
                 Transform next = null;
                 foreach (var child in current.children)
                     if (child.name == part) { next = child; break; }
+                if (next == null && current.gameObjectRef.blankDepth >= 0)
+                    next = Placeholders.NewBlankObject(part, current.gameObjectRef, current.gameObjectRef.blankDepth).transform;
                 if (next == null) return null;
                 current = next;
             }

@@ -2,7 +2,7 @@
 local dust = {}
 
 function dust.getChargeTime(action)
-    return 40
+    return 120
 end
 
 function dust.onExecute(action)

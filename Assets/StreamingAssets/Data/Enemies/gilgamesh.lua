@@ -1,4 +1,5 @@
--- Gilgamesh (boss): cleaves the party every third turn, else attacks a random hero.
+-- Gilgamesh (boss): opens with a Flame Blade and repeats it every third turn after; cleaves the
+-- party every third turn, and otherwise attacks a random hero.
 local enemy = {}
 
 function enemy.onTurn(behavior)
@@ -7,6 +8,8 @@ function enemy.onTurn(behavior)
     self:SetUnitBattleVar("turn", turn)
     if turn % 3 == 0 then
         behavior:StartChargingAction(self, "cleave", behavior:GetLivingEnemiesOf(self))
+    elseif turn % 3 == 1 then
+        behavior:StartChargingAction(self, "flame_blade", { behavior:GetRandomEnemyOf(self) })
     else
         behavior:StartChargingAction(self, "attack", { behavior:GetRandomEnemyOf(self) })
     end

@@ -5,7 +5,7 @@ core = {}
 -- A party member's derived stats from its base stats (heart, lungs, feet, arms, mind) and level.
 -- Stats not listed here start from their definition's default value.
 local formulas = {
-    maxhp = function(m) return 30 + 5 * m:getBaseStat("heart") + 3 * (m:getLevel() - 1) end,
+    maxhp = function(m) return 50 + 5 * m:getBaseStat("heart") + 3 * (m:getLevel() - 1) end,
     maxmp = function(m) return 8 + 2 * m:getBaseStat("lungs") end,
     speed = function(m) return 9 + m:getBaseStat("feet") end,
     combatartchargespeed = function(m) return 9 + m:getBaseStat("feet") end,
