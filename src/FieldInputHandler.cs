@@ -15,7 +15,8 @@ public class FieldInputHandler : MonoBehaviour
 
     private void HandleFieldMenuInput()
     {
-        if (KeyBindingManager.Instance.IsPressed(KeyBindingManager.GameAction.FieldMenu))
+        // A tip on screen owns the keys, as it does on the map.
+        if (KeyBindingManager.Instance.IsPressed(KeyBindingManager.GameAction.FieldMenu) && !TutorialTips.BlocksInput)
         {
             RequestFieldMenuToggle();
         }

@@ -100,10 +100,12 @@ public class HarnessContext
     public IEnumerator WaitUntil(Func<bool> done, float timeout, string what, bool strict = true, bool soft = false,
         bool sharedCamera = false, bool verbose = true)
     {
-        float deadline = Time.unscaledTime + timeout;
+        // Frames can run ahead of the real clock that tips and other real-time delays follow, so the
+        // time is up only once both clocks have passed it.
+        float deadline = Time.unscaledTime + timeout, realDeadline = Time.realtimeSinceStartup + timeout;
         while (!done())
         {
-            if (Time.unscaledTime > deadline)
+            if (Time.unscaledTime > deadline && Time.realtimeSinceStartup > realDeadline)
             {
                 string detail = $"not within {timeout:0.#}s";
                 if (strict) Record(false, what, detail, !soft);

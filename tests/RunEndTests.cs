@@ -17,6 +17,8 @@ public class RunEndTests
         Engine.Reset();
         ProfileService.Folder = Path.Combine(Path.GetTempPath(), "rj-end-" + Path.GetRandomFileName());
         TutorialTips.ForceEnabled = false;
+        // Other tests leave the headless presenter in place; the start runs with the game's own.
+        BattleController.PresenterOverride = null;
         GameScenes.RegisterAll();
         SceneManager.LoadScene(GameScenes.First);
         Assert.True(Engine.RunUntil(() => Object.FindAnyObjectByType<StartScreen>() != null, 60));

@@ -23,6 +23,8 @@ public class ScenarioTests
         Engine.Reset();
         ProfileService.Folder = Path.Combine(Path.GetTempPath(), "rj-scenario-" + Path.GetRandomFileName());
         GameScenes.RegisterAll();
+        // Other tests leave the headless presenter in place; the start runs with the game's own.
+        BattleController.PresenterOverride = null;
         Assert.Equal(0, Program.RunScenario(scenario, 100000));
     }
 }

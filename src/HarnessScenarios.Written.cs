@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 
+/// <summary>The scenarios that HarnessScenarios.All names and no other file holds, written from their names.</summary>
 public static partial class HarnessScenarios
 {
     /// <summary>
