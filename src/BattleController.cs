@@ -1842,7 +1842,7 @@ public partial class BattleController : MonoBehaviour, IBattleController, IBattl
         return IsSkipInput(unit);
     }
 
-    private bool IsCrowdControlSkipTurn(BattleUnit unit)
+    internal static bool IsCrowdControlSkipTurn(BattleUnit unit)
     {
         foreach (var status in unit.member.GetAllActiveStatuses())
             if (status.Header?.Json?.isCrowdControl == true && status.IsHookRegistered("onShouldSkipInput"))

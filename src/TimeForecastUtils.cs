@@ -5,8 +5,9 @@ using UnityEngine;
 /// The battle clock's rules. Idle units fill readiness at their speed until readinessMax, when they
 /// join the ready queue; charging units fill charge at their charge speed until the action's charge
 /// time, when the action joins the charge queue. Readiness stands still while a unit charges. With
-/// instant enemy turns, enemy readiness is not on the clock at all (the controller hands enemies
-/// their turns); their charges still are.
+/// instant enemy turns, enemy readiness is not on the clock (the controller hands enemies their
+/// turns) unless crowd control holds them, which the controller leaves to the clock; their charges
+/// still are.
 /// </summary>
 public class TimeForecastUtils
 {
@@ -66,7 +67,8 @@ public class TimeForecastUtils
     /// <summary>Whether the unit's readiness fills with time (see the class summary).</summary>
     public static bool FillsReadiness(BattleUnit unit, bool enemyTurnsInstant)
     {
-        return !unit.IsCharging && !(unit.IsEnemy && enemyTurnsInstant);
+        return !unit.IsCharging
+            && !(unit.IsEnemy && enemyTurnsInstant && !BattleController.IsCrowdControlSkipTurn(unit));
     }
 
     public static float GetNextEventTime(List<BattleUnit> units, Queue<BattleUnit> readyQueue)
