@@ -6,7 +6,7 @@ using UnityEngine.SceneManagement;
 
 /// <summary>
 /// The start: does Unity's part for the game on the engine stand-in. It registers every scene's
-/// builder, loads the title screen and runs frames until the game quits or the frame limit passes.
+/// builder, loads the title screen and runs frames until the frame limit passes.
 /// Given a harness scenario name it runs that scenario from the title screen instead, prints each
 /// check with its result and exits non-zero when one fails.
 /// </summary>
@@ -31,11 +31,11 @@ public static class Program
         return scenario == null ? RunGame(frames) : RunScenario(scenario, frames);
     }
 
-    /// <summary>The title screen, then frames until the game quits or the limit passes.</summary>
+    /// <summary>The title screen, then frames until the limit passes.</summary>
     public static int RunGame(int frames)
     {
         SceneManager.LoadScene(GameScenes.First);
-        Engine.RunUntil(() => Engine.QuitRequested, frames);
+        Engine.RunFrames(frames);
         var title = UnityEngine.Object.FindAnyObjectByType<StartScreen>();
         Console.WriteLine(SceneManager.GetActiveScene().name + ": title screen " + (title != null ? "up" : "not up")
             + ", after " + Time.frameCount + " frames");

@@ -33,30 +33,14 @@ public class BattleUnitLua : ExpeditionLua
 
     public virtual bool isDefending() => Source.IsDefending;
 
-    public string getName() => Source.UnitName;
-
     public bool isSameUnit(BattleUnitLua other) => other != null && other.Source == Source;
 
     public float getHP() => Source.CurrHP;
 
-    public float getMP() => Source.CurrMP;
-
-    public float getMaxHP() => Source.MaxHP;
-
-    public float getMaxMP() => Source.MaxMP;
-
     /// <summary>Current HP as a share of max HP, 0 to 1; 0 when max HP is 0.</summary>
     public float getHPPercent() => Source.MaxHP > 0 ? Source.CurrHP / Source.MaxHP : 0f;
 
-    public float getBaseStat(string stat) => Source.member.GetBaseStat(stat);
-
     public float getFinalStat(string stat) => Source.GetFinalStat(stat);
-
-    public int getLevel() => Source.member is PartyMember pm ? pm.Level : 0;
-
-    public int getRow() => Source.Position?.Row ?? 0;
-
-    public int getColumn() => Source.Position?.Column ?? 0;
 
     public bool hasStatus(string statusId) => Source.member.HasStatus(statusId);
 

@@ -25,7 +25,6 @@ public class FieldMenuBaseMemberEntry : MonoBehaviour
     private TextMeshProUGUI mpText;
     private Image hpFill;
     private Image mpFill;
-    private bool flipSprite;
     private bool battleSprite;
 
     protected virtual void Awake()
@@ -74,7 +73,6 @@ public class FieldMenuBaseMemberEntry : MonoBehaviour
     /// <summary>Mirrored or not, and battle art instead of the field walk sprite.</summary>
     public void ConfigureSpritePresentation(bool flipped, bool useBattleSprite)
     {
-        flipSprite = flipped;
         battleSprite = useBattleSprite;
         sprite.rectTransform.localScale = new Vector3(flipped ? -1f : 1f, 1f, 1f);
         if (member != null) RefreshSprite();

@@ -26,7 +26,6 @@ public static class FormationPools
 
     private class PoolJson
     {
-        public string id;
         public int act = 1;
         public string kind = "normal";
         public int minFloor;

@@ -18,9 +18,7 @@ public class HarnessContext
     /// <summary>One recorded check.</summary>
     public class CheckResult
     {
-        public string Name;
         public bool Passed;
-        public string Detail;
     }
 
     /// <summary>The context of the scenario running now, for flows that are not handed one.</summary>
@@ -76,7 +74,7 @@ public class HarnessContext
     bool Record(bool ok, string name, object detail, bool hard)
     {
         string text = detail?.ToString();
-        Checks.Add(new CheckResult { Name = name, Passed = ok, Detail = text });
+        Checks.Add(new CheckResult { Passed = ok });
         if (!ok && hard) Passed = false;
         Log((ok ? "PASS " : hard ? "FAIL " : "FAIL (soft) ") + name + (string.IsNullOrEmpty(text) ? "" : " - " + text));
         return ok;
@@ -117,7 +115,7 @@ public class HarnessContext
         }
         if (!strict) Log("done waiting: " + what);
         else if (verbose) Record(true, what, null, true);
-        else Checks.Add(new CheckResult { Name = what, Passed = true });
+        else Checks.Add(new CheckResult { Passed = true });
     }
 
     /// <summary>Waits in unscaled time.</summary>

@@ -3,9 +3,4 @@
 /// </summary>
 public interface IBattleCommands
 {
-    void BeginActionSelection(string actionId);
-    void BeginActionSelection(ActionInstance action);
-    void BeginItemTargeting(InventorySlot slot);
-    void StallNow(BattleUnit unit);
-    void ConfirmSelectedTarget(BattleUnit unit);
 }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using UnityEngine.UI;
@@ -10,8 +9,6 @@ using UnityEngine.UI;
 /// </summary>
 public static class InputIconLibrary
 {
-    static readonly Dictionary<string, Sprite> Cache = new Dictionary<string, Sprite>();
-
     /// <summary>The controller family whose glyphs the pad prompts use.</summary>
     public static string ControllerStyle { get; set; } = "xbox";
 
@@ -20,21 +17,8 @@ public static class InputIconLibrary
 
     public static Sprite GetIcon(string style, string name)
     {
-        string key = (style + "/" + name).ToLowerInvariant();
-        if (Cache.TryGetValue(key, out Sprite sprite)) return sprite;
-
-        string path = Path.Combine(Application.streamingAssetsPath, "Sprites", "Icons", "Input", style, name + ".png");
-        if (File.Exists(path))
-        {
-            var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-            if (texture.LoadImage(File.ReadAllBytes(path)))
-            {
-                texture.filterMode = FilterMode.Point;
-                sprite = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f), 100f);
-                sprite.name = key;
-            }
-        }
-        Cache[key] = sprite;
+        Sprite sprite = ItemIconLibrary.Load(Path.Combine("Input", style), name);
+        if (sprite != null) sprite.name = (style + "/" + name).ToLowerInvariant();
         return sprite;
     }
 

@@ -16,6 +16,4 @@ public class RoomObjectLua
     public int getX() => instance.x;
 
     public int getY() => instance.y;
-
-    public bool isFormation() => instance.isFormation;
 }

@@ -6,12 +6,9 @@ using UnityEngine;
 /// </summary>
 public class StagePlaceholderView : MonoBehaviour
 {
-    /// <summary>Which backdrop the ground stands in for.</summary>
-    public string BackgroundId { get; private set; }
-
+    /// <summary>Names the ground after the backdrop it stands in for.</summary>
     public void SetBackground(string backgroundId)
     {
-        BackgroundId = backgroundId;
         name = string.IsNullOrEmpty(backgroundId) ? "StageGround" : "StageGround " + backgroundId;
     }
 }

@@ -1,7 +1,7 @@
 using MoonSharp.Interpreter;
 
 /// <summary>
-/// The status handed to its own Lua hooks: its turns, applier, target and variables, plus every
+/// The status handed to its own Lua hooks: its hooks, applier and variables, plus every
 /// battle helper (hitAttempt, heal, applyStatus, ...) a status effect acts through.
 /// </summary>
 [MoonSharpUserData]
@@ -18,24 +18,9 @@ public class StatusLua : BattleLua
     /// <summary>Hidden statuses give no source, keeping their name out of the battle log.</summary>
     internal override string LogSource => instance.Header.Json.hidden ? null : instance.Header.Json.displayName;
 
-    public string getId() => instance.Header.Json.id;
-
-    public string getName() => instance.Header.Json.displayName;
-
-    /// <summary>Turns left, or nil for a status that lasts until removed.</summary>
-    public DynValue getRemainingTurns() =>
-        instance.RemainingTurns.HasValue ? DynValue.NewNumber(instance.RemainingTurns.Value) : DynValue.Nil;
-
-    public void setRemainingTurns(int turns) => instance.RemainingTurns = turns;
-
-    /// <summary>Turns the refreshed instance this one replaced still had left.</summary>
-    public int getReplacedStacks() => instance.ReplacedStacks;
-
     public void registerHook(string hookName) => instance.RegisterLuaHook(hookName);
 
     public BattleUnitLua getApplier() => BattleUnitLua.For(instance.Applier);
-
-    public BattleUnitLua getTarget() => BattleUnitLua.For(instance.Target);
 
     /// <summary>
     /// Ends this status on its target through the battle path (expire hook, log), so the script
@@ -49,12 +34,4 @@ public class StatusLua : BattleLua
     }
 
     public void SetStatusBattleVar(string key, DynValue value) => instance.battleVariables[key] = value;
-
-    public DynValue GetStatusBattleVar(string key) =>
-        instance.battleVariables.TryGetValue(key, out var value) ? value : DynValue.Nil;
-
-    public void SetStatusPersistentVar(string key, DynValue value) => instance.persistentVariables[key] = value;
-
-    public DynValue GetStatusPersistentVar(string key) =>
-        instance.persistentVariables.TryGetValue(key, out var value) ? value : DynValue.Nil;
 }

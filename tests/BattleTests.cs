@@ -108,7 +108,7 @@ public class BattleTests
     }
 
     [Fact]
-    public void APartyKnockedOutLosesTheBattle()
+    public void AnEnemyActsByItsBehaviourAndAPartyKnockedOutLoses()
     {
         var state = StartRun("fighter");
         state.party.PartyMembers[0].CurrHP = 1;
@@ -116,10 +116,16 @@ public class BattleTests
         bool? victory = null;
         bc.OnBattleResolved += won => victory = won;
 
+        // The hero only guards, so the hit that knocks it out comes from a bunny's own turn.
         GuardUntil(bc, () => victory.HasValue, "the battle did not end");
 
-        Assert.False(victory);
         BattlePlayer hero = bc.playerUnits.Single();
+        string bunny = bc.enemyUnits.Select(e => Plain(BattleLog.Name(e)))
+            .First(name => Logged(BattleLog.Kind.Action, name + " readies Attack"));
+        Assert.True(Logged(BattleLog.Kind.Action, bunny + " uses Attack"));
+        Assert.True(Logged(BattleLog.Kind.Damage, bunny + " hits " + hero.UnitName));
+
+        Assert.False(victory);
         Assert.True(hero.HasDied);
         Assert.DoesNotContain(hero, bc.readyQueue);
         Assert.True(Logged(BattleLog.Kind.Death, hero.UnitName + " is knocked out"));
@@ -145,23 +151,6 @@ public class BattleTests
         Assert.True(Logged(BattleLog.Kind.Status, soldierName + " gains Stun"));
         GuardUntil(bc, () => Logged(BattleLog.Kind.Info, soldierName + " can't act"), "the stunned soldier still acted");
         Assert.False(soldier.IsCharging);
-    }
-
-    [Fact]
-    public void AnEnemyActsByItsBehaviour()
-    {
-        var state = StartRun("fighter");
-        var bc = Fight(state, "bunny_pair");
-        BattlePlayer hero = bc.playerUnits.Single();
-        float full = hero.CurrHP;
-
-        // The hero only guards, so every hit it takes comes from a bunny's own turn.
-        GuardUntil(bc, () => BattleLog.Entries.Any(e => e.Kind == BattleLog.Kind.Damage), "no bunny attacked");
-
-        var bunny = bc.enemyUnits.First(e => Logged(BattleLog.Kind.Action, Plain(BattleLog.Name(e)) + " readies Attack"));
-        Assert.True(Logged(BattleLog.Kind.Action, Plain(BattleLog.Name(bunny)) + " uses Attack"));
-        Assert.True(Logged(BattleLog.Kind.Damage, Plain(BattleLog.Name(bunny)) + " hits " + hero.UnitName));
-        Assert.True(hero.CurrHP < full);
     }
 
     [Fact]

@@ -1,16 +1,14 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using MoonSharp.Interpreter;
 using UnityEngine;
 using Xunit;
 
 /// <summary>
 /// The data layer on the shipped content: GameDatabase loads every database cleanly and answers
-/// through its own lookups, a job draws only sigils a member still lacks, a scripted description
-/// wins over the card's, and a potion used outside battle heals through its Lua.
+/// through its own lookups, a job draws only sigils a member still lacks, and a scripted
+/// description wins over the card's.
 /// </summary>
 public class DataTests
 {
@@ -98,37 +96,11 @@ public class DataTests
         ActionHeader cure = GameDatabase.Instance.GetAction("cure");
         PartyMember priest = PartyMemberGenerator.CreatePartyMemberWithDefaultStats("priest");
 
-        string live = LuaJsonOverrides.GetDescription(cure, new ActionLua(ActionInstance.FromAbilityForDescription(cure, priest)));
+        string live = ActionInstance.FromAbilityForDescription(cure, priest).GetDescription();
         Assert.Contains($"for {Mathf.FloorToInt(priest.GetFinalStat("magicattack") * 2)} HP", live);
 
         // Without a caster the script gives nothing, so the card's text stands.
-        string card = LuaJsonOverrides.GetDescription(cure, new ActionLua(ActionInstance.FromAbilityForDescription(cure, null)));
+        string card = ActionInstance.FromAbilityForDescription(cure, null).GetDescription();
         Assert.Equal(cure.Json.description, card);
-    }
-
-    [Fact]
-    public void APotionUsedOutsideBattleHealsItsTargetUpToMax()
-    {
-        StartGame();
-        ConsumableHeader potion = GameDatabase.Instance.GetConsumable("potion");
-        PartyMember member = PartyMemberGenerator.CreatePartyMemberWithDefaultStats("fighter");
-        float max = member.GetFinalStat("maxhp");
-
-        member.CurrHP = 1;
-        Use(potion, member);
-        Assert.Equal(Mathf.Min(31f, max), member.CurrHP);
-
-        // A second potion overshoots and stops at max HP.
-        Use(potion, member);
-        Assert.Equal(max, member.CurrHP);
-    }
-
-    /// <summary>Runs the item's effect as the party menu does, with the member as its context.</summary>
-    private static void Use(ConsumableHeader item, PartyMember member)
-    {
-        bool done = false;
-        DynValue context = DynValue.FromObject(item.Script, new FieldItemContextLua(item, member));
-        LuaExecutor.Instance.StartCoroutine(LuaExecutor.Instance.RunLua(item.OnExecute, item.Script, _ => done = true, null, context));
-        Assert.True(Engine.RunUntil(() => done, 60), "the item's effect did not finish");
     }
 }

@@ -5,9 +5,10 @@ using Xunit;
 
 /// <summary>
 /// Keys, the field cursor and options through the game's own classes: an action pressed through
-/// the injected keys moves and clicks the cursor, the controls page rebinds and refuses, and an
-/// option set by name is what the game reads, also after a restart. Bindings and options live in a
-/// temporary profile folder.
+/// the injected keys moves and clicks the cursor, a rebind on the controls page and an option set
+/// by name are what the game reads, also after a restart (the controls page's refusals and
+/// warnings are driven from the start by the controls_rebind scenario). Bindings and options live
+/// in a temporary profile folder.
 /// </summary>
 public class InputTests
 {
@@ -64,8 +65,17 @@ public class InputTests
         Assert.Equal(2, clicked);
     }
 
+    /// <summary>Picks a slot on the controls page and gives it the key, as a player does.</summary>
+    private static void Rebind(ControlsPage page, string slot, KeyCode key)
+    {
+        Click(GameObject.Find(slot));
+        Engine.Step();
+        page.InjectKey(key);
+        Engine.RunFrames(2);
+    }
+
     [Fact]
-    public void ARebindLastsAndARefusedOneChangesNothing()
+    public void ARebindLastsIntoTheNextSession()
     {
         StartInput();
         ControlsPage page = ControlsPage.Create(CodeUIBuilder.CreateCanvas(null, "Canvas", 0).transform);
@@ -73,26 +83,12 @@ public class InputTests
         Engine.Step();
         KeyBindingManager keys = KeyBindingManager.Instance;
 
-        // The combat log's key becomes K.
-        Click(GameObject.Find("OpenCombatLog_Key"));
-        Engine.Step();
-        page.InjectKey(KeyCode.K);
-        Engine.RunFrames(2);
+        // The combat log's key becomes K, and Up's alternate is cleared.
+        Rebind(page, "OpenCombatLog_Key", KeyCode.K);
+        Rebind(page, "NavigateUp_AltKey", KeyCode.Backspace);
         Assert.Equal(KeyCode.K, keys.GetKey(KeyBindingManager.GameAction.OpenCombatLog, 0));
-        Assert.True(keys.HasRebinds);
-
-        // Up keeps its last key: clearing the alternate works, clearing the key after it is refused.
-        Click(GameObject.Find("NavigateUp_AltKey"));
-        Engine.Step();
-        page.InjectKey(KeyCode.Backspace);
-        Engine.RunFrames(2);
         Assert.Equal(KeyCode.None, keys.GetKey(KeyBindingManager.GameAction.NavigateUp, 1));
-        Click(GameObject.Find("NavigateUp_Key"));
-        Engine.Step();
-        page.InjectKey(KeyCode.Backspace);
-        Engine.RunFrames(2);
-        Assert.Equal(KeyCode.UpArrow, keys.GetKey(KeyBindingManager.GameAction.NavigateUp, 0));
-        Assert.Contains("needs", page.HintText);
+        Assert.True(keys.HasRebinds);
 
         // A new session reads the bindings back.
         string folder = ProfileService.Folder;

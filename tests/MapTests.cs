@@ -1,20 +1,18 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Map;
-using MoonSharp.Interpreter;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
 /// <summary>
 /// The map, its seeds and the way into what a node holds, through the game's own classes on the
-/// shipped map config and formation pools. The map scene is registered under a test name
-/// ("MapTestScene"); "Battle" is registered as an empty scene so a fight can be entered and left.
+/// shipped map config and formation pools; a node is entered on the map of a run begun as the
+/// title screen begins one, in the scenes the start puts in place.
 /// </summary>
 public class MapTests
 {
-    private const string MapTestScene = "MapTestScene";
-
     private static MapConfig ShippedConfig()
     {
         FormationPools.Initialize();
@@ -29,28 +27,27 @@ public class MapTests
             $"{n.point}:{n.nodeType}:{n.blueprintName}:{n.position}:{string.Join(",", n.outgoing)}"));
     }
 
-    /// <summary>Loads a map scene for a new run on the seed, the way the game does, and returns its tracker.</summary>
+    /// <summary>A new run on the seed, begun as the title screen begins it, up to its map.</summary>
     private static MapPlayerTracker StartMap(string seed)
     {
         Engine.Reset();
+        ProfileService.Folder = Path.Combine(Path.GetTempPath(), "rj-map-" + Path.GetRandomFileName());
         TutorialTips.ForceEnabled = false;
-        var state = new GameObject("ExpeditionState").AddComponent<ExpeditionState>();
-        state.seed = seed;
-        ExpeditionRNG.Initialize(seed);
-        ShippedConfig();
-        SceneManager.Register("Battle", () => { });
-        SceneManager.Register(MapTestScene, () =>
-        {
-            var view = new GameObject("MapView").AddComponent<MapView>();
-            var manager = new GameObject("MapManager").AddComponent<MapManager>();
-            manager.view = view;
-            var tracker = new GameObject("MapPlayerTracker").AddComponent<MapPlayerTracker>();
-            tracker.mapManager = manager;
-            tracker.view = view;
-        });
-        SceneManager.LoadScene(MapTestScene);
-        Assert.True(Engine.RunUntil(() => MapPlayerTracker.Instance != null && MapPlayerTracker.Instance.LayoutBuilt, 5));
+        // Other tests leave the headless presenter in place; the start runs with the game's own.
+        BattleController.PresenterOverride = null;
+        GameScenes.RegisterAll();
+        RunLauncher.BeginRun(true, seed);
+        Assert.True(Engine.RunUntil(() => HarnessFlows.MapReady() && MapPlayerTracker.Instance.LayoutBuilt, 3000));
         return MapPlayerTracker.Instance;
+    }
+
+    /// <summary>Waits until the fight the map asked for is under way, and names its formation.</summary>
+    private static string FightStarts()
+    {
+        Assert.True(Engine.RunUntil(() => BattleController.Instance != null && BattleController.Instance.battleInProgress, 3000),
+            "the fight did not start");
+        Assert.False(string.IsNullOrEmpty(ExpeditionState.Instance.currentFormation));
+        return ExpeditionState.Instance.currentFormation;
     }
 
     [Fact]
@@ -66,7 +63,7 @@ public class MapTests
     }
 
     [Fact]
-    public void TheSameSeedGivesTheSameDrawsAndStreamsStayApart()
+    public void TheSameSeedGivesTheSameDrawsStreamsStayApartAndASavedCountResumes()
     {
         var draws = new List<string>();
         void OnDrawn(ExpeditionRNG.RNGType type, long index) => draws.Add($"{type}#{index}");
@@ -94,19 +91,13 @@ public class MapTests
         {
             ExpeditionRNG.Drawn -= OnDrawn;
         }
-    }
 
-    [Fact]
-    public void ASavedDrawCountResumesTheSameSequence()
-    {
-        ExpeditionRNG.Initialize("resume");
-        ExpeditionRNG.NextInt(ExpeditionRNG.RNGType.Event, 0, 100);
+        // The draw counts a save keeps put a new session back on the same sequence.
         Dictionary<string, long> saved = ExpeditionRNG.GetCallIndices();
-        int next = ExpeditionRNG.NextInt(ExpeditionRNG.RNGType.Event, 0, 1000000);
-
-        ExpeditionRNG.Initialize("resume");
+        int next = ExpeditionRNG.NextInt(ExpeditionRNG.RNGType.Combat, 0, 1000000);
+        ExpeditionRNG.Initialize("replay");
         ExpeditionRNG.RestoreCallIndices(saved);
-        Assert.Equal(next, ExpeditionRNG.NextInt(ExpeditionRNG.RNGType.Event, 0, 1000000));
+        Assert.Equal(next, ExpeditionRNG.NextInt(ExpeditionRNG.RNGType.Combat, 0, 1000000));
     }
 
     [Fact]
@@ -155,9 +146,9 @@ public class MapTests
         Assert.Equal(1, state.currentFloorNumber);
         Assert.True(tracker.Locked);
         Assert.Equal(NodeStates.Visited, node.State);
-        Assert.True(Engine.RunUntil(() => !string.IsNullOrEmpty(state.currentFormation), 120));
-        Assert.False(FormationPools.IsEliteFormation(state.currentFormation));
-        Assert.False(FormationPools.IsBossFormation(state.currentFormation));
+        string formation = FightStarts();
+        Assert.False(FormationPools.IsEliteFormation(formation));
+        Assert.False(FormationPools.IsBossFormation(formation));
     }
 
     [Theory]
@@ -175,21 +166,20 @@ public class MapTests
         state.currentFloorNumber = node.point.y;
 
         Assert.True(tracker.ReenterNode(node.point));
-        Assert.True(Engine.RunUntil(() => !string.IsNullOrEmpty(state.currentFormation), 120));
+        string formation = FightStarts();
 
         if (type == NodeType.Boss)
-            Assert.Equal(boss, state.currentFormation);
+            Assert.Equal(boss, formation);
         else
-            Assert.True(FormationPools.IsEliteFormation(state.currentFormation), state.currentFormation);
+            Assert.True(FormationPools.IsEliteFormation(formation), formation);
     }
 
     [Fact]
     public void ABattleHidesTheMapAndHandsItBackUnlocked()
     {
         MapPlayerTracker tracker = StartMap("round-trip");
-        var flow = new GameObject("GameFlowController").AddComponent<GameFlowController>();
+        GameFlowController flow = GameFlowController.Instance;
         GameObject mapRoot = MapView.Instance.MapRoot;
-        ExpeditionState.Instance.SetExpeditionVars("battle_return_scene", DynValue.NewString(MapTestScene));
         tracker.Locked = true;
         string formation = FormationPools.GetRandomSlayMapFormation(0).formationId;
 
@@ -197,12 +187,12 @@ public class MapTests
         Assert.False(mapRoot.activeSelf);
         Assert.False(tracker.isActiveAndEnabled);
         Assert.Equal(formation, ExpeditionState.Instance.currentFormation);
-        Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "Battle", 10));
+        Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "Battle", 600));
 
         flow.EndBattle();
         Assert.True(mapRoot.activeSelf);
         Assert.False(tracker.Locked);
-        Assert.Equal(MapTestScene, SceneManager.GetActiveScene().name);
+        Assert.Equal("SlayMapScene", SceneManager.GetActiveScene().name);
         Assert.True(Engine.RunUntil(() => !SceneManager.GetSceneByName("Battle").isLoaded, 10));
     }
 }

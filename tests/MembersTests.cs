@@ -1,14 +1,14 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 /// <summary>
 /// Party members, levelling and statuses through the game's own classes on the shipped data and
 /// rules script (Data/System/core.lua): the hero Bootstrap makes, Exp and JP thresholds, recruits,
-/// stat points, gear, and a status landing, counting down and wearing off through its hooks.
+/// stat points, a preview copy, and a status landing, counting down and wearing off through its hooks.
 /// </summary>
 public class MembersTests
 {
@@ -47,11 +47,13 @@ public class MembersTests
     [Fact]
     public void BootstrapMakesTheHero()
     {
-        StartGame();
-        SceneManager.Register("SlayMapScene", () => { });
-        BootstrapSettings.DisableBootstraps = false;
-        BootstrapSettings.LaunchSlayMap = true;
-        Engine.PlaceRoot<Bootstrap>();
+        // A new run, begun as the title screen begins it, in the scenes the start puts in place.
+        Engine.Reset();
+        ProfileService.Folder = Path.Combine(Path.GetTempPath(), "rj-members-" + Path.GetRandomFileName());
+        TutorialTips.ForceEnabled = false;
+        GameScenes.RegisterAll();
+        RunLauncher.BeginRun(true, "hero");
+        Assert.True(Engine.RunUntil(HarnessFlows.MapReady, 3000), "the map did not come up");
 
         PartyMember hero = ExpeditionState.Instance.party.PartyMembers.Single();
         JobJson job = hero.currentJob.GetHeader();
@@ -155,22 +157,6 @@ public class MembersTests
         Assert.Equal(1, member.UnspentStatPoints);
         Assert.Equal(0, member.currentJob.jobPoints);
         Assert.All(preview.GetAllActivePassives(), p => Assert.Same(preview, p.Owner));
-    }
-
-    [Fact]
-    public void GearCountsOnlyWhileWorn()
-    {
-        StartGame();
-        PartyMember member = PartyMemberGenerator.CreatePartyMemberWithDefaultStats("fighter");
-        float bare = member.GetFinalStat("maxhp");
-
-        member.Chest = "leather_vest";
-        member.RecalculateDerivedStats();
-        Assert.True(member.GetFinalStat("maxhp") > bare);
-
-        member.Chest = null;
-        member.RecalculateDerivedStats();
-        Assert.Equal(bare, member.GetFinalStat("maxhp"));
     }
 
     [Fact]

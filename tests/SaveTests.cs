@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using Map;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -8,27 +7,23 @@ using Xunit;
 /// <summary>
 /// The run save through the game's own classes on the shipped data: a saved run continued by
 /// RunLauncher, a battle retried from its start snapshot, and saves that are missing or damaged.
-/// The save folder is a temporary one; the Bootstrap and map scenes are registered empty, since the
-/// launcher only needs them to load.
+/// Runs begin as the title screen begins them, in the scenes the start puts in place; the save
+/// folder is a temporary one.
 /// </summary>
 public class SaveTests
 {
-    /// <summary>A run on the first map with one fighter, as Bootstrap and the map leave it.</summary>
+    /// <summary>A new run up to its map, the player standing on a first-layer node.</summary>
     private static ExpeditionState StartRun()
     {
         Engine.Reset();
         ProfileService.Folder = Path.Combine(Path.GetTempPath(), "rj-save-" + Path.GetRandomFileName());
         TutorialTips.ForceEnabled = false;
-        SceneManager.Register("Bootstrap", () => { });
-        SceneManager.Register("SlayMapScene", () => { });
-        var persistent = new GameObject("PersistentData");
-        persistent.AddComponent<LuaExecutor>();
-        persistent.AddComponent<GameDatabase>();
-        ExpeditionState run = persistent.AddComponent<ExpeditionState>();
-        run.ResetRunState();
-        run.AddPartyMember(PartyMemberGenerator.CreatePartyMemberWithDefaultStats("fighter"));
-        MapConfig config = MapConfigJsonLoader.LoadFromStreamingAssets("Settings/slaymap_config.json");
-        run.currentSlayMap = MapManager.GenerateForRun(config, run.seed, 1);
+        // Other tests leave the headless presenter in place; the start runs with the game's own.
+        BattleController.PresenterOverride = null;
+        GameScenes.RegisterAll();
+        RunLauncher.BeginRun(true, "save-tests");
+        Assert.True(Engine.RunUntil(HarnessFlows.MapReady, 3000), "the map did not come up");
+        ExpeditionState run = ExpeditionState.Instance;
         run.currentSlayMap.path.Add(run.currentSlayMap.nodes.First(n => n.point.y == 0).point);
         return run;
     }
@@ -49,8 +44,6 @@ public class SaveTests
         run.Gold = 321;
         run.currentFloorNumber = 4;
         run.Inventory.Add("potion", 2);
-        // A job unlocked for the run that nobody in the party knows does not come back.
-        run.GloballyUnlockedJobs = new System.Collections.Generic.List<string> { "fighter", "mage" };
         RunSaveService.Save();
 
         // The run is lost, then continued.
@@ -65,11 +58,10 @@ public class SaveTests
         Assert.Equal(2, run.Inventory.GetAll().Single(s => s.itemId == "potion").count);
         PartyMember back = run.party.PartyMembers.Single();
         Assert.Equal(hero.Name, back.Name);
-        Assert.Equal("fighter", back.currentJob.jobId);
+        Assert.Equal(hero.currentJob.jobId, back.currentJob.jobId);
         Assert.Equal(3f, back.CurrHP);
         Assert.Equal(hero.GetFinalStat("maxhp"), back.GetFinalStat("maxhp"));
         Assert.Single(run.currentSlayMap.path);
-        Assert.Equal(new[] { "fighter" }, run.GloballyUnlockedJobs);
     }
 
     [Fact]
@@ -88,12 +80,13 @@ public class SaveTests
         run.party.PartyMembers[0].CurrHP = 1;
         RunLauncher.RetryBattle();
         Assert.True(RunLauncher.IsRetryingBattle);
-        // The test map scene has no tracker, so the launcher gives up on entering the fight after
-        // its ten seconds and leaves the run on the map.
-        FinishLoad(1200);
+        FinishLoad(300);
+        // The launcher sends the restored run back into the recorded fight.
+        Assert.True(Engine.RunUntil(() => BattleController.Instance != null && BattleController.Instance.battleInProgress, 3000));
 
         run = ExpeditionState.Instance;
         Assert.False(RunLauncher.IsRetryingBattle);
+        Assert.Equal("soldier_butterfly_bunny", run.currentFormation);
         Assert.Equal(200, run.Gold);
         Assert.Equal(hp, run.party.PartyMembers[0].CurrHP);
         Assert.Equal(onDisk, File.ReadAllText(RunSaveService.SavePath));

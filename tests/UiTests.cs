@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 /// <summary>
@@ -58,20 +59,25 @@ public class UiTests
         ExpeditionState.Instance.Inventory.GetAll().Where(s => s.itemId == itemId).Sum(s => s.count);
 
     [Fact]
-    public void APotionUsedFromTheItemsPageHealsItsMemberAndIsSpent()
+    public void APotionUsedFromTheItemsPageHealsItsMemberUpToMaxAndIsSpent()
     {
         FieldMenu menu = StartMap("fighter");
         PartyMember member = ExpeditionState.Instance.party.PartyMembers[0];
         member.CurrHP = 1f;
-        ExpeditionState.Instance.Inventory.Add("consumable:potion", 1);
+        ExpeditionState.Instance.Inventory.Add("consumable:potion", 2);
         PressMenuKey(menu);
 
         Click(menu, "Items");
         Click(menu, "consumable:potion");
         Click(menu, member.Name);
-
         Assert.True(Engine.RunUntil(() => member.CurrHP > 1f, 60));
         Assert.Equal(Mathf.Min(31f, member.GetFinalStat("maxhp")), member.CurrHP);
+        Assert.Equal(1, Count("consumable:potion"));
+
+        // The second overshoots and stops at max HP.
+        Click(menu, "consumable:potion");
+        Click(menu, member.Name);
+        Assert.True(Engine.RunUntil(() => member.CurrHP == member.GetFinalStat("maxhp"), 60));
         Assert.Equal(0, Count("consumable:potion"));
     }
 
@@ -116,41 +122,39 @@ public class UiTests
     }
 
     [Fact]
-    public void AtTheInnTheJobsPageChangesTheJob()
+    public void TheJobsPageChangesAJobOnlyAtTheInn()
     {
         FieldMenu menu = StartMap("fighter", "mage");
         PartyMember fighter = ExpeditionState.Instance.party.PartyMembers[0];
+        void PickMage()
+        {
+            Click(menu, fighter.Name);
+            JobEntry mage = menu.GetComponentsInChildren<JobEntry>(false).First(e => e.Job.jobId == "mage");
+            Click(mage, mage.name);
+        }
+
+        // From the menu key the page only shows jobs, and says where they change.
+        PressMenuKey(menu);
+        Click(menu, "Jobs");
+        PickMage();
+        Assert.Equal("fighter", fighter.currentJob.jobId);
+        Assert.Contains("inn", menu.GetComponentInChildren<JobsPanel>().GetComponentInChildren<AdvancedTextDisplayer>().Text);
+        for (int i = 0; i < 4 && menu.gameObject.activeInHierarchy; i++)
+            Press(KeyBindingManager.GameAction.Cancel);
+        Assert.False(menu.gameObject.activeInHierarchy);
+
         bool closed = false;
         EventScreenController.Show("rest_site", () => closed = true);
         EventScreenController screen = EventScreenController.Instance;
         AwaitPrompt(screen, "Choice0");
         Click(screen, "Choice0");
         Assert.True(Engine.RunUntil(() => menu.IsJobSwitchSession, 60));
-
-        Click(menu, fighter.Name);
-        JobEntry mage = menu.GetComponentsInChildren<JobEntry>(false).First(e => e.Job.jobId == "mage");
-        Click(mage, mage.name);
+        PickMage();
         Assert.Equal("mage", fighter.currentJob.jobId);
 
         // Leaving the menu ends the inn's job change, and with it the event.
         Press(KeyBindingManager.GameAction.Cancel);
         Assert.True(Engine.RunUntil(() => closed, 60));
-    }
-
-    [Fact]
-    public void FromTheMenuKeyTheJobsPageOnlyShowsJobs()
-    {
-        FieldMenu menu = StartMap("fighter", "mage");
-        PartyMember fighter = ExpeditionState.Instance.party.PartyMembers[0];
-        PressMenuKey(menu);
-
-        Click(menu, "Jobs");
-        Click(menu, fighter.Name);
-        JobEntry mage = menu.GetComponentsInChildren<JobEntry>(false).First(e => e.Job.jobId == "mage");
-        Click(mage, mage.name);
-
-        Assert.Equal("fighter", fighter.currentJob.jobId);
-        Assert.Contains("inn", menu.GetComponentInChildren<JobsPanel>().GetComponentInChildren<AdvancedTextDisplayer>().Text);
     }
 
     [Fact]
@@ -177,6 +181,7 @@ public class UiTests
         FieldMenu menu = StartMap("fighter");
         PartyMember fighter = ExpeditionState.Instance.party.PartyMembers[0];
         ExpeditionState.Instance.Inventory.Add("weapon:bronze_sword", 2);
+        float bare = fighter.GetFinalStat("mhandattack");
         PressMenuKey(menu);
 
         Click(menu, "Equipment");
@@ -185,11 +190,14 @@ public class UiTests
         Click(menu, "weapon:bronze_sword");
         Assert.Equal("weapon:bronze_sword", fighter.Mainhand);
         Assert.Equal(1, Count("weapon:bronze_sword"));
+        // Gear counts only while worn.
+        Assert.True(fighter.GetFinalStat("mhandattack") > bare);
 
         Click(menu, "Mainhand");
         Click(menu, "Unequip");
         Assert.Null(fighter.Mainhand);
         Assert.Equal(2, Count("weapon:bronze_sword"));
+        Assert.Equal(bare, fighter.GetFinalStat("mhandattack"));
     }
 
     [Fact]
@@ -222,14 +230,10 @@ public class UiTests
     public void TheRecruitSceneOffersAJobThePartyLacksAndAddsTheRecruit()
     {
         StartMap("fighter");
-        UnityEngine.SceneManagement.SceneManager.Register("SlayMapScene", () => { });
-        // The recruit scene's roots: the offer template under its controller, and the scene controller.
-        var root = new GameObject("RecruitScene");
-        var offer = new GameObject("RecruitMenu", typeof(RectTransform));
-        offer.transform.SetParent(root.transform, false);
-        offer.AddComponent<RecruitSlayMenu>();
-        root.AddComponent<RecruitSlayMenuController>();
-        var scene = root.AddComponent<SlayRecruitSceneController>();
+        GameScenes.RegisterAll();
+        SceneManager.LoadScene("SlayRecruit");
+        Engine.Step();
+        var scene = Object.FindAnyObjectByType<SlayRecruitSceneController>();
         Assert.True(Engine.RunUntil(() => scene.IsInitialized, 30));
         Assert.Equal(2, Object.FindObjectsByType<RecruitSlayMenu>(FindObjectsSortMode.None).Length);
 

@@ -15,7 +15,6 @@ namespace Map
         private const float SwirlDuration = 0.5f;
 
         public Node Node { get; private set; }
-        public NodeBlueprint Blueprint { get; private set; }
         public NodeStates State { get; private set; }
 
         private SpriteRenderer spriteRenderer;
@@ -23,7 +22,6 @@ namespace Map
         public void SetUp(Node node, NodeBlueprint blueprint)
         {
             Node = node;
-            Blueprint = blueprint;
             transform.localPosition = node.position;
             spriteRenderer = gameObject.AddComponent<SpriteRenderer>();
             spriteRenderer.sprite = MapIconLibrary.GetIcon(node, blueprint);

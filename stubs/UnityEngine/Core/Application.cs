@@ -30,7 +30,5 @@ namespace UnityEngine
 
         /// <summary>Sets the fixed frame step (see Time); 0 or below means 60 frames a second.</summary>
         public static int targetFrameRate { get; set; } = -1;
-
-        public static void Quit() => Engine.QuitRequested = true;
     }
 }

@@ -20,9 +20,6 @@ namespace UnityEngine
         static bool inFrame, endOfFrame;
         static readonly Dictionary<Type, int> executionOrder = new Dictionary<Type, int>();
 
-        /// <summary>Set by Application.Quit; the start stops running frames when it is set.</summary>
-        public static bool QuitRequested { get; internal set; }
-
         /// <summary>True from the start of a frame until its end-of-frame pass.</summary>
         internal static bool InFrameBeforeEnd => inFrame && !endOfFrame;
 
@@ -156,7 +153,6 @@ namespace UnityEngine
             Random.InitState(0);
             Cursor.visible = true;
             EventSystems.EventSystem.ResetAll();
-            QuitRequested = false;
             orderDirty = false;
             EnsureInitialized();
         }

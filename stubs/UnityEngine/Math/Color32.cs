@@ -1,13 +1,9 @@
-// Stand-in for Unity's Color32: an RGBA colour of bytes (a texture's pixel).
+// Stand-in for Unity's Color32: a texture's pixel. The game reads only its alpha (to find the rows of a
+// sprite that show anything), so that is all it holds.
 namespace UnityEngine
 {
     public struct Color32
     {
-        public byte r;
-        public byte g;
-        public byte b;
         public byte a;
-
-        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     }
 }

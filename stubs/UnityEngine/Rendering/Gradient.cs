@@ -1,9 +1,10 @@
-// Stand-in for Unity's Gradient and GradientColorKey: colour keys over 0..1 (white to white by default).
+// Stand-in for Unity's Gradient and GradientColorKey: colour keys from a line's start to its end (white to
+// white by default).
 namespace UnityEngine
 {
     public class Gradient
     {
-        private GradientColorKey[] keys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+        private GradientColorKey[] keys = { new GradientColorKey { color = Color.white }, new GradientColorKey { color = Color.white } };
 
         /// <summary>A copy of the keys each way, as in Unity.</summary>
         public GradientColorKey[] colorKeys
@@ -18,8 +19,5 @@ namespace UnityEngine
     public struct GradientColorKey
     {
         public Color color;
-        public float time;
-
-        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for Unity's Texture2D: holds its pixels (bottom row first, as Unity's GetPixels32 gives them).
-// LoadImage decodes a PNG of 8 bits per channel, not interlaced (the kind the game's art is); any other
-// PNG keeps its size with blank pixels. A new texture is blank (transparent); nothing is drawn.
+// LoadImage decodes the alpha of a PNG of 8 bits per channel, not interlaced (the kind the game's art is);
+// any other PNG keeps its size with blank pixels. A new texture is blank (transparent); nothing is drawn.
 using System.IO;
 using System.IO.Compression;
 
@@ -31,14 +31,13 @@ namespace UnityEngine
             int depth = data[24], colorType = data[25], interlace = data[28];
             if (depth != 8 || interlace != 0) return true;
 
-            byte[] palette = null, alphas = null;
+            byte[] alphas = null;
             var idat = new MemoryStream();
             for (int at = 8; at + 8 <= data.Length;)
             {
                 int length = BigEndian(data, at);
                 string type = System.Text.Encoding.ASCII.GetString(data, at + 4, 4);
-                if (type == "PLTE") palette = Slice(data, at + 8, length);
-                else if (type == "tRNS") alphas = Slice(data, at + 8, length);
+                if (type == "tRNS") alphas = Slice(data, at + 8, length);
                 else if (type == "IDAT") idat.Write(data, at + 8, length);
                 else if (type == "IEND") break;
                 at += 12 + length;
@@ -58,7 +57,7 @@ namespace UnityEngine
                 int start = y * (stride + 1);
                 Unfilter(bytes[start], bytes, start + 1, row, previous, channels);
                 for (int x = 0; x < width; x++)
-                    pixels[(height - 1 - y) * width + x] = Pixel(row, x * channels, colorType, palette, alphas);
+                    pixels[(height - 1 - y) * width + x].a = Alpha(row, x * channels, colorType, alphas);
                 (previous, row) = (row, previous);
             }
             return true;
@@ -83,20 +82,16 @@ namespace UnityEngine
             }
         }
 
-        private static Color32 Pixel(byte[] row, int i, int colorType, byte[] palette, byte[] alphas)
+        /// <summary>The alpha of the pixel at <paramref name="i"/> of an unfiltered row: grey and RGB are opaque,
+        /// a palette index takes its tRNS entry (opaque past the end).</summary>
+        private static byte Alpha(byte[] row, int i, int colorType, byte[] alphas)
         {
             switch (colorType)
             {
-                case 0: return new Color32(row[i], row[i], row[i], 255);
-                case 2: return new Color32(row[i], row[i + 1], row[i + 2], 255);
-                case 3:
-                    int k = row[i];
-                    byte alpha = alphas != null && k < alphas.Length ? alphas[k] : (byte)255;
-                    return palette != null && k * 3 + 2 < palette.Length
-                        ? new Color32(palette[k * 3], palette[k * 3 + 1], palette[k * 3 + 2], alpha)
-                        : new Color32(0, 0, 0, alpha);
-                case 4: return new Color32(row[i], row[i], row[i], row[i + 1]);
-                default: return new Color32(row[i], row[i + 1], row[i + 2], row[i + 3]);
+                case 3: return alphas != null && row[i] < alphas.Length ? alphas[row[i]] : (byte)255;
+                case 4: return row[i + 1];
+                case 6: return row[i + 3];
+                default: return 255;
             }
         }
 

@@ -1,7 +1,7 @@
 // Stand-in for Unity's Canvas: draws nothing; holds render mode, sorting and camera settings.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace = 2 }
 
     public class Canvas : Behaviour
     {

@@ -1,4 +1,5 @@
-// Stand-in for Unity UI's LayoutRebuilder.
+// Stand-in for Unity UI's LayoutRebuilder: nothing is ever pending to rebuild, as rects are worked out
+// from the anchors whenever they are read.
 namespace UnityEngine.UI
 {
     public static class LayoutRebuilder

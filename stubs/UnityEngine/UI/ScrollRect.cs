@@ -6,7 +6,7 @@ namespace UnityEngine.UI
 {
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Elastic = 1, Clamped }
 
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
