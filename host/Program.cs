@@ -14,7 +14,7 @@ public static class Program
 {
     public static int Main(string[] args)
     {
-        int frames = 600;
+        int frames = -1;
         string scenario = null;
         for (int i = 0; i < args.Length; i++)
         {
@@ -28,7 +28,8 @@ public static class Program
         }
 
         GameScenes.RegisterAll();
-        return scenario == null ? RunGame(frames) : RunScenario(scenario, frames);
+        // A scenario plays a run through, so its default limit is far above the title screen's.
+        return scenario == null ? RunGame(frames < 0 ? 600 : frames) : RunScenario(scenario, frames < 0 ? 100000 : frames);
     }
 
     /// <summary>The title screen, then frames until the limit passes.</summary>
@@ -63,7 +64,7 @@ public static class Program
         var host = new GameObject("HarnessRunner").AddComponent<HarnessRunner>();
         UnityEngine.Object.DontDestroyOnLoad(host.gameObject);
         host.StartCoroutine(host.Run(scenario(ctx), () => done = true));
-        if (!Engine.RunUntil(() => done, Math.Max(frames, 100000)))
+        if (!Engine.RunUntil(() => done, frames))
             ctx.Check(false, "scenario finishes within the frame limit");
 
         int failed = ctx.Checks.Count(c => !c.Passed);
