@@ -84,7 +84,7 @@ public static class GameScenes
         var controller = Engine.PlaceRoot<BattleController>(setup: c => CodeUIBuilder.Wire(c, "fieldMenu", fieldMenu));
         Engine.PlaceRoot<InfoBoxController>(setup: box => box.gameObject.AddComponent<SmoothScaler>());
         Engine.PlaceRoot<CombatNumberManager>();
-        Engine.PlaceRoot<PlaceholderBattleStage>();
+        Engine.PlaceRoot<SpriteBattleStage>();
         Engine.PlaceRoot<BattleView>();
         Engine.PlaceRoot<BattleSceneLoader>(setup: l => CodeUIBuilder.Wire(l, "controller", controller));
         Engine.PlaceRoot<ScreenFlashManager>();
