@@ -152,6 +152,7 @@ namespace UnityEngine
             Application.targetFrameRate = -1;
             Random.InitState(0);
             Cursor.visible = true;
+            Input.ResetDevices();
             EventSystems.EventSystem.ResetAll();
             orderDirty = false;
             EnsureInitialized();
