@@ -22,6 +22,7 @@ public static class GameScenes
         SceneManager.Register("SlayMapScene", BuildSlayMapScene);
         SceneManager.Register("Battle", BuildBattle);
         SceneManager.Register("SlayRecruit", BuildSlayRecruit);
+        SceneManager.Register("Field", BuildField);
     }
 
     /// <summary>
@@ -36,9 +37,9 @@ public static class GameScenes
             persistentData = Engine.Prefab("PersistentData",
                 typeof(MasterSettings), typeof(GameDatabase), typeof(ExpeditionState), typeof(LuaExecutor),
                 typeof(KeyBindingManager), typeof(OptionsManager), typeof(FieldCursorNavigator),
-                typeof(GameFlowController), typeof(TransitionManager), typeof(ZoomTransition));
-            CodeUIBuilder.Wire(persistentData.GetComponent<TransitionManager>(), "effects",
-                new System.Collections.Generic.List<MonoBehaviour> { persistentData.GetComponent<ZoomTransition>() });
+                typeof(GameFlowController), typeof(TransitionManager), typeof(ZoomTransition),
+                typeof(PixelateTransition), typeof(BoxCloseTransition), typeof(TwirlTransition));
+            WireTransitionEffects(persistentData);
             return persistentData;
         }
     }
@@ -104,6 +105,39 @@ public static class GameScenes
         menu.AddComponent<RecruitSlayMenu>();
         root.AddComponent<RecruitSlayMenuController>();
         root.AddComponent<SlayRecruitSceneController>();
+        PlaceFieldMenu();
+    }
+
+    /// <summary>
+    /// The screen transitions the code names, in TransitionManager's list: Zoom and Twirl for battles,
+    /// Pixelate and BoxClose for a room change. The twirl's material is blank art.
+    /// </summary>
+    private static void WireTransitionEffects(GameObject prefab)
+    {
+        var twirl = prefab.GetComponent<TwirlTransition>();
+        CodeUIBuilder.Wire(twirl, "twirlMaterial", new Material((Shader)null));
+        CodeUIBuilder.Wire(prefab.GetComponent<TransitionManager>(), "effects", new System.Collections.Generic.List<MonoBehaviour>
+        {
+            prefab.GetComponent<ZoomTransition>(), prefab.GetComponent<PixelateTransition>(), prefab.GetComponent<BoxCloseTransition>(), twirl
+        });
+    }
+
+    /// <summary>
+    /// A field room: the floor with its tilemaps, the loader that builds it from the run's floor,
+    /// the hero on the floor's collision map with the SpriteAnimator it requires, and the field menu.
+    /// </summary>
+    private static void BuildField()
+    {
+        CodeUIBuilder.EnsureEventSystem();
+        Engine.PlaceRoot<Camera>("Main Camera");
+        var floor = Engine.PlaceRoot<FloorController>();
+        Engine.PlaceRoot<FieldSceneLoader>();
+        Engine.PlaceRoot<RoomPlayerController>("Player", p =>
+        {
+            p.animator = p.GetComponent<SpriteAnimator>();
+            p.collisionTilemap = floor.collisionTilemap;
+        });
+        Engine.PlaceRoot<StepCounterUI>();
         PlaceFieldMenu();
     }
 

@@ -8,18 +8,22 @@ using UnityEngine.SceneManagement;
 /// The start: does Unity's part for the game on the engine stand-in. It registers every scene's
 /// builder, loads the title screen and runs frames until the frame limit passes.
 /// Given a harness scenario name it runs that scenario from the title screen instead, prints each
-/// check with its result and exits non-zero when one fails.
+/// check with its result and exits non-zero when one fails. Another first scene can be named, as
+/// Unity lets any scene start the game, and with --keys the game is played by typed key names.
 /// </summary>
 public static class Program
 {
     public static int Main(string[] args)
     {
         int frames = -1;
-        string scenario = null;
+        string scenario = null, scene = GameScenes.First;
+        bool keys = false;
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "--frames" && i + 1 < args.Length) frames = int.Parse(args[++i]);
             else if (args[i] == "--scenario" && i + 1 < args.Length) scenario = args[++i];
+            else if (args[i] == "--scene" && i + 1 < args.Length) scene = args[++i];
+            else if (args[i] == "--keys") keys = true;
             else if (args[i] == "--list")
             {
                 foreach (var name in HarnessContext.Names) Console.WriteLine(name);
@@ -29,18 +33,56 @@ public static class Program
 
         GameScenes.RegisterAll();
         // A scenario plays a run through, so its default limit is far above the title screen's.
-        return scenario == null ? RunGame(frames < 0 ? 600 : frames) : RunScenario(scenario, frames < 0 ? 100000 : frames);
+        if (keys) return PlayKeys(scene);
+        return scenario == null ? RunGame(scene, frames < 0 ? 600 : frames) : RunScenario(scenario, frames < 0 ? 100000 : frames);
     }
 
-    /// <summary>The title screen, then frames until the limit passes.</summary>
-    public static int RunGame(int frames)
+    /// <summary>The first scene (the title screen by default), then frames until the limit passes.</summary>
+    public static int RunGame(string scene, int frames)
     {
-        SceneManager.LoadScene(GameScenes.First);
+        SceneManager.LoadScene(scene);
         Engine.RunFrames(frames);
         var title = UnityEngine.Object.FindAnyObjectByType<StartScreen>();
         Console.WriteLine(SceneManager.GetActiveScene().name + ": title screen " + (title != null ? "up" : "not up")
             + ", after " + Time.frameCount + " frames");
         return 0;
+    }
+
+    /// <summary>
+    /// Plays the game by keys typed on standard input, one KeyCode name a line: each is pressed on
+    /// the stand-in keyboard for a frame, then let go while the game runs a second. What the game
+    /// logs is printed as it goes, and after each key where the field's hero stands.
+    /// </summary>
+    public static int PlayKeys(string scene)
+    {
+        SceneManager.LoadScene(scene);
+        Engine.RunFrames(120);
+        Console.WriteLine(FieldState());
+        for (string line; (line = Console.ReadLine()) != null;)
+        {
+            if (!Enum.TryParse(line.Trim(), true, out KeyCode key))
+            {
+                Console.WriteLine("> " + line.Trim() + ": not a KeyCode name");
+                continue;
+            }
+            Input.Press(key);
+            Engine.Step();
+            Input.Release(key);
+            Engine.RunFrames(60);
+            Console.WriteLine("> " + key + ": " + FieldState());
+        }
+        return 0;
+    }
+
+    /// <summary>The scene, and in the field the room, the hero's cell and whether the field menu is open.</summary>
+    private static string FieldState()
+    {
+        string text = SceneManager.GetActiveScene().name;
+        var hero = UnityEngine.Object.FindAnyObjectByType<RoomPlayerController>();
+        if (hero == null || ExpeditionState.Instance == null) return text;
+        Vector3 at = hero.transform.position;
+        return text + ", room " + ExpeditionState.Instance.currentRoom + ", hero at (" + Mathf.FloorToInt(at.x) + ","
+            + Mathf.FloorToInt(at.y) + "), field menu " + (FieldMenu.Instance != null && FieldMenu.Instance.isActiveAndEnabled ? "open" : "closed");
     }
 
     /// <summary>

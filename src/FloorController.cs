@@ -12,6 +12,8 @@ public class FloorController : MonoBehaviour
 
     public Tilemap groundTilemap;
     public Tilemap collisionTilemap;
+    public TileBase floorTile;
+    public TileBase wallTile;
     public List<Tilemap> collisionTilemaps = new List<Tilemap>();
     /// <summary>Cells per second.</summary>
     public float movementSpeed = 6f;
@@ -20,6 +22,8 @@ public class FloorController : MonoBehaviour
 
     private SimpleMapGenerator.GeneratedMap layout;
     private Vector2Int playerCell;
+    /// <summary>Every room but the floor's last has an exit, the one gap in its walls.</summary>
+    private bool hasExit;
 
     private void Awake()
     {
@@ -32,12 +36,27 @@ public class FloorController : MonoBehaviour
             Instance = null;
     }
 
-    /// <summary>Takes the room layout and where the player starts; the floor's step count carries on.</summary>
+    /// <summary>
+    /// Takes the room layout and where the player starts, and paints it: ground under every cell
+    /// (the room's bounds, past which a step leaves it), walls on the collision map. The floor's step
+    /// count carries on.
+    /// </summary>
     public void Build(SimpleMapGenerator.GeneratedMap map, Vector2Int playerStart)
     {
         layout = map;
         playerCell = playerStart;
+        Floor floor = ExpeditionState.Instance?.currentFloor;
+        hasExit = floor != null && floor.currentRoomIndex + 1 < floor.exitPoints.Count;
         stepCount = ExpeditionState.Instance != null ? ExpeditionState.Instance.floorStepCount : 0;
+        for (int y = 0; y < map.height; y++)
+        {
+            for (int x = 0; x < map.width; x++)
+            {
+                groundTilemap.SetTile(new Vector3Int(x, y, 0), floorTile);
+                if (!map.IsWalkable(x, y))
+                    collisionTilemap.SetTile(new Vector3Int(x, y, 0), wallTile);
+            }
+        }
     }
 
     /// <summary>Whether the player can step onto the cell.</summary>
@@ -45,13 +64,15 @@ public class FloorController : MonoBehaviour
 
     /// <summary>
     /// Whether the cell can be entered. For the player (nothing ignored) walls and field objects
-    /// block, while formations can be walked into, which starts their fight. For a moving object
+    /// block, while formations can be walked into (their onPlayerCollide runs), and past the room's
+    /// edge is open where it has an exit, since only the exit leads there. For a moving object
     /// (ignored holds the object itself) every other object blocks, and only a formation may step
     /// onto the player.
     /// </summary>
     public bool IsCellWalkable(int x, int y, HashSet<RoomObjectInstance> ignored, bool ignoreIsFormation)
     {
-        if (layout != null && !layout.IsWalkable(x, y))
+        bool outside = layout != null && (x < 0 || y < 0 || x >= layout.width || y >= layout.height);
+        if (layout != null && !layout.IsWalkable(x, y) && !(outside && hasExit && ignored == null))
             return false;
         bool objectMoving = ignored != null;
         if (objectMoving && !ignoreIsFormation && playerCell.x == x && playerCell.y == y)

@@ -1,11 +1,31 @@
-// Stand-in for Unity's Tilemap: its tiles come from scene files, and headless there are none (nothing
-// places a tile), so no cell holds one and cellBounds is the empty box at the origin. Draws nothing.
+// Stand-in for Unity's Tilemap: holds the tiles code sets on it (headless, no scene file places any);
+// cellBounds is the box around them, the empty box at the origin while there are none. Draws nothing.
+using System.Collections.Generic;
+using System.Linq;
+
 namespace UnityEngine.Tilemaps
 {
     public class Tilemap : GridLayout
     {
-        public bool HasTile(Vector3Int position) => false;
+        readonly Dictionary<Vector3Int, TileBase> tiles = new Dictionary<Vector3Int, TileBase>();
 
-        public BoundsInt cellBounds => new BoundsInt(new Vector3Int(0, 0, 0), new Vector3Int(0, 0, 0));
+        public void SetTile(Vector3Int position, TileBase tile)
+        {
+            if (tile == null) tiles.Remove(position);
+            else tiles[position] = tile;
+        }
+
+        public bool HasTile(Vector3Int position) => tiles.ContainsKey(position);
+
+        public BoundsInt cellBounds
+        {
+            get
+            {
+                if (tiles.Count == 0) return new BoundsInt(new Vector3Int(0, 0, 0), new Vector3Int(0, 0, 0));
+                var min = new Vector3Int(tiles.Keys.Min(p => p.x), tiles.Keys.Min(p => p.y), tiles.Keys.Min(p => p.z));
+                return new BoundsInt(min, new Vector3Int(tiles.Keys.Max(p => p.x) + 1 - min.x,
+                    tiles.Keys.Max(p => p.y) + 1 - min.y, tiles.Keys.Max(p => p.z) + 1 - min.z));
+            }
+        }
     }
 }

@@ -1,2 +1,8 @@
--- Chest: a field object without hooks of its own.
-return {}
+-- Chest: opened by the player facing it.
+local chest = {}
+
+function chest.onInteract(obj)
+    print("The chest at (" .. obj:getX() .. "," .. obj:getY() .. ") creaks open: it is empty.")
+end
+
+return chest

@@ -1,0 +1,2 @@
+-- Storeroom: a plain room with no scripted behaviour.
+return {}
