@@ -2,7 +2,8 @@ using UnityEngine;
 
 /// <summary>
 /// Sets up the Field scene when it loads: hands the floor its layout and the current room's
-/// objects, and puts the player on the room's entry cell. Bootstrap waits for IsReady before handing the run over to the field.
+/// objects, and puts the player on the room's entry cell. Bootstrap waits for IsReady before
+/// handing the run over to the field.
 /// </summary>
 public class FieldSceneLoader : MonoBehaviour
 {
