@@ -79,7 +79,8 @@ public class FieldMenu : MonoBehaviour
 
     [SerializeField] private StatePanelBinding[] statePanels;
 
-    private readonly List<CodeUIButton> mainButtons = new List<CodeUIButton>();
+    /// <summary>The main column: a FieldMenuMainButton per page, then Exit.</summary>
+    private readonly List<MonoBehaviour> mainButtons = new List<MonoBehaviour>();
     private CodeUIButton exitButton;
     private bool exitArmed;
     private AdvancedTextDisplayer tooltip;
@@ -159,15 +160,21 @@ public class FieldMenu : MonoBehaviour
         RectTransform templates = CodeUIBuilder.CreateRect(transform, "Templates");
         templates.gameObject.SetActive(false);
 
+        // The pointer a hovered entry shows beside itself, for this menu's entries and other screens' alike.
+        RectTransform pointer = CodeUIBuilder.CreateRect(templates, "Pointer");
+        pointer.sizeDelta = new Vector2(32f, 32f);
+        CodeUIBuilder.CreatePanel(pointer, "Arrow", ButtonHighlight);
+        pointer.gameObject.AddComponent<FieldMenuPointer>();
+        CodeUIBuilder.Wire(gameObject.AddComponent<FieldMenuPointerManager>(), "pointerPrefab", pointer.gameObject);
+
         RectTransform column = Area(canvas.transform, "MainButtons", new Vector2(0f, 0.16f), new Vector2(0.18f, 1f));
         CodeUIBuilder.StackChildren(column, 8f, 64f);
         foreach (var entry in MainButtons)
-        {
-            FieldMenuState state = entry.state;
-            mainButtons.Add(MainButton(column, entry.name, entry.label, () => OnMainButton(state)));
-        }
-        exitButton = MainButton(column, "Exit", "Main Menu", OnExitClicked);
+            mainButtons.Add(MainButton(column, entry.name, entry.label, entry.state));
+        // Exit takes its question back when the hover leaves, so it stays a code button.
+        exitButton = CodeUIBuilder.CreateButton(column, "Exit", "Main Menu", new Vector2(0f, 64f), 30f, ButtonColor, ButtonHighlight, Color.white, OnExitClicked);
         exitButton.Unhovered = DisarmExit;
+        Dimmable(exitButton.gameObject);
         mainButtons.Add(exitButton);
 
         RectTransform partyArea = Area(canvas.transform, "PartyList", new Vector2(0.18f, 0.16f), new Vector2(0.45f, 1f));
@@ -207,13 +214,27 @@ public class FieldMenu : MonoBehaviour
         prompt.gameObject.SetActive(false);
     }
 
-    private CodeUIButton MainButton(Transform parent, string name, string label, Action onClick)
+    /// <summary>
+    /// A page's button: its Button opens the page when clicked, and the FieldMenuMainButton on it
+    /// shows the pointer while hovered, clicks on Confirm while selected and tints it while the page
+    /// waits for a member.
+    /// </summary>
+    private FieldMenuMainButton MainButton(Transform parent, string name, string label, FieldMenuState state)
     {
-        CodeUIButton button = CodeUIBuilder.CreateButton(parent, name, label, new Vector2(0f, 64f), 30f, ButtonColor, ButtonHighlight, Color.white, onClick);
-        // Its tint dims the button; clicks stay with the code button and moves with the cursor navigator.
-        Button tint = button.gameObject.AddComponent<Button>();
-        tint.navigation = new Navigation { mode = Navigation.Mode.None };
-        PartiesList.indefinitelyDimmableButtons.Add(tint);
+        Image image = CodeUIBuilder.CreatePanel(parent, name, ButtonColor, false, true);
+        image.rectTransform.sizeDelta = new Vector2(0f, 64f);
+        CodeUIBuilder.Stretch(CodeUIBuilder.CreateText(image.transform, "Label", label, 30f, Color.white, TextAlignmentOptions.Center).rectTransform);
+        Dimmable(image.gameObject).onClick.AddListener(() => OnMainButton(state));
+        CodeUIBuilder.MakeSelectable(image.gameObject);
+        return image.gameObject.AddComponent<FieldMenuMainButton>();
+    }
+
+    /// <summary>A Button whose colours the set dims; moves stay with the cursor navigator.</summary>
+    private Button Dimmable(GameObject go)
+    {
+        Button button = go.AddComponent<Button>();
+        button.navigation = new Navigation { mode = Navigation.Mode.None };
+        PartiesList.indefinitelyDimmableButtons.Add(button);
         return button;
     }
 
@@ -347,7 +368,7 @@ public class FieldMenu : MonoBehaviour
             navigator.PushFocus(this);
             focusPushed = true;
         }
-        foreach (CodeUIButton button in mainButtons)
+        foreach (MonoBehaviour button in mainButtons)
             button.gameObject.SetActive(!IsInspectCopy || TryGetMainButtonState(button.name, out FieldMenuState state) && state.RequiresSelectedUnit());
         ExpeditionState run = ExpeditionState.Instance;
         destinationText.text = run != null ? $"Floor {run.currentFloorNumber}" : "";
@@ -502,7 +523,9 @@ public class FieldMenu : MonoBehaviour
         switch (state)
         {
             case FieldMenuState.Main:
-                Focus(mainButtons.Where(b => b.gameObject.activeSelf).Cast<MonoBehaviour>().Concat(partyList.GetEntries()), mainButtons[0]);
+                // The cards and the hover spots on them.
+                Focus(mainButtons.Where(b => b.gameObject.activeSelf).Concat(partyList.GetEntries())
+                    .Concat(partyList.GetEntries().SelectMany(e => e.GetComponentsInChildren<PartyMemberTooltipBase>(false))), mainButtons[0]);
                 TutorialTips.OnPartyMenuMain(this);
                 break;
             case FieldMenuState.Status:

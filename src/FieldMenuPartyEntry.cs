@@ -27,6 +27,20 @@ public class FieldMenuPartyEntry : FieldMenuBaseMemberEntry, IHoverTarget, IPoin
         Image hit = CodeUIBuilder.CreatePanel(transform, "Button", Color.clear, true, true);
         hit.gameObject.AddComponent<Button>().onClick.AddListener(Click);
         CodeUIBuilder.MakeSelectable(gameObject);
+        // Hover spots over the card's parts, each with its tooltip: the portrait, the name, and the
+        // info line's level, job and job level.
+        Spot<PartyMemberBackstoryTooltip>("Backstory", new Vector2(12f, -12f), new Vector2(96f, 96f));
+        Spot<PartyMemberPersonalityTooltip>("Personality", new Vector2(120f, -8f), new Vector2(300f, 34f));
+        Spot<PartyMemberLevelTooltip>("Level", new Vector2(120f, -42f), new Vector2(70f, 26f));
+        Spot<PartyMemberJobTooltip>("Job", new Vector2(190f, -42f), new Vector2(160f, 26f));
+        Spot<PartyMemberJobLevelTooltip>("JobLevel", new Vector2(350f, -42f), new Vector2(70f, 26f));
+    }
+
+    private void Spot<T>(string name, Vector2 position, Vector2 size) where T : PartyMemberTooltipBase
+    {
+        RectTransform spot = CodeUIBuilder.CreateRect(transform, name + "Spot");
+        CodeUIBuilder.Place(spot, new Vector2(0f, 1f), new Vector2(0f, 1f), position, size);
+        spot.gameObject.AddComponent<T>();
     }
 
     public void Initialize(FieldMenuPartyList owner)

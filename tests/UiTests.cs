@@ -19,6 +19,7 @@ public class UiTests
         TutorialTips.ForceEnabled = false;
         ProfileService.Folder = Path.Combine(Path.GetTempPath(), "rj-ui-" + Path.GetRandomFileName());
         var persistent = new GameObject("PersistentData");
+        persistent.AddComponent<MasterSettings>();
         persistent.AddComponent<KeyBindingManager>();
         persistent.AddComponent<FieldCursorNavigator>();
         persistent.AddComponent<LuaExecutor>();
@@ -44,6 +45,36 @@ public class UiTests
         Engine.Step();
         KeyBindingManager.Instance.InjectRelease(action);
         Engine.Step();
+    }
+
+    /// <summary>
+    /// A new run begun as the title screen begins it, the menu it opens on closed, then the map's
+    /// menu opened with the menu key.
+    /// </summary>
+    private static FieldMenu OpenMenuOnTheMap()
+    {
+        Engine.Reset();
+        ProfileService.Folder = Path.Combine(Path.GetTempPath(), "rj-ui-" + Path.GetRandomFileName());
+        TutorialTips.ForceEnabled = false;
+        BattleController.PresenterOverride = null;
+        GameScenes.RegisterAll();
+        RunLauncher.BeginRun(true, "menu");
+        Assert.True(Engine.RunUntil(HarnessFlows.FieldMenuOpen, 3000));
+        for (int i = 0; i < 8 && HarnessFlows.FieldMenuOpen(); i++)
+            Press(KeyBindingManager.GameAction.Cancel);
+        Assert.True(Engine.RunUntil(() => !Map.MapPlayerTracker.Instance.Locked, 600));
+        Press(KeyBindingManager.GameAction.FieldMenu);
+        Assert.True(Engine.RunUntil(HarnessFlows.FieldMenuOpen, 60));
+        return FieldMenu.Instance;
+    }
+
+    /// <summary>Moves the cursor that way until it rests on the object of that name.</summary>
+    private static MonoBehaviour CursorTo(string name, KeyBindingManager.GameAction direction)
+    {
+        for (int i = 0; i < 12 && HarnessFlows.HoverName() != name; i++)
+            Press(direction);
+        Assert.Equal(name, HarnessFlows.HoverName());
+        return (MonoBehaviour)FieldCursorNavigator.Instance.CurrentHover;
     }
 
     /// <summary>Left-clicks the active object of that name under <paramref name="root"/>.</summary>
@@ -95,6 +126,49 @@ public class UiTests
         Assert.Null(menu.pendingState);
         Press(KeyBindingManager.GameAction.Cancel);
         Assert.False(menu.gameObject.activeInHierarchy);
+    }
+
+    [Fact]
+    public void TheLevelSpotOnAPartyCardTellsTheExpStillToEarn()
+    {
+        FieldMenu menu = OpenMenuOnTheMap();
+        // Level 2 starts at 20 EXP.
+        ExpeditionState.Instance.party.PartyMembers[0].Exp = 5;
+
+        CursorTo("LevelSpot", KeyBindingManager.GameAction.NavigateLeft);
+        Assert.Equal("15 EXP to next level", menu.GetComponentsInChildren<AdvancedTextDisplayer>(false).Single(d => d.name == "Tooltip").Text);
+    }
+
+    [Fact]
+    public void AMainButtonIsTintedWhileItsPageWaitsForAMember()
+    {
+        FieldMenu menu = OpenMenuOnTheMap();
+        Color Tint(string name) => menu.PartiesList.indefinitelyDimmableButtons.Single(b => b.name == name).colors.normalColor;
+        Color pending = MasterSettings.Instance.colorSettings.pendingSelectionColor;
+
+        CursorTo("Equipment", KeyBindingManager.GameAction.NavigateDown);
+        Press(KeyBindingManager.GameAction.Confirm);
+        Assert.Equal(FieldMenu.FieldMenuState.Equipment, menu.pendingState);
+        Assert.Equal(pending, Tint("Equipment"));
+        Assert.NotEqual(pending, Tint("Jobs"));
+
+        Press(KeyBindingManager.GameAction.Cancel);
+        Assert.Null(menu.pendingState);
+        Assert.Equal(Color.white, Tint("Equipment"));
+    }
+
+    /// <summary>The pointer stands 20 px right of the middle of the hovered button's right edge.</summary>
+    [Fact]
+    public void ThePointerFollowsTheCursorDownTheMainButtons()
+    {
+        FieldMenu menu = OpenMenuOnTheMap();
+        var corners = new Vector3[4];
+        foreach (string name in new[] { "Status", "Jobs" })
+        {
+            ((RectTransform)CursorTo(name, KeyBindingManager.GameAction.NavigateDown).transform).GetWorldCorners(corners);
+            Vector3 pointer = menu.GetComponentsInChildren<FieldMenuPointer>(false).Single().transform.position;
+            Assert.Equal(new Vector2(corners[2].x + 20f, (corners[2].y + corners[3].y) / 2f), (Vector2)pointer);
+        }
     }
 
     /// <summary>Waits until the event screen asks something with a button of that name.</summary>
