@@ -174,6 +174,38 @@ public class MapTests
             Assert.True(FormationPools.IsEliteFormation(formation), formation);
     }
 
+    /// <summary>
+    /// A right-mouse drag draws one stroke through the points passed, in the map's own space, so it
+    /// scrolls with the map; the left button, and moving after letting go, draw nothing.
+    /// </summary>
+    [Fact]
+    public void ARightMouseDragOnTheMapDrawsAStroke()
+    {
+        StartMap("doodle");
+        MapDoodleDrawer drawer = MapView.Instance.MapRoot.GetComponentInChildren<MapDoodleDrawer>();
+        MapView.Instance.Scroll.Pan(new Vector2(1f, 0f));
+        // The screen's middle is the camera's centre; a world unit is 108 pixels.
+        void Drag(int button, params float[] xs)
+        {
+            Input.MoveMouse(new Vector3(xs[0], 540f, 0f));
+            Input.PressMouse(button);
+            foreach (float x in xs)
+            {
+                Input.MoveMouse(new Vector3(x, 540f, 0f));
+                Engine.Step();
+            }
+            Input.ReleaseMouse(button);
+            Engine.Step();
+            Input.MoveMouse(new Vector3(1500f, 540f, 0f));
+            Engine.Step();
+        }
+
+        Drag(1, 960f, 1068f, 1070f, 1176f);
+        Drag(0, 960f, 1068f);
+        LineRenderer stroke = drawer.GetComponentsInChildren<LineRenderer>(false).Single();
+        Assert.Equal(new[] { 1f, 2f, 3f }, Enumerable.Range(0, stroke.positionCount).Select(i => System.MathF.Round(stroke.GetPosition(i).x, 2)));
+    }
+
     [Fact]
     public void ABattleHidesTheMapAndHandsItBackUnlocked()
     {

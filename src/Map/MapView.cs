@@ -76,8 +76,27 @@ namespace Map
                 }
             }
 
+            AddDoodleSurface(scrollObject.transform);
             SetAttainableNodes();
             SetLineColors();
+        }
+
+        /// <summary>
+        /// The box the player doodles on with the right mouse button: over the nodes with half a
+        /// screen around them, under the scrolling content so the strokes move with the map.
+        /// </summary>
+        private void AddDoodleSurface(Transform parent)
+        {
+            var surface = new GameObject("Doodles");
+            surface.transform.SetParent(parent, false);
+            List<Vector3> points = MapNodes.Select(n => n.transform.localPosition).ToList();
+            float minX = points.Min(p => p.x), maxX = points.Max(p => p.x);
+            float minY = points.Min(p => p.y), maxY = points.Max(p => p.y);
+            float screen = 2f * Camera.main.orthographicSize;
+            var box = surface.AddComponent<BoxCollider>();
+            box.center = new Vector3((minX + maxX) * 0.5f, (minY + maxY) * 0.5f, 0f);
+            box.size = new Vector3(maxX - minX + screen * Screen.width / Screen.height, maxY - minY + screen, 1f);
+            surface.AddComponent<MapDoodleDrawer>();
         }
 
         private void AddLine(Transform parent, MapNode from, MapNode to)

@@ -1,17 +1,10 @@
-// Stand-in for Unity's 3D Collider: a box the size of the object's scale (a unit box scaled by the
-// transform) at its position, that rays can hit.
+// Stand-in for Unity's 3D Collider: a box that rays can hit. Abstract (so RequireComponent cannot add a
+// bare one); BoxCollider gives it its box.
 namespace UnityEngine
 {
-    public class Collider : Component
+    public abstract class Collider : Component
     {
-        public Bounds bounds
-        {
-            get
-            {
-                Vector3 s = transform.lossyScale;
-                return new Bounds(transform.position, new Vector3(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z)));
-            }
-        }
+        public abstract Bounds bounds { get; }
 
         /// <summary>Ray against this box only (slab test); a ray starting inside hits at its origin.</summary>
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
