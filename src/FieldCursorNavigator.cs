@@ -253,9 +253,11 @@ public class FieldCursorNavigator : MonoBehaviour
         {
             confirmConsumed = true;
             var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
-            // A field menu main button clicks itself on Confirm; Unity's Submit, which the
-            // stand-in's input module does not send, it leaves to its Button.
-            if (hovered is FieldMenuMainButton && !Input.GetButtonDown("Submit")) { }
+            if (hovered is FieldMenuMainButton && !Input.GetButtonDown("Submit"))
+            {
+                // A field menu main button clicks itself on Confirm; Unity's Submit, which the
+                // stand-in's input module does not send, it leaves to its Button.
+            }
             else if (hovered.GetComponent<IPointerClickHandler>() != null)
                 ExecuteEvents.Execute(hovered.gameObject, data, ExecuteEvents.pointerClickHandler);
             else if (hovered.GetComponent<ISubmitHandler>() != null)
