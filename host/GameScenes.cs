@@ -1,5 +1,7 @@
+using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 /// <summary>
 /// Unity's part of each scene the game loads: puts the scene's root objects in place with the
@@ -93,6 +95,85 @@ public static class GameScenes
         hud.gameObject.AddComponent<FastForwardButton>();
         hud.gameObject.AddComponent<BattleMenuButton>();
         hud.gameObject.AddComponent<BattleLogButton>();
+        PlaceBattleHud();
+    }
+
+    /// <summary>Entries in the battle's turn-order row (BattleView.turnEntries).</summary>
+    private const int TurnEntryCount = 8;
+
+    /// <summary>
+    /// The battle HUD parts the scene and its prefabs held beside the roots above: the hotkeys
+    /// (speed, ticks, Target All, status lock), the status display with its inspect menu, the Target
+    /// All prompt, BattleView's row of turn entries, the actors' outline pulse and the combat
+    /// numbers' bouncing digit (on the blank prefabs the stage and the numbers clone).
+    /// </summary>
+    private static void PlaceBattleHud()
+    {
+        Engine.PlaceRoot<BattleInputHandler>();
+        Engine.PlaceRoot<UnitStatusDisplay>();
+        Canvas canvas = CodeUIBuilder.CreateCanvas(null, "BattleHud", 10);
+
+        // Each entry as TurnEntry finds its parts: ContentWrapper (its background) and under it
+        // OffsetContainer/Name, Action, TickText and Sprite.
+        RectTransform turns = CodeUIBuilder.CreateRect(canvas.transform, "TurnsList");
+        CodeUIBuilder.StackChildren(turns, 4f, 56f);
+        var entries = new GameObject[TurnEntryCount];
+        for (int i = 0; i < entries.Length; i++)
+        {
+            RectTransform entry = CodeUIBuilder.CreateRect(turns, "TurnEntry" + i);
+            Image wrapper = CodeUIBuilder.CreatePanel(entry, "ContentWrapper", Color.white);
+            RectTransform offset = CodeUIBuilder.CreateRect(wrapper.transform, "OffsetContainer");
+            foreach (string text in new[] { "Name", "Action", "TickText" })
+                CodeUIBuilder.CreateText(offset, text, "", 22f, Color.white, TextAlignmentOptions.Left);
+            CodeUIBuilder.CreatePanel(offset, "Sprite", Color.white, false);
+            entries[i] = entry.gameObject;
+            entry.gameObject.AddComponent<TurnEntry>();
+        }
+        CodeUIBuilder.Wire(Object.FindAnyObjectByType<BattleView>(), "turnEntries", entries);
+
+        // The prompt hides its root, not itself, so it keeps watching the target cursor.
+        RectTransform prompt = CodeUIBuilder.CreateRect(canvas.transform, "MultiTargetPrompt");
+        RectTransform promptRoot = CodeUIBuilder.CreateRect(prompt, "TargetAllPrompt");
+        var targetAll = prompt.gameObject.AddComponent<MultiTargetPrompt>();
+        CodeUIBuilder.Wire(targetAll, "root", promptRoot.gameObject);
+        CodeUIBuilder.Wire(targetAll, "promptIcon", CodeUIBuilder.CreatePanel(promptRoot, "Icon", Color.white, false));
+
+        // The inspect menu finds its panels by type and its tooltip and metadata parts by name.
+        RectTransform inspect = CodeUIBuilder.CreateRect(canvas.transform, "BattleInspectMenu");
+        CodeUIBuilder.CreateRect(inspect, "CoreStats").gameObject.AddComponent<CoreStatsPanel>();
+        CodeUIBuilder.CreateRect(inspect, "Passives").gameObject.AddComponent<PassivesPanel>();
+        RectTransform statuses = CodeUIBuilder.CreateRect(inspect, "Statuses");
+        CodeUIBuilder.StackChildren(statuses, 2f, 34f);
+        var statusPanel = statuses.gameObject.AddComponent<StatusesPanel>();
+        RectTransform templates = CodeUIBuilder.CreateRect(inspect, "Templates");
+        templates.gameObject.SetActive(false);
+        RectTransform row = CodeUIBuilder.CreateRect(templates, "Status");
+        CodeUIBuilder.CreateText(row, "Name", "", 24f, Color.white, TextAlignmentOptions.Left);
+        CodeUIBuilder.CreateText(row, "Value", "", 24f, Color.white, TextAlignmentOptions.Right);
+        row.gameObject.AddComponent<FieldMenuTooltipTarget>();
+        CodeUIBuilder.Wire(statusPanel, "statusContentRoot", statuses);
+        CodeUIBuilder.Wire(statusPanel, "statusEntryPrefab", row.gameObject);
+        CodeUIBuilder.CreatePanel(inspect, "Tooltip", Color.clear).gameObject.AddComponent<AdvancedTextDisplayer>();
+        CodeUIBuilder.CreateRect(inspect, "MetaData");
+        // The status display reads the menu as shown while its object is active.
+        inspect.gameObject.AddComponent<SmoothScaler>().DeactivateWhenHidden = true;
+        inspect.gameObject.AddComponent<BattleInspectMenu>();
+
+        // The actor the blank prefab carries gets its status-icon entry (a background sprite, the
+        // "Icon" sprite and the "Stacks" turn count), which the cursor hovers, and the outline
+        // pulse on its sprite.
+        GameObject iconEntry = Engine.Prefab("EffectIconEntry", typeof(SpriteRenderer));
+        new GameObject("Icon", typeof(SpriteRenderer)).transform.SetParent(iconEntry.transform, false);
+        new GameObject("Stacks", typeof(TextMeshProUGUI)).transform.SetParent(iconEntry.transform, false);
+        Transform stage = Object.FindAnyObjectByType<SpriteBattleStage>().transform;
+        foreach (string name in new[] { "playerActorPrefab", "enemyActorPrefab" })
+        {
+            GameObject prefab = stage.Find(name).gameObject;
+            BattleActor actor = prefab.GetComponent<BattleActor>();
+            CodeUIBuilder.Wire(actor, "effectIconEntryPrefab", iconEntry);
+            CodeUIBuilder.Wire(prefab.AddComponent<OutlinePulseController>(), "_renderer", actor.spriteRenderer);
+        }
+        Object.FindAnyObjectByType<CombatNumberManager>().transform.Find("digitPrefab").gameObject.AddComponent<DigitBounce>();
     }
 
     private static void BuildSlayRecruit()

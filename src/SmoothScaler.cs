@@ -12,6 +12,9 @@ public class SmoothScaler : MonoBehaviour
     public bool ShowOnAwake;
     /// <summary>When set, Show and Hide also switch the CanvasGroup's input and alpha.</summary>
     public bool ManageCanvasGroup = true;
+    /// <summary>When set, a finished Hide also switches the object off, for panels whose owners
+    /// read "shown" as the object being active.</summary>
+    public bool DeactivateWhenHidden;
 
     public Vector3 ShownScale { get; private set; } = Vector3.one;
     public bool IsAnimating { get; private set; }
@@ -67,6 +70,7 @@ public class SmoothScaler : MonoBehaviour
         float t = duration > 0f ? Mathf.Clamp01(elapsed / duration) : 1f;
         transform.localScale = Vector3.Lerp(startScale, targetScale, t);
         if (t >= 1f) IsAnimating = false;
+        if (t >= 1f && DeactivateWhenHidden && targetScale == Vector3.zero) gameObject.SetActive(false);
     }
 
     private void SetCanvasGroup(bool shown)

@@ -1,15 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
 /// Fights through BattleController as the game runs them: the Battle scene loaded by
 /// BattleSceneLoader over the run's party and formation, the headless presenter in place of a
 /// watching player, party turns given through the controller's own commands, and the enemies
-/// playing their Lua behaviours, on the shipped content and rules.
+/// playing their Lua behaviours, on the shipped content and rules; the HUD's keys are pressed as a
+/// player presses them.
 /// </summary>
 public class BattleTests
 {
@@ -168,6 +172,111 @@ public class BattleTests
             .Select(e => Plain(e.Text).Replace("'s turn", "")).ToList();
         GuardUntil(bc, () => Played().Count >= forecast.Count, "the turns did not come");
         Assert.Equal(forecast, Played().Take(forecast.Count));
+    }
+
+    [Fact]
+    public void TheTurnOrderRowNamesTheNextTurnsInOrder()
+    {
+        var bc = Fight(StartRun("fighter", "fighter"), "soldier_butterfly_bunny");
+        // Read once a guard has ended its turn, so the row holds the plain forecast, no preview.
+        // Its first four turns (a cast completing is no turn) come before any enemy picks a cast
+        // that the forecast cannot know of yet.
+        Use(bc, "defend", AwaitPartyTurn(bc));
+        int from = BattleLog.Entries.Count;
+        var shown = UnityEngine.Object.FindObjectsOfType<TurnEntry>().Where(e => !e.Forecast.IsChargeCompletion)
+            .Select(e => e.NameText.text + "'s turn").Take(4).ToList();
+
+        List<string> Played() => BattleLog.Entries.Skip(from).Where(e => e.Kind == BattleLog.Kind.Turn).Select(e => Plain(e.Text)).ToList();
+        GuardUntil(bc, () => Played().Count >= shown.Count, "the turns did not come");
+        Assert.Equal(shown, Played().Take(4));
+    }
+
+    /// <summary>Presses a key for a frame, as the player does.</summary>
+    private static void Press(KeyCode key)
+    {
+        Input.Press(key);
+        Engine.Step();
+        Input.Release(key);
+        Engine.Step();
+    }
+
+    [Fact]
+    public void TheSpeedKeyCyclesTheBattleSpeedAndTheTickKeyShowsTicks()
+    {
+        Fight(StartRun("fighter"), "bunny_pair");
+        GameplayOptions options = MasterSettings.Instance.gameplayOptions;
+        float bar = options.barSpeed, anim = options.animationSpeed;
+        bool ticks = options.showTickValues;
+
+        // Normal, fast, skip (no bar), and round to normal again.
+        Press(KeyCode.F);
+        Assert.Equal((2 * bar, 2 * anim), (options.barSpeed, options.animationSpeed));
+        Press(KeyCode.F);
+        Assert.Equal((0f, 3 * anim), (options.barSpeed, options.animationSpeed));
+        Press(KeyCode.F);
+        Assert.Equal((bar, anim), (options.barSpeed, options.animationSpeed));
+        Press(KeyCode.T);
+        Assert.NotEqual(ticks, options.showTickValues);
+    }
+
+    [Fact]
+    public void TheLockKeyPinsAHoveredEnemysStatusesAndARightClickListsThem()
+    {
+        var bc = Fight(StartRun("fighter"), "bunny_pair");
+        AwaitPartyTurn(bc);
+        BattleEnemy bunny = FirstLivingEnemy(bc);
+        bc.StartCoroutine(HarnessFlows.ApplyStatus(bunny, "stun"));
+        Engine.Step(); // the bunny's figure puts up the status's icon
+        CursorModeService.RequestKeyboardMode(true);
+        var view = (BattleUnitViewBase)BattleStage.ViewFor(bunny);
+        view.OnHovered();
+        Press(KeyCode.C);
+
+        // The cursor moves onto the bunny's status icon, whose description shows.
+        UnitStatusDisplay display = UnitStatusDisplay.Instance;
+        Assert.True(display.IsLocked);
+        Assert.Same(bunny, display.CurrentUnit);
+        var icon = Assert.IsType<BattleEffectIconHoverTarget>(BattleCursorNavigator.Instance.CurrentHover);
+        Assert.Equal("stun", icon.Status.Header.Id);
+        Assert.Equal("Loses its next turn.", BattleInspectMenu.Instance.GetComponentInChildren<AdvancedTextDisplayer>(true).Text);
+        Press(KeyCode.Escape);
+        Assert.False(display.IsLocked);
+
+        // A right click opens the inspect menu on the bunny's statuses; a second one closes it.
+        var rightClick = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right };
+        ExecuteEvents.Execute(view.gameObject, rightClick, ExecuteEvents.pointerClickHandler);
+        Assert.True(display.IsVisible);
+        Assert.Contains("Stun", BattleInspectMenu.Instance.GetComponentInChildren<StatusesPanel>().GetComponentsInChildren<TMP_Text>(false).Select(t => t.text));
+        Engine.Step();
+        ExecuteEvents.Execute(view.gameObject, rightClick, ExecuteEvents.pointerClickHandler);
+        Assert.True(Engine.RunUntil(() => !display.IsVisible, 60));
+    }
+
+    [Fact]
+    public void TargetAllAimsABigPictureCureAtThePartyWhileItsPromptShows()
+    {
+        var state = StartRun("fighter", "fighter");
+        foreach (PartyMember member in state.party.PartyMembers)
+        {
+            member.LearnPassive("big_picture");
+            member.LearnActive("cure");
+        }
+        var bc = Fight(state, "bunny_pair");
+        BattlePlayer caster = AwaitPartyTurn(bc);
+        bc.BeginActionSelection("cure");
+        Assert.True(Engine.RunUntil(() => bc.targetSelectorUI.IsSelecting, 60));
+        BattleStage.ViewFor(caster).OnHovered();
+        Engine.Step();
+        Assert.NotNull(GameObject.Find("TargetAllPrompt"));
+
+        Press(KeyCode.E);
+        ActionInstance cure = bc.currentAction;
+        Assert.True(cure.IsMultiTargetToggled);
+        Assert.NotEqual(Color.white, GameObject.Find("TargetAllPrompt").GetComponentInChildren<Image>().color);
+        bc.ConfirmSelectedTarget(caster);
+        Engine.Step();
+        Assert.Equal(bc.playerUnits, cure.targets);
+        Assert.Null(GameObject.Find("TargetAllPrompt"));
     }
 }
 
