@@ -42,6 +42,8 @@ public static class GameScenes
                 typeof(GameFlowController), typeof(TransitionManager), typeof(ZoomTransition),
                 typeof(PixelateTransition), typeof(BoxCloseTransition), typeof(TwirlTransition));
             WireTransitionEffects(persistentData);
+            // The prefab's pending-selection gold, the colour the screens that lack it fall back to.
+            persistentData.GetComponent<MasterSettings>().colorSettings.pendingSelectionColor = new Color(0.85f, 0.68f, 0.25f, 1f);
             return persistentData;
         }
     }
