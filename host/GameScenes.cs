@@ -49,7 +49,30 @@ public static class GameScenes
         // The title screen reads keys and moves its cursor before any run brings the persistent data.
         Engine.PlaceRoot<KeyBindingManager>();
         Engine.PlaceRoot<FieldCursorNavigator>();
-        Engine.PlaceRoot<StartScreen>();
+        Engine.PlaceRoot<StartScreen>(setup: PlaceTitleButtons);
+    }
+
+    /// <summary>
+    /// The title's canvas with its NEW RUN and CONTINUE buttons, joined to the screen's clicks as the
+    /// scene joins them; the screen builds COLLECTION under them, in their size, by itself.
+    /// </summary>
+    private static void PlaceTitleButtons(StartScreen screen)
+    {
+        Canvas canvas = CodeUIBuilder.CreateCanvas(screen.transform, "Canvas", 0);
+        CodeUIBuilder.Wire(screen, "uiGroup", canvas.gameObject.AddComponent<CanvasGroup>());
+        CodeUIBuilder.Wire(screen, "newRunButtonObject", TitleButton(canvas, "NewRunButton", "NEW RUN", 2, screen.StartSlayMapRun));
+        CodeUIBuilder.Wire(screen, "continueButtonObject", TitleButton(canvas, "ContinueButton", "CONTINUE", 1, screen.ContinueRun));
+    }
+
+    /// <summary>A title button <paramref name="rowsAbove"/> rows above COLLECTION's place.</summary>
+    private static GameObject TitleButton(Canvas canvas, string name, string label, int rowsAbove, System.Action onClick)
+    {
+        var size = new Vector2(217.06f, 87.36f);
+        CodeUIButton button = CodeUIBuilder.CreateButton(canvas.transform, name, label, size, 36f, Color.clear,
+            new Color(0.85f, 0.68f, 0.25f, 1f), Color.white, onClick);
+        CodeUIBuilder.Place((RectTransform)button.transform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
+            new Vector2(0f, -305.76f + rowsAbove * size.y), size);
+        return button.gameObject;
     }
 
     private static void BuildBootstrap()
