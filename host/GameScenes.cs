@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 /// <summary>
 /// Unity's part of each scene the game loads: puts the scene's root objects in place with the
@@ -102,13 +103,13 @@ public static class GameScenes
     private static void BuildBattle()
     {
         CodeUIBuilder.EnsureEventSystem();
-        Engine.PlaceRoot<Camera>("Main Camera");
+        var camera = Engine.PlaceRoot<Camera>("Main Camera");
         var fieldMenu = Engine.PlaceRoot<FieldMenu>();
         var controller = Engine.PlaceRoot<BattleController>(setup: c => CodeUIBuilder.Wire(c, "fieldMenu", fieldMenu));
         Engine.PlaceRoot<InfoBoxController>(setup: box => box.gameObject.AddComponent<SmoothScaler>());
         Engine.PlaceRoot<CombatNumberManager>();
         Engine.PlaceRoot<SpriteBattleStage>();
-        Engine.PlaceRoot<BattleView>();
+        Engine.PlaceRoot<BattleView>(setup: v => PlaceBattleMenus(v, controller, camera));
         Engine.PlaceRoot<BattleSceneLoader>(setup: l => CodeUIBuilder.Wire(l, "controller", controller));
         Engine.PlaceRoot<ScreenFlashManager>();
         Engine.PlaceRoot<BattleHoverPrompts>();
@@ -116,6 +117,87 @@ public static class GameScenes
         hud.gameObject.AddComponent<FastForwardButton>();
         hud.gameObject.AddComponent<BattleMenuButton>();
         hud.gameObject.AddComponent<BattleLogButton>();
+    }
+
+    /// <summary>Button sizes and spacing of the battle's menus, in HUD canvas units.</summary>
+    private static readonly Vector2 CommandSize = new Vector2(180f, 44f);
+
+    /// <summary>
+    /// The battle's menus as the scene joins them to the view, on a world-space canvas the HUD camera
+    /// (the scene's camera) draws: the fingers manager the command buttons point with, the command
+    /// menu joined to the real controller (ATTACK, ABILITY, ITEM and DEF in the column that Up and
+    /// Down walk; ROW, STALL and PASS beside it), the ability and item list with its entry prefabs,
+    /// and the rewards' continue button, whose click goes on with the controller's victory flow.
+    /// The menus start hidden; the view shows them.
+    /// </summary>
+    private static void PlaceBattleMenus(BattleView view, BattleController controller, Camera camera)
+    {
+        Canvas canvas = CodeUIBuilder.CreateCanvas(view.transform, "HudCanvas", 10);
+        canvas.renderMode = RenderMode.WorldSpace;
+        canvas.worldCamera = camera;
+        canvas.transform.localScale = new Vector3(0.01f, 0.01f, 1f);
+        ((RectTransform)canvas.transform).sizeDelta = CodeUIBuilder.ReferenceResolution;
+
+        var fingers = CodeUIBuilder.CreateRect(canvas.transform, "BattleFingers").gameObject.AddComponent<BattleFingersManager>();
+        CodeUIBuilder.Wire(view, "battleFingers", fingers);
+
+        RectTransform menuRoot = HiddenPanel(canvas, "CommandMenu");
+        var menu = menuRoot.gameObject.AddComponent<CommandMenu>();
+        CodeUIBuilder.Wire(menu, "battleController", controller);
+        CodeUIBuilder.Wire(menu, "fingerManager", fingers);
+        var commands = new (string field, string label, float x, float y)[]
+        {
+            ("attackButton", "ATTACK", 0f, 0f), ("abilityButton", "ABILITY", 0f, -1f), ("itemButton", "ITEM", 0f, -2f),
+            ("defendButton", "DEF", 0f, -3f), ("rowButton", "ROW", 1f, 0f), ("stallButton", "STALL", 1f, -1f),
+            ("passTurnButton", "PASS", 1f, -2f),
+        };
+        foreach (var (field, label, x, y) in commands)
+        {
+            Button button = LabelledButton(menuRoot, field, label, new Vector2(x * CommandSize.x, y * CommandSize.y));
+            button.gameObject.AddComponent<CommandButton>();
+            CodeUIBuilder.Wire(menu, field, button);
+        }
+        CodeUIBuilder.Wire(view, "commandMenu", menuRoot);
+
+        RectTransform listRoot = HiddenPanel(canvas, "CommandListMenu");
+        CodeUIBuilder.Place(listRoot, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 40f), new Vector2(520f, 320f));
+        var list = listRoot.gameObject.AddComponent<CommandListMenu>();
+        RectTransform entries = CodeUIBuilder.CreateRect(listRoot, "Entries");
+        CodeUIBuilder.Stretch(entries);
+        CodeUIBuilder.StackChildren(entries, 4f, CommandSize.y);
+        var scroll = listRoot.gameObject.AddComponent<ScrollRect>();
+        scroll.content = entries;
+        scroll.viewport = listRoot;
+        CodeUIBuilder.Wire(list, "entriesContainer", entries);
+        CodeUIBuilder.Wire(list, "scrollRect", scroll);
+        CodeUIBuilder.Wire(list, "abilityEntryPrefab", Engine.Prefab("AbilityEntry", typeof(RectTransform), typeof(BattleAbilityListMenuEntry)));
+        CodeUIBuilder.Wire(list, "itemEntryPrefab", Engine.Prefab("ItemEntry", typeof(RectTransform), typeof(BattleItemListMenuEntry)));
+        CodeUIBuilder.Wire(view, "commandListMenu", listRoot);
+
+        Button next = LabelledButton((RectTransform)canvas.transform, "VictoryContinueButton", "CONTINUE", new Vector2(0f, -400f));
+        next.onClick.AddListener(controller.PostVictoryFlow);
+        CodeUIBuilder.Wire(view, "victoryContinueButton", next.gameObject);
+    }
+
+    /// <summary>A panel that eases in and out with its input, built hidden.</summary>
+    private static RectTransform HiddenPanel(Canvas canvas, string name)
+    {
+        RectTransform panel = CodeUIBuilder.CreateRect(canvas.transform, name);
+        panel.gameObject.AddComponent<CanvasGroup>().interactable = false;
+        panel.gameObject.AddComponent<SmoothScaler>();
+        panel.localScale = Vector3.zero;
+        return panel;
+    }
+
+    /// <summary>A UI button with its label, at <paramref name="position"/> in its parent.</summary>
+    private static Button LabelledButton(RectTransform parent, string name, string label, Vector2 position)
+    {
+        var go = new GameObject(name, typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(Button));
+        go.transform.SetParent(parent, false);
+        CodeUIBuilder.Place((RectTransform)go.transform, new Vector2(0.5f, 0.5f), new Vector2(0f, 1f), position, CommandSize);
+        CodeUIBuilder.Stretch(CodeUIBuilder.CreateText(go.transform, "Label", label, 28f, Color.white, TMPro.TextAlignmentOptions.Left).rectTransform);
+        CodeUIBuilder.MakeSelectable(go);
+        return go.GetComponent<Button>();
     }
 
     private static void BuildSlayRecruit()
