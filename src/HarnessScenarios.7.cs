@@ -317,7 +317,7 @@ public static partial class HarnessScenarios
 
         IEnumerator AimCure()
         {
-            yield return HarnessFlows.ActivateBattleCommand(ctx, "Cure");
+            yield return HarnessFlows.ActivateBattleCommand(ctx, "CURE");
             if (!ctx.Passed) yield break;
             yield return ctx.WaitUntil(() => bc.IsTargetSelecting, 5f, "Cure is being aimed", true);
         }
