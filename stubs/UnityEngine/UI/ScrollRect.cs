@@ -61,9 +61,12 @@ namespace UnityEngine.UI
             float hidden = (cMax - cMin) - (vMax - vMin);
             float worldShift = (vMin - value * hidden) - cMin;
             Vector3 scale = content.parent != null ? content.parent.lossyScale : Vector3.one;
+            float axisScale = axis == 0 ? scale.x : scale.y;
+            // A panel scaled to nothing (easing in or out) has no world extent to scroll by.
+            if (axisScale == 0f) return;
             Vector2 pos = content.anchoredPosition;
-            if (axis == 0) pos.x += worldShift / scale.x;
-            else pos.y += worldShift / scale.y;
+            if (axis == 0) pos.x += worldShift / axisScale;
+            else pos.y += worldShift / axisScale;
             content.anchoredPosition = pos;
         }
     }
