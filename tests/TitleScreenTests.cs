@@ -1,22 +1,32 @@
 using System.IO;
+using Map;
+using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
 /// <summary>
-/// The title screen as the start loads it, before any run has brought the persistent data: its
-/// ascension picker follows the keys.
+/// The title screen as the start loads it: its ascension picker follows the keys before any run,
+/// and a run is played from it by keys alone, through a won fight and back to the title to go on.
 /// </summary>
 public class TitleScreenTests
 {
-    [Fact]
-    public void PickerTakesKeysBeforeAnyRun()
+    private static void StartOnTitle()
     {
         Engine.Reset();
         ProfileService.Folder = Path.Combine(Path.GetTempPath(), "rj-title-" + Path.GetRandomFileName());
+        TutorialTips.ForceEnabled = false;
+        // Other tests leave the headless presenter in place; the start runs with the game's own.
+        BattleController.PresenterOverride = null;
         GameScenes.RegisterAll();
         SceneManager.LoadScene(GameScenes.First);
-        Engine.RunFrames(2);
+        Engine.RunFrames(3);
+    }
+
+    [Fact]
+    public void PickerTakesKeysBeforeAnyRun()
+    {
+        StartOnTitle();
         AscensionPicker.ForceSelectableMax = 2;
         try
         {
@@ -33,5 +43,89 @@ public class TitleScreenTests
         {
             AscensionPicker.ForceSelectableMax = null;
         }
+    }
+
+    /// <summary>A key down for a frame, then the game runs on.</summary>
+    private static void Key(KeyCode key, int frames = 30)
+    {
+        Input.Press(key);
+        Engine.Step();
+        Input.Release(key);
+        Engine.RunFrames(frames);
+    }
+
+    private static string BattleHover() =>
+        (BattleCursorNavigator.Instance.CurrentHover as MonoBehaviour)?.GetComponentInChildren<TMP_Text>()?.text;
+
+    private static string FieldHover() => (FieldCursorNavigator.Instance.CurrentHover as MonoBehaviour)?.name;
+
+    /// <summary>Down until the battle cursor rests on the label (a command or a list entry), then Confirm.</summary>
+    private static void Pick(string label)
+    {
+        Assert.True(Engine.RunUntil(() => HarnessFlows.IsPlayerTurn() || BattleView.Instance.IsCommandListMenuShowing, 6000));
+        Engine.RunFrames(30);
+        for (int i = 0; i < 8 && BattleHover() != label; i++) Key(KeyCode.DownArrow);
+        Assert.Equal(label, BattleHover());
+        Key(KeyCode.Return);
+    }
+
+    [Fact]
+    public void ARunIsPlayedFromTheTitleByKeys()
+    {
+        StartOnTitle();
+        Key(KeyCode.Return, 1);
+        Assert.True(Engine.RunUntil(HarnessFlows.MapReady, 3000), "NEW RUN did not reach the map");
+        Engine.RunFrames(60);
+        for (int i = 0; i < 6 && HarnessFlows.FieldMenuOpen(); i++) Key(KeyCode.Escape);
+        Assert.True(Engine.RunUntil(() => !MapPlayerTracker.Instance.Locked, 600));
+        ExpeditionState run = ExpeditionState.Instance;
+        run.Inventory.Add("potion", 1);
+        run.party.PartyMembers[0].LearnActive("power_strike");
+
+        // The first layer is all fights; Confirm takes the one the cursor lands on.
+        Key(KeyCode.Return, 1);
+        Assert.True(Engine.RunUntil(() => BattleController.Instance != null && BattleController.Instance.battleInProgress, 3000));
+        BattleController bc = BattleController.Instance;
+        BattlePlayer hero = bc.playerUnits[0];
+        // The foes outlast the ability, then fall to ATTACK.
+        foreach (BattleEnemy enemy in bc.enemyUnits)
+        {
+            enemy.AddBattleModifier("maxhp", 1000f, StatModifierType.Flat, "test");
+            enemy.CurrHP = enemy.MaxHP;
+        }
+        float mp = hero.CurrMP;
+        Pick("ABILITY");
+        Pick("Power Strike");
+        Key(KeyCode.Return);
+        Pick("ITEM");
+        Assert.True(hero.CurrMP < mp, "the ability was not used");
+        Pick("Potion");
+        Key(KeyCode.Return);
+        foreach (BattleEnemy enemy in bc.enemyUnits) enemy.CurrHP = 1;
+        for (int i = 0; i < 8 && bc.battleInProgress; i++)
+        {
+            Pick("ATTACK");
+            Key(KeyCode.Return);
+            Engine.RunUntil(() => !bc.battleInProgress || HarnessFlows.IsPlayerTurn(), 6000);
+        }
+        Assert.True(Engine.RunUntil(() => BattleView.Instance.IsVictoryScreenShowing, 3000), "the fight was not won");
+        Assert.Empty(run.Inventory.GetBattleItems());
+
+        // The rewards' continue, then whatever level-ups and sigil picks the win brought.
+        Engine.RunFrames(120);
+        for (int i = 0; i < 10 && BattleController.Instance != null; i++) Key(KeyCode.Return, 120);
+        Assert.True(Engine.RunUntil(() => BattleController.Instance == null && HarnessFlows.MapReady(), 3000), "not back on the map");
+        Assert.True(Engine.RunUntil(() => !MapPlayerTracker.Instance.Locked, 600));
+
+        Key(KeyCode.Tab);
+        for (int i = 0; i < 10 && FieldHover() != "Exit"; i++) Key(KeyCode.DownArrow);
+        Key(KeyCode.Return);
+        Key(KeyCode.Return);
+        Assert.True(Engine.RunUntil(() => Object.FindAnyObjectByType<StartScreen>() != null, 600), "Exit did not reach the title");
+        Key(KeyCode.DownArrow);
+        Assert.Equal("ContinueButton", FieldHover());
+        Key(KeyCode.Return, 1);
+        Assert.True(Engine.RunUntil(HarnessFlows.MapReady, 3000), "CONTINUE did not reach the map");
+        Assert.Single(ExpeditionState.Instance.currentSlayMap.path);
     }
 }
