@@ -5,8 +5,9 @@ using UnityEngine.UI;
 /// <summary>
 /// Unity's part of each scene the game loads: puts the scene's root objects in place with the
 /// components the game finds there (through Instance, FindObjectOfType or GetSceneByName), and
-/// gives Bootstrap the persistent-data prefab. No scene content is written here: what a scene
-/// would wire is left to the stand-in's blank placeholders.
+/// gives Bootstrap the persistent-data prefab. It joins what a scene joins to other real objects
+/// (buttons to their clicks, menus to their controller); art and layout are left to the stand-in's
+/// blank placeholders.
 /// </summary>
 public static class GameScenes
 {
@@ -127,8 +128,8 @@ public static class GameScenes
     /// (the scene's camera) draws: the fingers manager the command buttons point with, the command
     /// menu joined to the real controller (ATTACK, ABILITY, ITEM and DEF in the column that Up and
     /// Down walk; ROW, STALL and PASS beside it), the ability and item list with its entry prefabs,
-    /// and the rewards' continue button, whose click goes on with the controller's victory flow.
-    /// The menus start hidden; the view shows them.
+    /// and the rewards panel's continue button, whose click goes on with the controller's victory
+    /// flow. The menus and the panel start hidden; the view shows them.
     /// </summary>
     private static void PlaceBattleMenus(BattleView view, BattleController controller, Camera camera)
     {
@@ -174,8 +175,10 @@ public static class GameScenes
         CodeUIBuilder.Wire(list, "itemEntryPrefab", Engine.Prefab("ItemEntry", typeof(RectTransform), typeof(BattleItemListMenuEntry)));
         CodeUIBuilder.Wire(view, "commandListMenu", listRoot);
 
-        Button next = LabelledButton((RectTransform)canvas.transform, "VictoryContinueButton", "CONTINUE", new Vector2(0f, -400f));
+        RectTransform victory = HiddenPanel(canvas, "VictoryPanel");
+        Button next = LabelledButton(victory, "VictoryContinueButton", "CONTINUE", new Vector2(0f, -400f));
         next.onClick.AddListener(controller.PostVictoryFlow);
+        CodeUIBuilder.Wire(view, "victoryPanel", victory);
         CodeUIBuilder.Wire(view, "victoryContinueButton", next.gameObject);
     }
 
