@@ -196,7 +196,8 @@ public static class GameScenes
         foreach (string name in new[] { "playerActorPrefab", "enemyActorPrefab" })
         {
             GameObject prefab = stage.Find(name).gameObject;
-            BattleActor actor = prefab.GetComponent<BattleActor>();
+            // Each prefab carries its side's actor (a party member's holds the command menu anchor).
+            BattleActor actor = name == "playerActorPrefab" ? prefab.GetComponent<BattlePlayerActor>() : prefab.GetComponent<BattleEnemyActor>();
             CodeUIBuilder.Wire(actor, "effectIconEntryPrefab", iconEntry);
             CodeUIBuilder.Wire(prefab.AddComponent<OutlinePulseController>(), "_renderer", actor.spriteRenderer);
         }

@@ -12,6 +12,7 @@ public class ScenarioTests
     [InlineData("smoke")]                    // title screen, new run (hero, map), the first battle
     [InlineData("command_menu_nav")]         // the battle's commands and lists by direction keys
     [InlineData("battle_replay")]            // a fight by keys, RETRY and MAIN MENU from its pause menu, CONTINUE
+    [InlineData("victory_pause")]            // the rewards and level-ups paused, PARTY looked at over them
     [InlineData("replay_sweep")]             // every formation fought headless, each fight repeating exactly
     [InlineData("field_menu_exit")]          // field menu, return to the title, continue the saved run
     [InlineData("field_menu_subscreen_to_items")] // the field menu's party, equipment and items pages
