@@ -69,6 +69,8 @@ public class KeyBindingManager : MonoBehaviour
     /// as new on the frame after, exactly once, like a key going down between frames.</summary>
     readonly HashSet<GameAction> injectedHeld = new HashSet<GameAction>();
     readonly Dictionary<GameAction, int> injectedPressFrame = new Dictionary<GameAction, int>();
+    /// <summary>The frame whose presses were used up (see <see cref="ConsumePresses"/>).</summary>
+    int consumedFrame = -1;
 
     static string FilePath => Path.Combine(ProfileService.Folder, FileName);
 
@@ -119,7 +121,7 @@ public class KeyBindingManager : MonoBehaviour
     /// <summary>True on the one frame the action goes down, by a bound key or by code.</summary>
     public bool IsPressed(GameAction action)
     {
-        if (captureDepth > 0) return false;
+        if (captureDepth > 0 || consumedFrame == Time.frameCount) return false;
         if (injectedPressFrame.TryGetValue(action, out int frame) && Time.frameCount == frame + 1) return true;
         foreach (KeyCode key in bindings[action])
             if (key != KeyCode.None && Input.GetKeyDown(key)) return true;
@@ -135,6 +137,10 @@ public class KeyBindingManager : MonoBehaviour
             if (key != KeyCode.None && Input.GetKey(key)) return true;
         return false;
     }
+
+    /// <summary>Uses up this frame's presses: for the rest of the frame no action reads as pressed,
+    /// so the key that closed a screen does nothing more underneath.</summary>
+    public void ConsumePresses() => consumedFrame = Time.frameCount;
 
     public bool IsInjectedHeld(GameAction action) => injectedHeld.Contains(action);
 

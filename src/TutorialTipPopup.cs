@@ -168,6 +168,7 @@ public static class TutorialTipPopup
             Tip = null;
             TipId = null;
             ClosedFrame = Time.frameCount;
+            KeyBindingManager.Instance?.ConsumePresses();
             if (FieldCursorNavigator.HasInstance) FieldCursorNavigator.Instance.ReleaseFocusOwnedBy(this);
             box.parent.gameObject.SetActive(false);
         }
