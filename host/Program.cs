@@ -57,7 +57,7 @@ public static class Program
     {
         SceneManager.LoadScene(scene);
         Engine.RunFrames(120);
-        Console.WriteLine(FieldState());
+        Console.WriteLine(ScreenState());
         for (string line; (line = Console.ReadLine()) != null;)
         {
             if (!Enum.TryParse(line.Trim(), true, out KeyCode key))
@@ -69,20 +69,40 @@ public static class Program
             Engine.Step();
             Input.Release(key);
             Engine.RunFrames(60);
-            Console.WriteLine("> " + key + ": " + FieldState());
+            Console.WriteLine("> " + key + ": " + ScreenState());
         }
         return 0;
     }
 
-    /// <summary>The scene, and in the field the room, the hero's cell and whether the field menu is open.</summary>
-    private static string FieldState()
+    /// <summary>
+    /// The scene and what a player would read on it: in the field the room, the hero's cell and
+    /// whether the field menu is open; in a battle whose turn it is, what the battle cursor is on
+    /// and the enemies' HP; elsewhere what the menu cursor is on.
+    /// </summary>
+    private static string ScreenState()
     {
         string text = SceneManager.GetActiveScene().name;
         var hero = UnityEngine.Object.FindAnyObjectByType<RoomPlayerController>();
-        if (hero == null || ExpeditionState.Instance == null) return text;
-        Vector3 at = hero.transform.position;
-        return text + ", room " + ExpeditionState.Instance.currentRoom + ", hero at (" + Mathf.FloorToInt(at.x) + ","
-            + Mathf.FloorToInt(at.y) + "), field menu " + (FieldMenu.Instance != null && FieldMenu.Instance.isActiveAndEnabled ? "open" : "closed");
+        if (hero != null && ExpeditionState.Instance != null)
+        {
+            Vector3 at = hero.transform.position;
+            return text + ", room " + ExpeditionState.Instance.currentRoom + ", hero at (" + Mathf.FloorToInt(at.x) + ","
+                + Mathf.FloorToInt(at.y) + "), field menu " + (FieldMenu.Instance != null && FieldMenu.Instance.isActiveAndEnabled ? "open" : "closed");
+        }
+        var battle = BattleController.Instance;
+        if (battle != null && BattleView.Instance != null)
+            return text + (BattleView.Instance.IsVictoryScreenShowing ? ", rewards" : ", turn " + battle.currentUnit?.UnitName)
+                + ", cursor on " + Label(BattleCursorNavigator.Instance?.CurrentHover as MonoBehaviour) + ", enemies "
+                + string.Join(" ", battle.enemyUnits.Select(e => e.UnitName + " " + Mathf.CeilToInt(e.CurrHP)));
+        return text + ", cursor on " + Label(FieldCursorNavigator.HasInstance ? FieldCursorNavigator.Instance.CurrentHover as MonoBehaviour : null);
+    }
+
+    /// <summary>A hovered thing's label, or its object's name.</summary>
+    private static string Label(MonoBehaviour hovered)
+    {
+        if (hovered == null) return "nothing";
+        var label = hovered.GetComponentInChildren<TMPro.TMP_Text>();
+        return label != null && label.text.Trim() != "" ? label.text.Trim() : hovered.name;
     }
 
     /// <summary>
