@@ -30,12 +30,7 @@ public class MapTests
     /// <summary>A new run on the seed, begun as the title screen begins it, up to its map.</summary>
     private static MapPlayerTracker StartMap(string seed)
     {
-        Engine.Reset();
-        ProfileService.Folder = Path.Combine(Path.GetTempPath(), "rj-map-" + Path.GetRandomFileName());
-        TutorialTips.ForceEnabled = false;
-        // Other tests leave the headless presenter in place; the start runs with the game's own.
-        BattleController.PresenterOverride = null;
-        GameScenes.RegisterAll();
+        TestStart.Fresh("map");
         RunLauncher.BeginRun(true, seed);
         Assert.True(Engine.RunUntil(() => HarnessFlows.MapReady() && MapPlayerTracker.Instance.LayoutBuilt, 3000));
         return MapPlayerTracker.Instance;

@@ -48,10 +48,7 @@ public class MembersTests
     public void BootstrapMakesTheHero()
     {
         // A new run, begun as the title screen begins it, in the scenes the start puts in place.
-        Engine.Reset();
-        ProfileService.Folder = Path.Combine(Path.GetTempPath(), "rj-members-" + Path.GetRandomFileName());
-        TutorialTips.ForceEnabled = false;
-        GameScenes.RegisterAll();
+        TestStart.Fresh("members");
         RunLauncher.BeginRun(true, "hero");
         Assert.True(Engine.RunUntil(HarnessFlows.MapReady, 3000), "the map did not come up");
 

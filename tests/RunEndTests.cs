@@ -14,12 +14,7 @@ public class RunEndTests
 {
     private static void StartOnTitle()
     {
-        Engine.Reset();
-        ProfileService.Folder = Path.Combine(Path.GetTempPath(), "rj-end-" + Path.GetRandomFileName());
-        TutorialTips.ForceEnabled = false;
-        // Other tests leave the headless presenter in place; the start runs with the game's own.
-        BattleController.PresenterOverride = null;
-        GameScenes.RegisterAll();
+        TestStart.Fresh("end");
         SceneManager.LoadScene(GameScenes.First);
         Assert.True(Engine.RunUntil(() => Object.FindAnyObjectByType<StartScreen>() != null, 60));
     }

@@ -15,12 +15,7 @@ public class SaveTests
     /// <summary>A new run up to its map, the player standing on a first-layer node.</summary>
     private static ExpeditionState StartRun()
     {
-        Engine.Reset();
-        ProfileService.Folder = Path.Combine(Path.GetTempPath(), "rj-save-" + Path.GetRandomFileName());
-        TutorialTips.ForceEnabled = false;
-        // Other tests leave the headless presenter in place; the start runs with the game's own.
-        BattleController.PresenterOverride = null;
-        GameScenes.RegisterAll();
+        TestStart.Fresh("save");
         RunLauncher.BeginRun(true, "save-tests");
         Assert.True(Engine.RunUntil(HarnessFlows.MapReady, 3000), "the map did not come up");
         ExpeditionState run = ExpeditionState.Instance;

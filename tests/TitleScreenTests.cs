@@ -13,12 +13,7 @@ public class TitleScreenTests
 {
     private static void StartOnTitle()
     {
-        Engine.Reset();
-        ProfileService.Folder = Path.Combine(Path.GetTempPath(), "rj-title-" + Path.GetRandomFileName());
-        TutorialTips.ForceEnabled = false;
-        // Other tests leave the headless presenter in place; the start runs with the game's own.
-        BattleController.PresenterOverride = null;
-        GameScenes.RegisterAll();
+        TestStart.Fresh("title");
         SceneManager.LoadScene(GameScenes.First);
         Engine.RunFrames(3);
     }

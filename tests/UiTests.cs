@@ -53,11 +53,7 @@ public class UiTests
     /// </summary>
     private static FieldMenu OpenMenuOnTheMap()
     {
-        Engine.Reset();
-        ProfileService.Folder = Path.Combine(Path.GetTempPath(), "rj-ui-" + Path.GetRandomFileName());
-        TutorialTips.ForceEnabled = false;
-        BattleController.PresenterOverride = null;
-        GameScenes.RegisterAll();
+        TestStart.Fresh("ui");
         RunLauncher.BeginRun(true, "menu");
         Assert.True(Engine.RunUntil(HarnessFlows.FieldMenuOpen, 3000));
         for (int i = 0; i < 8 && HarnessFlows.FieldMenuOpen(); i++)
