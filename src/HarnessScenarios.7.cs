@@ -317,6 +317,9 @@ public static partial class HarnessScenarios
 
         IEnumerator AimCure()
         {
+            // Cure is an entry of the ABILITY list, which opens first.
+            yield return HarnessFlows.ActivateBattleCommand(ctx, "ABILITY");
+            if (!ctx.Passed) yield break;
             yield return HarnessFlows.ActivateBattleCommand(ctx, "CURE");
             if (!ctx.Passed) yield break;
             yield return ctx.WaitUntil(() => bc.IsTargetSelecting, 5f, "Cure is being aimed", true);
