@@ -258,10 +258,15 @@ public class FieldCursorNavigator : MonoBehaviour
                 // A field menu main button clicks itself on Confirm; Unity's Submit, which the
                 // stand-in's input module does not send, it leaves to its Button.
             }
-            else if (hovered.GetComponent<IPointerClickHandler>() != null)
-                ExecuteEvents.Execute(hovered.gameObject, data, ExecuteEvents.pointerClickHandler);
-            else if (hovered.GetComponent<ISubmitHandler>() != null)
-                ExecuteEvents.Execute(hovered.gameObject, data, ExecuteEvents.submitHandler);
+            else
+            {
+                if (hovered.GetComponent<IPointerClickHandler>() != null)
+                    ExecuteEvents.Execute(hovered.gameObject, data, ExecuteEvents.pointerClickHandler);
+                else if (hovered.GetComponent<ISubmitHandler>() != null)
+                    ExecuteEvents.Execute(hovered.gameObject, data, ExecuteEvents.submitHandler);
+                // The press is used up: a screen the click opened does not take it too.
+                keys.ConsumePresses();
+            }
         }
 
         if (confirmConsumed && NavigationInputHelper.KeysReleased(KeyBindingManager.GameAction.Confirm))

@@ -92,8 +92,6 @@ public class FieldMenu : MonoBehaviour
     private GameObject backdrop;
     private RenderTexture backdropTexture;
     private bool focusPushed;
-    /// <summary>The frame the menu last opened on; the Confirm that opened it is still down then.</summary>
-    private int openedFrame = -1;
     private bool startSession;
 
     /// <summary>True for the read-only copy the battle pause menu shows.</summary>
@@ -363,7 +361,6 @@ public class FieldMenu : MonoBehaviour
     public void Open()
     {
         if (!IsInspectCopy) Instance = this;
-        openedFrame = Time.frameCount;
         gameObject.SetActive(true);
         FieldCursorNavigator navigator = FieldCursorNavigator.Instance;
         if (!focusPushed && navigator != null)
@@ -584,10 +581,6 @@ public class FieldMenu : MonoBehaviour
 
     private void OnMainButton(FieldMenuState state)
     {
-        // A main button selected as the menu opens still reads the Confirm that opened it; that press
-        // picks no page.
-        KeyBindingManager keys = KeyBindingManager.Instance;
-        if (Time.frameCount == openedFrame && keys != null && keys.IsPressed(KeyBindingManager.GameAction.Confirm)) return;
         UiSounds.Confirm();
         OnMenuStateRequested(state);
     }
