@@ -112,9 +112,9 @@ public static class GameScenes
         var fieldMenu = Engine.PlaceRoot<FieldMenu>();
         var controller = Engine.PlaceRoot<BattleController>(setup: c => CodeUIBuilder.Wire(c, "fieldMenu", fieldMenu));
         Engine.PlaceRoot<InfoBoxController>(setup: box => box.gameObject.AddComponent<SmoothScaler>());
-        Engine.PlaceRoot<CombatNumberManager>();
-        Engine.PlaceRoot<SpriteBattleStage>();
-        Engine.PlaceRoot<BattleView>(setup: v => PlaceBattleMenus(v, controller, camera));
+        var numbers = Engine.PlaceRoot<CombatNumberManager>();
+        var stage = Engine.PlaceRoot<SpriteBattleStage>();
+        var view = Engine.PlaceRoot<BattleView>(setup: v => PlaceBattleMenus(v, controller, camera));
         Engine.PlaceRoot<BattleSceneLoader>(setup: l => CodeUIBuilder.Wire(l, "controller", controller));
         Engine.PlaceRoot<ScreenFlashManager>();
         Engine.PlaceRoot<BattleHoverPrompts>();
@@ -122,7 +122,7 @@ public static class GameScenes
         hud.gameObject.AddComponent<FastForwardButton>();
         hud.gameObject.AddComponent<BattleMenuButton>();
         hud.gameObject.AddComponent<BattleLogButton>();
-        PlaceBattleHud();
+        PlaceBattleHud(view, stage, numbers);
     }
 
     /// <summary>Entries in the battle's turn-order row (BattleView.turnEntries).</summary>
@@ -134,7 +134,7 @@ public static class GameScenes
     /// All prompt, BattleView's row of turn entries, the actors' outline pulse and the combat
     /// numbers' bouncing digit (on the blank prefabs the stage and the numbers clone).
     /// </summary>
-    private static void PlaceBattleHud()
+    private static void PlaceBattleHud(BattleView view, SpriteBattleStage stage, CombatNumberManager numbers)
     {
         Engine.PlaceRoot<BattleInputHandler>();
         Engine.PlaceRoot<UnitStatusDisplay>();
@@ -156,7 +156,7 @@ public static class GameScenes
             entries[i] = entry.gameObject;
             entry.gameObject.AddComponent<TurnEntry>();
         }
-        CodeUIBuilder.Wire(Object.FindAnyObjectByType<BattleView>(), "turnEntries", entries);
+        CodeUIBuilder.Wire(view, "turnEntries", entries);
 
         // The prompt hides its root, not itself, so it keeps watching the target cursor.
         RectTransform prompt = CodeUIBuilder.CreateRect(canvas.transform, "MultiTargetPrompt");
@@ -192,16 +192,15 @@ public static class GameScenes
         GameObject iconEntry = Engine.Prefab("EffectIconEntry", typeof(SpriteRenderer));
         new GameObject("Icon", typeof(SpriteRenderer)).transform.SetParent(iconEntry.transform, false);
         new GameObject("Stacks", typeof(TextMeshProUGUI)).transform.SetParent(iconEntry.transform, false);
-        Transform stage = Object.FindAnyObjectByType<SpriteBattleStage>().transform;
         foreach (string name in new[] { "playerActorPrefab", "enemyActorPrefab" })
         {
-            GameObject prefab = stage.Find(name).gameObject;
+            GameObject prefab = stage.transform.Find(name).gameObject;
             // Each prefab carries its side's actor (a party member's holds the command menu anchor).
             BattleActor actor = name == "playerActorPrefab" ? prefab.GetComponent<BattlePlayerActor>() : prefab.GetComponent<BattleEnemyActor>();
             CodeUIBuilder.Wire(actor, "effectIconEntryPrefab", iconEntry);
             CodeUIBuilder.Wire(prefab.AddComponent<OutlinePulseController>(), "_renderer", actor.spriteRenderer);
         }
-        Object.FindAnyObjectByType<CombatNumberManager>().transform.Find("digitPrefab").gameObject.AddComponent<DigitBounce>();
+        numbers.transform.Find("digitPrefab").gameObject.AddComponent<DigitBounce>();
     }
 
     /// <summary>Button sizes and spacing of the battle's menus, in HUD canvas units.</summary>
@@ -282,7 +281,7 @@ public static class GameScenes
         var go = new GameObject(name, typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(Button));
         go.transform.SetParent(parent, false);
         CodeUIBuilder.Place((RectTransform)go.transform, new Vector2(0.5f, 0.5f), new Vector2(0f, 1f), position, CommandSize);
-        CodeUIBuilder.Stretch(CodeUIBuilder.CreateText(go.transform, "Label", label, 28f, Color.white, TMPro.TextAlignmentOptions.Left).rectTransform);
+        CodeUIBuilder.Stretch(CodeUIBuilder.CreateText(go.transform, "Label", label, 28f, Color.white, TextAlignmentOptions.Left).rectTransform);
         CodeUIBuilder.MakeSelectable(go);
         return go.GetComponent<Button>();
     }
