@@ -7,6 +7,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using static TestKeys;
 
 /// <summary>
 /// Fights through BattleController as the game runs them: the Battle scene loaded by
@@ -191,14 +192,6 @@ public class BattleTests
         Assert.Equal(shown, Played().Take(4));
     }
 
-    /// <summary>Presses a key for a frame, as the player does.</summary>
-    private static void Press(KeyCode key)
-    {
-        Input.Press(key);
-        Engine.Step();
-        Input.Release(key);
-        Engine.Step();
-    }
 
     [Fact]
     public void TheSpeedKeyCyclesTheBattleSpeedAndTheTickKeyShowsTicks()
@@ -209,13 +202,13 @@ public class BattleTests
         bool ticks = options.showTickValues;
 
         // Normal, fast, skip (no bar), and round to normal again.
-        Press(KeyCode.F);
+        Tap(KeyCode.F, 1);
         Assert.Equal((2 * bar, 2 * anim), (options.barSpeed, options.animationSpeed));
-        Press(KeyCode.F);
+        Tap(KeyCode.F, 1);
         Assert.Equal((0f, 3 * anim), (options.barSpeed, options.animationSpeed));
-        Press(KeyCode.F);
+        Tap(KeyCode.F, 1);
         Assert.Equal((bar, anim), (options.barSpeed, options.animationSpeed));
-        Press(KeyCode.T);
+        Tap(KeyCode.T, 1);
         Assert.NotEqual(ticks, options.showTickValues);
     }
 
@@ -230,7 +223,7 @@ public class BattleTests
         CursorModeService.RequestKeyboardMode(true);
         var view = (BattleUnitViewBase)BattleStage.ViewFor(bunny);
         view.OnHovered();
-        Press(KeyCode.C);
+        Tap(KeyCode.C, 1);
 
         // The cursor moves onto the bunny's status icon, whose description shows.
         UnitStatusDisplay display = UnitStatusDisplay.Instance;
@@ -239,7 +232,7 @@ public class BattleTests
         var icon = Assert.IsType<BattleEffectIconHoverTarget>(BattleCursorNavigator.Instance.CurrentHover);
         Assert.Equal("stun", icon.Status.Header.Id);
         Assert.Equal("Loses its next turn.", BattleInspectMenu.Instance.GetComponentInChildren<AdvancedTextDisplayer>(true).Text);
-        Press(KeyCode.Escape);
+        Tap(KeyCode.Escape, 1);
         Assert.False(display.IsLocked);
 
         // A right click opens the inspect menu on the bunny's statuses; a second one closes it.
@@ -269,7 +262,7 @@ public class BattleTests
         Engine.Step();
         Assert.NotNull(GameObject.Find("TargetAllPrompt"));
 
-        Press(KeyCode.E);
+        Tap(KeyCode.E, 1);
         ActionInstance cure = bc.currentAction;
         Assert.True(cure.IsMultiTargetToggled);
         Assert.NotEqual(Color.white, GameObject.Find("TargetAllPrompt").GetComponentInChildren<Image>().color);

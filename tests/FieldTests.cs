@@ -3,6 +3,7 @@ using System.IO;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static TestKeys;
 
 /// <summary>
 /// The field rooms from the start's Bootstrap scene, played by keys on the stand-in keyboard: the
@@ -33,14 +34,6 @@ public class FieldTests
         return Object.FindAnyObjectByType<RoomPlayerController>();
     }
 
-    /// <summary>A key down for a frame, then up while the game runs half a second.</summary>
-    private static void Tap(KeyCode key)
-    {
-        Input.Press(key);
-        Engine.Step();
-        Input.Release(key);
-        Engine.RunFrames(30);
-    }
 
     private static Vector2Int Cell()
     {

@@ -2,6 +2,7 @@ using System.IO;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
+using static TestKeys;
 
 /// <summary>
 /// Keys, the field cursor and options through the game's own classes: an action pressed through
@@ -23,14 +24,6 @@ public class InputTests
         return persistent;
     }
 
-    /// <summary>Presses an action the way the harness does: down for a frame, then up.</summary>
-    private static void Press(KeyBindingManager.GameAction action)
-    {
-        KeyBindingManager.Instance.InjectPress(action);
-        Engine.Step();
-        KeyBindingManager.Instance.InjectRelease(action);
-        Engine.Step();
-    }
 
     private static void Click(GameObject target)
     {

@@ -15,3 +15,25 @@ public static class TestStart
         GameScenes.RegisterAll();
     }
 }
+
+/// <summary>Keys as a player or the harness presses them: down for a frame, then up while the game runs on.</summary>
+public static class TestKeys
+{
+    /// <summary>A key on the stand-in keyboard, then <paramref name="frames"/> frames (half a second by default).</summary>
+    public static void Tap(UnityEngine.KeyCode key, int frames = 30)
+    {
+        UnityEngine.Input.Press(key);
+        UnityEngine.Engine.Step();
+        UnityEngine.Input.Release(key);
+        UnityEngine.Engine.RunFrames(frames);
+    }
+
+    /// <summary>An action pressed the way the harness does it, through KeyBindingManager's injected keys.</summary>
+    public static void Press(KeyBindingManager.GameAction action)
+    {
+        KeyBindingManager.Instance.InjectPress(action);
+        UnityEngine.Engine.Step();
+        KeyBindingManager.Instance.InjectRelease(action);
+        UnityEngine.Engine.Step();
+    }
+}

@@ -4,6 +4,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static TestKeys;
 
 /// <summary>
 /// The title screen as the start loads it: its ascension picker follows the keys before any run,
@@ -40,14 +41,6 @@ public class TitleScreenTests
         }
     }
 
-    /// <summary>A key down for a frame, then the game runs on.</summary>
-    private static void Key(KeyCode key, int frames = 30)
-    {
-        Input.Press(key);
-        Engine.Step();
-        Input.Release(key);
-        Engine.RunFrames(frames);
-    }
 
     private static string BattleHover() =>
         (BattleCursorNavigator.Instance.CurrentHover as MonoBehaviour)?.GetComponentInChildren<TMP_Text>()?.text;
@@ -59,26 +52,26 @@ public class TitleScreenTests
     {
         Assert.True(Engine.RunUntil(() => HarnessFlows.IsPlayerTurn() || BattleView.Instance.IsCommandListMenuShowing, 6000));
         Engine.RunFrames(30);
-        for (int i = 0; i < 8 && BattleHover() != label; i++) Key(KeyCode.DownArrow);
+        for (int i = 0; i < 8 && BattleHover() != label; i++) Tap(KeyCode.DownArrow);
         Assert.Equal(label, BattleHover());
-        Key(KeyCode.Return);
+        Tap(KeyCode.Return);
     }
 
     [Fact]
     public void ARunIsPlayedFromTheTitleByKeys()
     {
         StartOnTitle();
-        Key(KeyCode.Return, 1);
+        Tap(KeyCode.Return, 1);
         Assert.True(Engine.RunUntil(HarnessFlows.MapReady, 3000), "NEW RUN did not reach the map");
         Engine.RunFrames(60);
-        for (int i = 0; i < 6 && HarnessFlows.FieldMenuOpen(); i++) Key(KeyCode.Escape);
+        for (int i = 0; i < 6 && HarnessFlows.FieldMenuOpen(); i++) Tap(KeyCode.Escape);
         Assert.True(Engine.RunUntil(() => !MapPlayerTracker.Instance.Locked, 600));
         ExpeditionState run = ExpeditionState.Instance;
         run.Inventory.Add("potion", 1);
         run.party.PartyMembers[0].LearnActive("power_strike");
 
         // The first layer is all fights; Confirm takes the one the cursor lands on.
-        Key(KeyCode.Return, 1);
+        Tap(KeyCode.Return, 1);
         Assert.True(Engine.RunUntil(() => BattleController.Instance != null && BattleController.Instance.battleInProgress, 3000));
         BattleController bc = BattleController.Instance;
         BattlePlayer hero = bc.playerUnits[0];
@@ -91,16 +84,16 @@ public class TitleScreenTests
         float mp = hero.CurrMP;
         Pick("ABILITY");
         Pick("Power Strike");
-        Key(KeyCode.Return);
+        Tap(KeyCode.Return);
         Pick("ITEM");
         Assert.True(hero.CurrMP < mp, "the ability was not used");
         Pick("Potion");
-        Key(KeyCode.Return);
+        Tap(KeyCode.Return);
         foreach (BattleEnemy enemy in bc.enemyUnits) enemy.CurrHP = 1;
         for (int i = 0; i < 8 && bc.battleInProgress; i++)
         {
             Pick("ATTACK");
-            Key(KeyCode.Return);
+            Tap(KeyCode.Return);
             Engine.RunUntil(() => !bc.battleInProgress || HarnessFlows.IsPlayerTurn(), 6000);
         }
         Assert.True(Engine.RunUntil(() => BattleView.Instance.IsVictoryScreenShowing, 3000), "the fight was not won");
@@ -108,18 +101,18 @@ public class TitleScreenTests
 
         // The rewards' continue, then whatever level-ups and sigil picks the win brought.
         Engine.RunFrames(120);
-        for (int i = 0; i < 10 && BattleController.Instance != null; i++) Key(KeyCode.Return, 120);
+        for (int i = 0; i < 10 && BattleController.Instance != null; i++) Tap(KeyCode.Return, 120);
         Assert.True(Engine.RunUntil(() => BattleController.Instance == null && HarnessFlows.MapReady(), 3000), "not back on the map");
         Assert.True(Engine.RunUntil(() => !MapPlayerTracker.Instance.Locked, 600));
 
-        Key(KeyCode.Tab);
-        for (int i = 0; i < 10 && FieldHover() != "Exit"; i++) Key(KeyCode.DownArrow);
-        Key(KeyCode.Return);
-        Key(KeyCode.Return);
+        Tap(KeyCode.Tab);
+        for (int i = 0; i < 10 && FieldHover() != "Exit"; i++) Tap(KeyCode.DownArrow);
+        Tap(KeyCode.Return);
+        Tap(KeyCode.Return);
         Assert.True(Engine.RunUntil(() => Object.FindAnyObjectByType<StartScreen>() != null, 600), "Exit did not reach the title");
-        Key(KeyCode.DownArrow);
+        Tap(KeyCode.DownArrow);
         Assert.Equal("ContinueButton", FieldHover());
-        Key(KeyCode.Return, 1);
+        Tap(KeyCode.Return, 1);
         Assert.True(Engine.RunUntil(HarnessFlows.MapReady, 3000), "CONTINUE did not reach the map");
         Assert.Single(ExpeditionState.Instance.currentSlayMap.path);
     }

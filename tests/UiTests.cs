@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static TestKeys;
 
 /// <summary>
 /// The field menu, event, shop and recruit screens through the game's own classes, opened the way
@@ -39,13 +40,6 @@ public class UiTests
         Assert.True(Engine.RunUntil(() => menu.gameObject.activeInHierarchy, 10));
     }
 
-    private static void Press(KeyBindingManager.GameAction action)
-    {
-        KeyBindingManager.Instance.InjectPress(action);
-        Engine.Step();
-        KeyBindingManager.Instance.InjectRelease(action);
-        Engine.Step();
-    }
 
     /// <summary>
     /// A new run begun as the title screen begins it, the menu it opens on closed, then the map's
