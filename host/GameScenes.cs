@@ -53,8 +53,14 @@ public static class GameScenes
     {
         Engine.PlaceRoot<Camera>("Main Camera");
         // The title screen reads keys and moves its cursor before any run brings the persistent data.
-        Engine.PlaceRoot<KeyBindingManager>();
-        Engine.PlaceRoot<FieldCursorNavigator>();
+        // They are the first of the persistent managers, of which only the first instance stays, so
+        // they outlive the title.
+        if (KeyBindingManager.Instance == null)
+        {
+            GameObject input = Engine.PlaceRoot<KeyBindingManager>().gameObject;
+            input.AddComponent<FieldCursorNavigator>();
+            Object.DontDestroyOnLoad(input);
+        }
         Engine.PlaceRoot<StartScreen>(setup: PlaceTitleButtons);
     }
 

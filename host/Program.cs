@@ -77,7 +77,7 @@ public static class Program
     /// <summary>
     /// The scene and what a player would read on it: in the field the room, the hero's cell and
     /// whether the field menu is open; in a battle whose turn it is, what the battle cursor is on
-    /// and the enemies' HP; elsewhere what the menu cursor is on.
+    /// and the enemies' HP; elsewhere, and on a lost fight's run summary, what the menu cursor is on.
     /// </summary>
     private static string ScreenState()
     {
@@ -89,7 +89,7 @@ public static class Program
             return text + ", room " + ExpeditionState.Instance.currentRoom + ", hero at (" + Mathf.FloorToInt(at.x) + ","
                 + Mathf.FloorToInt(at.y) + "), field menu " + (FieldMenu.Instance != null && FieldMenu.Instance.isActiveAndEnabled ? "open" : "closed");
         }
-        var battle = BattleController.Instance;
+        var battle = GameOverWindow.IsShowing ? null : BattleController.Instance;
         if (battle != null && BattleView.Instance != null)
             return text + (BattleView.Instance.IsVictoryScreenShowing ? ", rewards" : ", turn " + battle.currentUnit?.UnitName)
                 + ", cursor on " + Label(BattleCursorNavigator.Instance?.CurrentHover as MonoBehaviour) + ", enemies "

@@ -6,7 +6,8 @@ using UnityEngine.UI;
 
 /// <summary>
 /// A button built by <see cref="CodeUIBuilder.CreateButton"/>: lit while hovered by the pointer or
-/// the cursor, and run by a left click or by Confirm (the cursor navigator clicks what it hovers).
+/// the cursor, and run by a left click or by Confirm (the cursor navigator clicks what it hovers)
+/// while no CanvasGroup above it is set non-interactable.
 /// </summary>
 public class CodeUIButton : MonoBehaviour, IHoverTarget, IPointerClickHandler
 {
@@ -48,6 +49,9 @@ public class CodeUIButton : MonoBehaviour, IHoverTarget, IPointerClickHandler
     public void OnPointerClick(PointerEventData eventData)
     {
         if (eventData != null && eventData.button != PointerEventData.InputButton.Left) return;
+        // As with any selectable, a CanvasGroup above that is not interactable keeps the click out.
+        for (Transform t = transform; t != null; t = t.parent)
+            if (t.TryGetComponent(out CanvasGroup group) && !group.interactable) return;
         onClick?.Invoke();
     }
 }

@@ -87,7 +87,7 @@ public class FloorController : MonoBehaviour
         return true;
     }
 
-    /// <summary>Counts a step the player has committed to and shows the new count.</summary>
+    /// <summary>Counts a step the player has committed to, shows the new count and moves the formations.</summary>
     public void OnPlayerStep(Vector2Int cell)
     {
         playerCell = cell;
@@ -95,5 +95,22 @@ public class FloorController : MonoBehaviour
         if (ExpeditionState.Instance != null)
             ExpeditionState.Instance.floorStepCount = stepCount;
         StepCounterUI.UpdateAllDisplays(stepCount);
+        MoveFormations();
+    }
+
+    /// <summary>
+    /// Each formation whose entry names a field movement takes one step, to the cell its movement
+    /// gives for the player's new cell. A formation whose movement is missing stays where it is.
+    /// </summary>
+    private void MoveFormations()
+    {
+        if (GameDatabase.Instance == null) return;
+        foreach (RoomObjectInstance obj in roomObjects)
+        {
+            string movementId = obj.isFormation ? GameDatabase.Instance.GetFormation(obj.id)?.Json.fieldMovement : null;
+            MovementHeader movement = string.IsNullOrEmpty(movementId) ? null : GameDatabase.Instance.GetMovement(movementId);
+            if (movement != null)
+                (obj.x, obj.y) = new FieldMovementLua(movement).InvokeGetNextCell(obj, playerCell.x, playerCell.y);
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -7,8 +8,8 @@ using static TestKeys;
 
 /// <summary>
 /// The field rooms from the start's Bootstrap scene, played by keys on the stand-in keyboard: the
-/// hero walks the generated floor a cell a step, walls stop them, room objects' hooks run, and
-/// the exit leads into the floor's next room.
+/// hero walks the generated floor a cell a step, walls stop them, room objects' hooks run, the
+/// formations step toward the hero by their field movement, and the exit leads into the floor's next room.
 /// </summary>
 public class FieldTests
 {
@@ -49,17 +50,33 @@ public class FieldTests
         Floor floor = state.currentFloor;
         Assert.Equal(state.generatedMap.entry, Cell());
 
-        // Along the entry row over the bunnies, which squeak, onto the exit cell and out.
+        // Along the entry row, the bunnies coming along, onto the exit cell and out.
         for (int x = state.generatedMap.entry.x; x < state.generatedMap.exit.x; x++)
             Tap(KeyCode.RightArrow);
         Assert.Equal(state.generatedMap.exit, Cell());
-        Assert.Contains("[Lua] The bunnies at (3,8) squeak and scatter.", Log);
         Tap(KeyCode.RightArrow);
         Assert.True(Engine.RunUntil(() => !TransitionManager.Instance.InTransition, 300));
 
         Assert.Equal(1, floor.currentRoomIndex);
         Assert.Equal(floor.roomIds[1], state.currentRoom);
         Assert.Equal(state.generatedMap.entry, Cell());
+    }
+
+    [Fact]
+    public void AFormationStepsTowardTheHeroAfterTheirStepAndMeetsThem()
+    {
+        StartField();
+        RoomObjectInstance bunnies = FloorController.Instance.roomObjects.Single(o => o.isFormation);
+        Assert.Equal((3, 8), (bunnies.x, bunnies.y));
+
+        Tap(KeyCode.RightArrow);
+        Assert.Equal((2, 8), (bunnies.x, bunnies.y));
+        Assert.Equal(new[] { "[Lua] The bunnies at (2,8) squeak and scatter." }, Log);
+
+        // Another object blocks them: the chest stands between them and the hero, who steps back.
+        (bunnies.x, bunnies.y) = (1, 10);
+        Tap(KeyCode.LeftArrow);
+        Assert.Equal((1, 10), (bunnies.x, bunnies.y));
     }
 
     [Fact]

@@ -170,6 +170,32 @@ public class MapTests
     }
 
     /// <summary>
+    /// Confirm while the recruit page slides in does nothing, as its page is out of reach until the
+    /// slide ends; the next Confirm after it takes the recruit and goes back to the map.
+    /// </summary>
+    [Fact]
+    public void RecruitIsTakenOnlyOnceThePageHasSlidIn()
+    {
+        MapPlayerTracker tracker = StartMap("recruit-slide");
+        for (int i = 0; i < 6 && HarnessFlows.FieldMenuOpen(); i++) TestKeys.Tap(KeyCode.Escape);
+        Node node = tracker.mapManager.CurrentMap.nodes.First(n => n.point.y == 1);
+        node.nodeType = NodeType.Recruit;
+        ExpeditionState.Instance.currentFloorNumber = node.point.y;
+        Assert.True(tracker.ReenterNode(node.point));
+        Assert.True(Engine.RunUntil(() => Object.FindAnyObjectByType<SlayRecruitSceneController>() is { IsInitialized: true }, 600));
+        Assert.True(SlayRecruitSceneTransition.Instance.InTransition);
+
+        TestKeys.Tap(KeyCode.Return, 1);
+        Assert.True(SlayRecruitSceneTransition.Instance.InTransition);
+        Assert.True(Engine.RunUntil(() => !SlayRecruitSceneTransition.Instance.InTransition, 600));
+        Assert.Single(ExpeditionState.Instance.party.PartyMembers);
+
+        TestKeys.Tap(KeyCode.Return);
+        Assert.Equal(2, ExpeditionState.Instance.party.PartyMembers.Count);
+        Assert.True(Engine.RunUntil(() => !SceneManager.GetSceneByName("SlayRecruit").isLoaded && !tracker.Locked, 600), "not back on the map");
+    }
+
+    /// <summary>
     /// A right-mouse drag draws one stroke through the points passed, in the map's own space, so it
     /// scrolls with the map; the left button, and moving after letting go, draw nothing.
     /// </summary>

@@ -22,18 +22,24 @@ public class RunEndTests
     private static GameObject Named(string name) =>
         Object.FindObjectsOfType<CodeUIButton>().Select(b => b.gameObject).FirstOrDefault(g => g.name == name);
 
-    [Fact]
-    public void ADefeatEndsTheRunOnItsSummaryAndMainMenuGoesBackToTheTitle()
+    /// <summary>Enters a first-layer fight on the map, as Confirm on its node does.</summary>
+    private static BattleController EnterAFight()
     {
-        StartOnTitle();
-        RunLauncher.BeginRun(true, "run-end");
         Assert.True(Engine.RunUntil(HarnessFlows.MapReady, 3000), "the map did not come up");
         Assert.True(Engine.RunUntil(() => !MapPlayerTracker.Instance.Locked, 600));
         MapPlayerTracker.Instance.SelectNode(MapView.Instance.MapNodes.First(n =>
             n.Node.point.y == 0 && n.Node.nodeType == NodeType.MinorEnemy));
-        Assert.True(Engine.RunUntil(() => BattleController.Instance != null && BattleController.Instance.battleInProgress, 3000));
+        Assert.True(Engine.RunUntil(() => BattleController.Instance != null && BattleController.Instance.battleInProgress, 3000),
+            "the fight never started");
+        return BattleController.Instance;
+    }
 
-        BattleController bc = BattleController.Instance;
+    /// <summary>A run begun from the title whose first fight is lost, up to its summary's buttons.</summary>
+    private static void LoseAFight()
+    {
+        StartOnTitle();
+        RunLauncher.BeginRun(true, "run-end");
+        BattleController bc = EnterAFight();
         foreach (BattlePlayer player in bc.playerUnits) player.CurrHP = 1;
         // The party only guards until it is knocked out.
         for (int frame = 0; frame < 20000 && !GameOverWindow.IsShowing; frame++)
@@ -47,17 +53,37 @@ public class RunEndTests
         }
 
         Assert.True(GameOverWindow.IsShowing, "no game over");
-        Assert.False(RunSaveService.HasSave());
         // The summary takes presses once it has faded in.
         Engine.RunFrames(60);
+    }
+
+    private static void ClickOnSummary(string button) =>
         HarnessFlows.Click(Object.FindAnyObjectByType<RunSummaryScreen>().GetComponentsInChildren<CodeUIButton>(false)
-            .Single(b => b.name == "MainMenuButton").gameObject);
+            .Single(b => b.name == button).gameObject);
+
+    [Fact]
+    public void ADefeatEndsTheRunOnItsSummaryAndMainMenuGoesBackToTheTitle()
+    {
+        LoseAFight();
+        Assert.False(RunSaveService.HasSave());
+        ClickOnSummary("MainMenuButton");
         Assert.True(Engine.RunUntil(() => Object.FindAnyObjectByType<StartScreen>() != null, 600), "no title screen");
         Assert.False(GameOverWindow.IsShowing);
     }
 
     [Fact]
-    public void CollectionOpensTheLogOverTheTitle()
+    public void AfterADefeatRetrySeedLeadsToAFightThatPlays()
+    {
+        LoseAFight();
+        ClickOnSummary("RetrySeedButton");
+        Engine.RunFrames(60);
+        for (int i = 0; i < 6 && HarnessFlows.FieldMenuOpen(); i++) TestKeys.Tap(KeyCode.Escape);
+        BattleController bc = EnterAFight();
+        Assert.True(Engine.RunUntil(() => bc.isTakingTurn, 3000), "no turn came");
+    }
+
+    [Fact]
+    public void CollectionOpensTheLogOverTheTitleAndARunBegunAfterItTakesKeys()
     {
         StartOnTitle();
         HarnessFlows.Click(Named("CollectionButton"));
@@ -66,5 +92,14 @@ public class RunEndTests
         Engine.RunFrames(2);
         Assert.Null(Named("CloseButton"));
         Assert.NotNull(Object.FindAnyObjectByType<StartScreen>());
+
+        // NEW RUN: the run-start menu opens, Escape closes it and Confirm takes a first-layer fight.
+        HarnessFlows.Click(Named("NewRunButton"));
+        Assert.True(Engine.RunUntil(HarnessFlows.MapReady, 3000), "the map did not come up");
+        Assert.True(Engine.RunUntil(HarnessFlows.FieldMenuOpen, 600), "no run-start menu");
+        for (int i = 0; i < 6 && HarnessFlows.FieldMenuOpen(); i++) TestKeys.Tap(KeyCode.Escape);
+        Assert.False(HarnessFlows.FieldMenuOpen());
+        TestKeys.Tap(KeyCode.Return, 1);
+        Assert.True(Engine.RunUntil(() => BattleController.Instance != null && BattleController.Instance.battleInProgress, 3000));
     }
 }

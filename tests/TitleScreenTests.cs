@@ -89,6 +89,8 @@ public class TitleScreenTests
         Assert.True(hero.CurrMP < mp, "the ability was not used");
         Pick("Potion");
         Tap(KeyCode.Return);
+        // Checked before the win, which may drop another potion.
+        Assert.True(Engine.RunUntil(() => run.Inventory.GetBattleItems().Count == 0, 600), "the potion was not used");
         foreach (BattleEnemy enemy in bc.enemyUnits) enemy.CurrHP = 1;
         for (int i = 0; i < 8 && bc.battleInProgress; i++)
         {
@@ -97,7 +99,6 @@ public class TitleScreenTests
             Engine.RunUntil(() => !bc.battleInProgress || HarnessFlows.IsPlayerTurn(), 6000);
         }
         Assert.True(Engine.RunUntil(() => BattleView.Instance.IsVictoryScreenShowing, 3000), "the fight was not won");
-        Assert.Empty(run.Inventory.GetBattleItems());
 
         // The rewards' continue, then whatever level-ups and sigil picks the win brought.
         Engine.RunFrames(120);
