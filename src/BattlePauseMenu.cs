@@ -69,9 +69,9 @@ public class BattlePauseMenu : MonoBehaviour
         mapButton = AddButton(mainPage, "MapButton", "MAP", 2, ShowMap);
         logButton = AddButton(mainPage, "CombatLogButton", "COMBAT LOG", 3, () => ShowLog(false));
         retryButton = AddButton(mainPage, "RetryButton", "RETRY", 4, () => ShowConfirm(
-            "Restart this battle?", LeavingBattle(RunLauncher.RetryBattle), retryButton));
+            "Restart this battle?", RunLauncher.RetryBattle, retryButton));
         mainMenuButton = AddButton(mainPage, "MainMenuButton", "MAIN MENU", 5, () => ShowConfirm(
-            "Leave the battle for the title screen? The run stays saved from before it.", LeavingBattle(RunLauncher.ReturnToMainMenu), mainMenuButton));
+            "Leave the battle for the title screen? The run stays saved from before it.", RunLauncher.ReturnToMainMenu, mainMenuButton));
 
         confirmPage = CodeUIBuilder.CreateRect(panel, "Confirm");
         CodeUIBuilder.Stretch(confirmPage);
@@ -159,16 +159,6 @@ public class BattlePauseMenu : MonoBehaviour
         retryButton.gameObject.SetActive(RunLauncher.CanRetryBattle);
         Focus(new[] { resumeButton, partyButton, mapButton, logButton, retryButton, mainMenuButton }, hover ?? resumeButton);
     }
-
-    /// <summary>
-    /// Leaves the fight through its loader, as the battle's own end does: the loader outlives scene
-    /// loads, and the next fight's loader gives way to one still standing.
-    /// </summary>
-    private static Action LeavingBattle(Action then) => () =>
-    {
-        if (BattleSceneLoader.Instance != null) BattleSceneLoader.Instance.UnloadBattle();
-        then();
-    };
 
     private void ShowConfirm(string question, Action confirmed, CodeUIButton from)
     {

@@ -104,7 +104,6 @@ public class FloorController : MonoBehaviour
     /// </summary>
     private void MoveFormations()
     {
-        if (GameDatabase.Instance == null) return;
         foreach (RoomObjectInstance obj in roomObjects)
         {
             string movementId = obj.isFormation ? GameDatabase.Instance.GetFormation(obj.id)?.Json.fieldMovement : null;

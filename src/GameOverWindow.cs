@@ -106,12 +106,10 @@ public class GameOverWindow : MonoBehaviour
     }
 
     // Releases the summary screen and destroys the window. Returning to the main menu and
-    // starting over both end the screen, and leave a lost fight through its loader, which outlives
-    // scene loads: the next fight's loader gives way to one still standing.
+    // starting over both end the screen.
     private void Teardown()
     {
         screen?.Release();
-        if (BattleSceneLoader.Instance != null) BattleSceneLoader.Instance.UnloadBattle();
         if (instance == this) instance = null;
         // Deactivated first, because Destroy only takes effect at the end of the frame and the
         // summary should disappear at once.

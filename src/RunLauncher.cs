@@ -23,6 +23,7 @@ public static class RunLauncher
     public static void BeginRun(bool launchSlayMap, string forcedSeed = null, int ascension = 0, string seed = null)
     {
         forcedSeed ??= seed;
+        LeaveBattle();
         // Bootstraps run for a new run, while PrepareResume turns them off when loading a save.
         BootstrapSettings.DisableBootstraps = false;
         BootstrapSettings.LaunchSlayMap = launchSlayMap;
@@ -63,6 +64,7 @@ public static class RunLauncher
     /// <summary>Back to the main menu: nothing to restore and nothing to resume.</summary>
     public static void ReturnToMainMenu()
     {
+        LeaveBattle();
         Time.timeScale = 1f;
 
         // A pending seed must not carry into the next run.
@@ -138,6 +140,7 @@ public static class RunLauncher
     /// and clears the pending seed.
     private static void PrepareResume()
     {
+        LeaveBattle();
         // Continuing ends any earlier retry.
         IsRetryingBattle = false;
 
@@ -147,6 +150,16 @@ public static class RunLauncher
 
         Time.timeScale = 1f;
         DefeatSnapshot.Clear();
+    }
+
+    /// <summary>
+    /// Leaves a fight still standing (a lost one, or one left from the pause menu) through its
+    /// loader, as the battle's own end does: the loader outlives scene loads, and the next fight's
+    /// loader gives way to one still standing.
+    /// </summary>
+    private static void LeaveBattle()
+    {
+        if (BattleSceneLoader.Instance != null) BattleSceneLoader.Instance.UnloadBattle();
     }
 
     // There is no live run to throw away when the game is being opened cold.
