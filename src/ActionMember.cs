@@ -133,9 +133,23 @@ public class PassiveInstance
 
         // Preserve saved passive runtime state, but do not share table references.
         foreach (var kvp in this.persistentVariables)
-            copy.persistentVariables[kvp.Key] = kvp.Value;
+            copy.persistentVariables[kvp.Key] = CopyValue(kvp.Value, new Dictionary<Table, Table>());
 
         return copy;
+    }
+
+    // Copies table values (nested ones too) so the copy owns its own tables.
+    private static DynValue CopyValue(DynValue value, Dictionary<Table, Table> copied)
+    {
+        if (value == null || value.Type != DataType.Table) return value;
+        var src = value.Table;
+        if (copied.TryGetValue(src, out var existing)) return DynValue.NewTable(existing);
+        var dst = new Table(src.OwnerScript);
+        copied[src] = dst;
+        foreach (var pair in src.Pairs)
+            dst.Set(pair.Key, CopyValue(pair.Value, copied));
+        dst.MetaTable = src.MetaTable;
+        return DynValue.NewTable(dst);
     }
 }
 /// <summary>
