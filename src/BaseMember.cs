@@ -369,7 +369,8 @@ public abstract class BaseMember
 
         yield return LuaHookDispatcher.Run("onStatusExpire", target, inst);
 
-        AllStatuses.Remove(key);
+        if (AllStatuses.TryGetValue(key, out var current) && ReferenceEquals(current, inst))
+            AllStatuses.Remove(key);
 
         BattleLog.StatusRemoved(inst, target);
 
