@@ -1702,12 +1702,12 @@ public partial class BattleController : MonoBehaviour, IBattleController, IBattl
             // from the same side.
             action.battleVariables[OriginalSideKey] = DynValue.NewBoolean(targetIsEnemy);
 
-            // A living target, or a dead targetable one when dead targets are allowed, is kept.
+            // A living targetable target, or a dead targetable one when dead targets are allowed, is kept.
             // Only invalid ones are replaced.
-            if (originalTarget.IsAlive() || allowDeadTargets && IsTargetable(originalTarget))
+            if (IsTargetable(originalTarget) && (originalTarget.IsAlive() || allowDeadTargets))
                 return;
 
-            if (originalTarget.IsAlive()) return;
+            if (originalTarget.IsAlive() && IsTargetable(originalTarget)) return;
         }
         else
         {
@@ -1858,6 +1858,7 @@ public partial class BattleController : MonoBehaviour, IBattleController, IBattl
         playerUnits.Clear();
         enemyUnits.Clear();
         crowdControlEndedAt.Clear();
+        fellThisBattle.Clear();
         chargesStarting.Clear();
         continuedTurnUnit = null;
         // IDs restart for each battle, so UnitIDs stored on party members from older battles can

@@ -159,6 +159,24 @@ public class BattleTests
     }
 
     [Fact]
+    public void AnAttackReadiedAtAMemberWhoLeapsOutOfReachLandsOnAnother()
+    {
+        var bc = Fight(StartRun("fighter", "fighter"), "bunny_pair");
+        BattleEnemy bunny = null;
+        GuardUntil(bc, () => (bunny = bc.enemyUnits.FirstOrDefault(e => e.PendingCharge != null)) != null, "no bunny readied an attack");
+        BattleUnit aimed = bunny.PendingCharge.targets.Single();
+        BattleUnit other = bc.playerUnits.Single(p => p != aimed);
+        int from = BattleLog.Entries.Count;
+        bc.StartCoroutine(aimed.member.BattleApplyStatus(new StatusInstance(GameDatabase.Instance.GetStatus("jump")), aimed));
+
+        string name = Plain(BattleLog.Name(bunny));
+        bool Since(string text) => BattleLog.Entries.Skip(from).Any(e => Plain(e.Text).Contains(text));
+        GuardUntil(bc, () => Since(name + " uses Attack"), "the bunny never swung");
+        Assert.True(Since(name + " hits " + other.UnitName) || Since(name + " misses " + other.UnitName));
+        Assert.False(Since(name + " hits " + aimed.UnitName) || Since(name + " misses " + aimed.UnitName));
+    }
+
+    [Fact]
     public void TheForecastNamesTurnsInTheOrderTheyArePlayed()
     {
         var state = StartRun("fighter", "fighter");
