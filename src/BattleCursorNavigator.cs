@@ -322,6 +322,7 @@ public class BattleCursorNavigator : MonoBehaviour
                 Input.GetMouseButtonDown(1))
             {
                 UnitStatusDisplay.Instance?.Unlock();
+                cancelConsumed = true;
                 return;
             }
         }
@@ -403,10 +404,10 @@ public class BattleCursorNavigator : MonoBehaviour
 
         // ── action buttons ──────────────────────────────────────────────────
         // trigger OnPointerClick (or submit) on the hovered MonoBehaviour itself
-        if (currentHover != null && currentHover is MonoBehaviour mb && mb != null)
+        if (currentHover != null && currentHover is MonoBehaviour mb && mb != null
+            && KeyBindingManager.Instance != null)
         {
-            // Uses KeyBindingManager.Instance without a null check. It is reached only when the
-            // gates were not reset by the null branch of SyncInputState.
+            // Skipped entirely when no KeyBindingManager instance exists.
             if (!confirmConsumed && KeyBindingManager.Instance.IsPressed(KeyBindingManager.GameAction.Confirm))
             {
                 var data = new PointerEventData(EventSystem.current)
