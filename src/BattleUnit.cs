@@ -724,6 +724,7 @@ public abstract class BattleUnit
         // A new infusion list, so adding or clearing infusions on the clone leaves the original
         // unchanged.
         clone.infusions = new List<(ActionHeader, bool)>(this.infusions);
+        clone.battleModifiers = GetBattleModifierSnapshot();
         clone.InfusionProcActive = false;  // reset per-copy so simulations fire their own procs
         clone.TurnNumber = this.TurnNumber;
         clone.IsRemovedFromBattle = this.IsRemovedFromBattle;
