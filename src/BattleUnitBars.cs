@@ -381,8 +381,11 @@ public class BattleUnitBars
 			{
 				rpValueText.text = "";
 			}
-			SetBarFill((cpFill != null) ? cpFill : rpFill, cpFiller ?? rpFiller, 0f);
-			SetCpBarColor(MasterSettings.Instance.colorSettings.combatArtBarColor);
+			if (cpFill != rpFill)
+			{
+				SetBarFill((cpFill != null) ? cpFill : rpFill, cpFiller ?? rpFiller, 0f);
+				SetCpBarColor(MasterSettings.Instance.colorSettings.combatArtBarColor);
+			}
 		}
 		else
 		{
