@@ -9,8 +9,7 @@ using UnityEngine;
 public static class EventPools
 {
     /// <summary>
-    /// Pool ids are kept lower-case for overrides, but keys from the JSON file are stored as
-    /// written, so a JSON key with capitals is never found.
+    /// Pool ids are kept lower-case, for keys from the JSON file and for overrides alike.
     /// </summary>
     private static Dictionary<string, List<string>> Pools = new();
 
@@ -28,8 +27,11 @@ public static class EventPools
 
         string json = File.ReadAllText(jsonPath);
         // A JSON body of "null" deserializes to null, so it falls back to an empty map.
-        Pools = JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(json)
+        Dictionary<string, List<string>> loaded = JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(json)
             ?? new Dictionary<string, List<string>>();
+        Pools = new Dictionary<string, List<string>>();
+        foreach (var pair in loaded)
+            Pools[pair.Key.ToLowerInvariant()] = pair.Value;
 
         string luaPath = Path.Combine(Application.dataPath, "StreamingAssets/Data/event_pools.lua");
         if (File.Exists(luaPath))
