@@ -89,5 +89,5 @@ public abstract class ExpeditionLua
 
     /// <summary>Blocks until the coroutine hands back a string (or null for cancel).</summary>
     protected DynValue BlockString(Func<Action<string>, IEnumerator> factory)
-        => BlockAndReturn<string>(factory, s => DynValue.NewString(s));
+        => BlockAndReturn<string>(factory, s => s == null ? DynValue.Nil : DynValue.NewString(s));
 }
