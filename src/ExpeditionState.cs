@@ -221,12 +221,13 @@ public class ExpeditionState : MonoBehaviour
     {
         // Tables are rebuilt key by key inside the target script, so the stored copy never aliases
         // a table that a script can still change. Nested tables are copied recursively, and a
-        // table that contains itself would recurse without end.
+        // table met again while copying maps to its existing copy.
         if (val.Type == DataType.Table) {
             var newTable = new Table(target);
+            var seen = new Dictionary<Table, Table> { [val.Table] = newTable };
             foreach (var pair in val.Table.Pairs) {
-                var newKey = CloneDynValue(pair.Key, target);
-                var newVal = CloneDynValue(pair.Value, target);
+                var newKey = CloneTableValue(pair.Key, target, seen);
+                var newVal = CloneTableValue(pair.Value, target, seen);
                 newTable.Set(newKey, newVal);
             }
             return DynValue.NewTable(newTable);
@@ -242,6 +243,17 @@ public class ExpeditionState : MonoBehaviour
         // Non-table, non-tuple values round-trip through a CLR object, so a function or userdata
         // value may not carry over as the same Lua value.
         return DynValue.FromObject(target, val.ToObject());
+    }
+
+    private static DynValue CloneTableValue(DynValue val, Script target, Dictionary<Table, Table> seen)
+    {
+        if (val.Type != DataType.Table) return CloneDynValue(val, target);
+        if (seen.TryGetValue(val.Table, out var existing)) return DynValue.NewTable(existing);
+        var newTable = new Table(target);
+        seen[val.Table] = newTable;
+        foreach (var pair in val.Table.Pairs)
+            newTable.Set(CloneTableValue(pair.Key, target, seen), CloneTableValue(pair.Value, target, seen));
+        return DynValue.NewTable(newTable);
     }
     
     /// <summary>
