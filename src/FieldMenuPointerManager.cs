@@ -10,6 +10,7 @@ public class FieldMenuPointerManager : MonoBehaviour
     private static FieldMenuPointer currentPointer;
     private static RectTransform currentPointerOwner;
     private static GameObject currentPointerPrefabSource;
+    private static bool currentPointerOffsetOverridden;
 
     [SerializeField] private GameObject pointerPrefab;
     [SerializeField] private Transform pointerRoot;
@@ -62,7 +63,7 @@ public class FieldMenuPointerManager : MonoBehaviour
             return;
 
         var parent = ResolveParent();
-        if (currentPointer == null || currentPointerPrefabSource != pointerPrefab)
+        if (currentPointer == null || currentPointerPrefabSource != pointerPrefab || (currentPointerOffsetOverridden && !rectOffsetOverride.HasValue))
         {
             // If the prefab changed, rebuild the pointer from the active source.
             if (currentPointer != null)
@@ -84,6 +85,7 @@ public class FieldMenuPointerManager : MonoBehaviour
         currentPointer.SetActionLabel(actionLabel);
         if (rectOffsetOverride.HasValue)
             currentPointer.SetRectOffset(rectOffsetOverride.Value);
+        currentPointerOffsetOverridden = rectOffsetOverride.HasValue;
     }
 
     public void ClearPointer()
