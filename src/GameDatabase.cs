@@ -264,11 +264,11 @@ public class GameDatabase : MonoBehaviour
     {
         List<T> result = new();
 
-        // The suffix has no ':' prefix, so "bow" also matches "weapon:longbow".
+        // Matches the exact id or any scoped id ending in ":" + id.
         string endswith = id.ToLowerInvariant() ?? "";
         foreach (var kvp in _lookup)
         {
-            if (kvp.Key.EndsWith(endswith) && kvp.Value is T val)
+            if ((kvp.Key == endswith || kvp.Key.EndsWith(":" + endswith)) && kvp.Value is T val)
                 result.Add(val);
         }
 
