@@ -360,8 +360,8 @@ public static partial class HarnessScenarios
         yield return HarnessFlows.StartNewRun(ctx, Seed);
         if (!ctx.Passed) yield break;
 
-        ctx.Call("SetOption", "stage_placeholder", true.ToString());
-        Debug.Assert(OptionsManager.Instance.stagePlaceholder, "((bool)ctx.Call(\"SetOption\",");
+        ctx.Call("SetOption", "stage_placeholder", false.ToString());
+        Debug.Assert(!OptionsManager.Instance.stagePlaceholder, "((bool)ctx.Call(\"SetOption\",");
 
         // A second run is started so the option is seen carrying across a run that has come and
         // gone.
