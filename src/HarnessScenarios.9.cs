@@ -354,8 +354,8 @@ public static partial class HarnessScenarios
 
 			if (turn == 1)
 			{
-				// On turn one a stun is added to the first live enemy only when a battle message
-				// mentioning stun appears, so the status is applied in step with the game's own
+				// On turn one a stun is added once to the first live enemy, when a battle message
+				// mentioning stun first appears, so the status is applied in step with the game's own
 				// announcement. First throws if no enemy is alive.
 				var stunned = bc.enemyUnits.First(e => e.IsAlive() && !e.IsRemovedFromBattle);
 				var stun = new StatusInstance(GameDatabase.Instance.GetStatus("stun"))
@@ -363,7 +363,7 @@ public static partial class HarnessScenarios
 				bool landed = false;
 				bc.StartCoroutine(InterceptFightMessages(text =>
 				{
-					if (text.ToLowerInvariant().Contains("stun"))
+					if (!landed && text.ToLowerInvariant().Contains("stun"))
 					{
 						landed = true;
 						stunned.AddStatus(stun);
