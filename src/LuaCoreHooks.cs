@@ -191,6 +191,14 @@ public static class LuaCoreHooks
         
         yield return LuaExecutor.Instance.RunLua(fn, core, null, null, luaCaster, luaOriginals, luaFlags, luaOut);
         
+        // Copy back what Lua placed in the output table
+        var fromOut = luaOut.ToObject<List<BattleUnitLua>>();
+        if (fromOut != null)
+        {
+            modifiedTargetsOut.Clear();
+            modifiedTargetsOut.AddRange(fromOut);
+        }
+        
         // Read back the modified targets directly from the table
         var modified = luaOriginals.ToObject<List<BattleUnitLua>>();
         if (modified != null && modified.Count > 0)
