@@ -123,8 +123,8 @@ public partial class BattleController
         yield return LuaHookDispatcher.Run("onDeath", unit);
         if (attacker != null)
         {
-            yield return LuaHookDispatcher.Run("onKill", attacker, unit, (float)damage);
-            yield return LuaHookDispatcher.Run("onFatal", attacker, unit, (float)damage);
+            yield return LuaHookDispatcher.Run("onKill", attacker, unit, damage);
+            yield return LuaHookDispatcher.Run("onFatal", attacker, unit, damage);
         }
         foreach (var ally in allies)
             yield return LuaHookDispatcher.Run("onAllyDeath", ally, unit, attacker);

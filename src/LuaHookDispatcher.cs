@@ -346,19 +346,19 @@ public static class LuaHookDispatcher
                 if (args.Length != 3) break;
                 if (args[0] is not BattleUnit ppKillKiller) break;
                 if (args[1] is not BattleUnit ppKillTarget) break;
-                // This stage accepts only a boxed float here, while the core stage needs a boxed
-                // int for the same argument. Whichever type the caller passes, one of the two
-                // stages drops onKill silently.
-                if (args[2] is not float ppKillDamage) break;
+                // The damage may be a boxed int, as the core stage needs, or a float. Both are
+                // widened to float.
+                if (args[2] is not int && args[2] is not float) break;
+                float ppKillDamage = Convert.ToSingle(args[2]);
                 yield return LuaPassiveHooks.RunOnKillHooks(ppKillKiller, ppKillTarget, ppKillDamage);
                 break;
             case "onFatal":
                 if (args.Length != 3) break;
                 if (args[0] is not BattleUnit ppFatalKiller) break;
                 if (args[1] is not BattleUnit ppFatalTarget) break;
-                // This has the same float-only rule as onKill. The core stage needs an int, so a
-                // given call reaches only one of the two.
-                if (args[2] is not float ppFatalDamage) break;
+                // This has the same int-or-float rule as onKill.
+                if (args[2] is not int && args[2] is not float) break;
+                float ppFatalDamage = Convert.ToSingle(args[2]);
                 yield return LuaPassiveHooks.RunOnFatalHooks(ppFatalKiller, ppFatalTarget, ppFatalDamage);
                 break;
             case "onActionExecuted":
@@ -793,16 +793,17 @@ public static class LuaHookDispatcher
                 if (args.Length != 3) break;
                 if (args[0] is not BattleUnit bhKiller) break;
                 if (args[1] is not BattleUnit bhTarget) break;
-                // This stage takes a float only. The enemy stage accepts either int or float for
-                // the same slot.
-                if (args[2] is not float bhAmount) break;
+                // Like the enemy stage, this accepts either int or float for this slot.
+                if (args[2] is not int && args[2] is not float) break;
+                float bhAmount = Convert.ToSingle(args[2]);
                 yield return LuaStatusHooks.RunOnKillHooks(bhKiller, bhTarget, bhAmount);
                 break;
             case "onFatal":
                 if (args.Length != 3) break;
                 if (args[0] is not BattleUnit fKiller) break;
                 if (args[1] is not BattleUnit fTarget) break;
-                if (args[2] is not float fAmount) break;
+                if (args[2] is not int && args[2] is not float) break;
+                float fAmount = Convert.ToSingle(args[2]);
                 yield return LuaStatusHooks.RunOnFatalHooks(fKiller, fTarget, fAmount);
                 break;
             case "onActionExecuted":
