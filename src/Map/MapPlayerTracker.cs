@@ -507,6 +507,7 @@ namespace Map
             if (currentNode == null) return;
             // A move along a real edge costs no charge, even when the boots are owned.
             if (currentNode.outgoing.Any(point => point.Equals(mapNode.Node.point))) return;
+            if (currentPoint.Equals(mapNode.Node.point)) return;
             ExpeditionState.Instance?.TryConsumeCounter(WingedBootsChargeKey);
         }
 
