@@ -1,5 +1,6 @@
 using MoonSharp.Interpreter;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 
@@ -106,7 +107,7 @@ public class PassiveDatabase : LuaAssetDatabase<PassiveJson, PassiveHeader>
                 string modifierType = pair.Key.String;
 
                 // Parses the value's string form, so numeric strings also count as values.
-                if (!float.TryParse(pair.Value.ToString(), out float value)) continue;
+                if (!float.TryParse(pair.Value.ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float value)) continue;
 
                 // Any key other than "flat" or "multiplier" becomes Percent, and the match is
                 // case-sensitive.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -134,6 +135,25 @@ public class MembersTests
         member.SetBaseStat("heart", heart.max);
         Assert.False(member.SpendStatPoint("heart"));
         Assert.Equal(1, member.UnspentStatPoints);
+    }
+
+    [Fact]
+    public void ToughRaisesMaxHpByAFifthWhereTheDecimalMarkIsAComma()
+    {
+        StartGame();
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            PartyMember member = PartyMemberGenerator.CreatePartyMemberWithDefaultStats("monk");
+            float plain = member.GetFinalStat("maxhp");
+            member.LearnPassive("tough");
+            Assert.Equal(plain * 1.2f, member.GetFinalStat("maxhp"), 3);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
