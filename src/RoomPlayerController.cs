@@ -95,8 +95,9 @@ public class RoomPlayerController : MonoBehaviour
             (DebugConsole.Instance == null || !DebugConsole.Instance.isOpen))
         {
 
-            // GetAxisRaw gives -1, 0 or 1 with no smoothing, so each step is exactly one cell.
-            var input = new Vector2(Input.GetAxisRaw("Horizontal"), Input.GetAxisRaw("Vertical"));
+            // GetAxisRaw has no smoothing, but a game-pad stick can give a fraction, so each axis is
+            // rounded to -1, 0 or 1 and each step is exactly one cell.
+            var input = new Vector2(Mathf.Round(Input.GetAxisRaw("Horizontal")), Mathf.Round(Input.GetAxisRaw("Vertical")));
 
             // No diagonal movement: if horizontal input exists, the player always faces horizontally, ignoring vertical input.
             if (input.x != 0)
