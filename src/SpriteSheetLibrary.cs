@@ -83,10 +83,12 @@ public static class SpriteSheetLibrary
             list.AddRange(sprites);
         }
 
-        // After loading all sheets, order them by frame number
+        // After loading all sheets, order them by file number, then by frame number within each file
         foreach (var key in targetDict.Keys.ToList())
             targetDict[key] = targetDict[key]
-                .OrderBy(s => GetFrameNumber(s.name))
+                .OrderBy(s => GetFrameNumber(s.name.Substring(0, s.name.LastIndexOf('_'))))
+                .ThenBy(s => s.name.Substring(0, s.name.LastIndexOf('_')), System.StringComparer.Ordinal)
+                .ThenBy(s => GetFrameNumber(s.name))
                 .ToList();
     }
 
