@@ -56,8 +56,11 @@ public class MultiTargetPrompt : MonoBehaviour
         BattleUnit hoveredUnit = action != null ? HoveredUnit() : null;
         bool show = hoveredUnit != null;
 
-        if (root != null && root.activeSelf != show)
+        // Deactivating this component's own object would stop Update, so the icon is hidden instead.
+        if (root != null && root != gameObject && root.activeSelf != show)
             root.SetActive(show);
+        else if (root == gameObject && promptIcon != null)
+            promptIcon.enabled = show;
         if (!show)
             return;
 
