@@ -61,18 +61,18 @@ public class BattleUnitBars
 		// Start the smoothed HP ratio at the real value so the first frame does not animate up
 		// from zero.
 		hpBarRatio = ((unit != null && unit.MaxHP > 0f) ? (unit.CurrHP / unit.MaxHP) : 0f);
-		List<UnityEngine.Object> list = new List<UnityEngine.Object>();
+		List<UnityEngine.Object> keptParts = new List<UnityEngine.Object>();
 		// Only non-null parts are kept, so AnyPartDestroyed reports Unity objects destroyed later
 		// and not ones that were never assigned.
-		UnityEngine.Object[] array = new UnityEngine.Object[8] { hpFill, mpFill, rpFill, this.cpFill, hpValueText, mpValueText, rpValueText, rpInfoText };
-		foreach (UnityEngine.Object @object in array)
+		UnityEngine.Object[] candidateParts = new UnityEngine.Object[8] { hpFill, mpFill, rpFill, this.cpFill, hpValueText, mpValueText, rpValueText, rpInfoText };
+		foreach (UnityEngine.Object part in candidateParts)
 		{
-			if (@object != null)
+			if (part != null)
 			{
-				list.Add(@object);
+				keptParts.Add(part);
 			}
 		}
-		parts = list.ToArray();
+		parts = keptParts.ToArray();
 		// Fill the bars at once so they are correct before the first Tick.
 		UpdateBars(Time.deltaTime);
 	}
@@ -116,36 +116,36 @@ public class BattleUnitBars
 		{
 			return;
 		}
-		SpriteRenderer component = rpFill.GetComponent<SpriteRenderer>();
-		if (component != null)
+		SpriteRenderer spriteRenderer = rpFill.GetComponent<SpriteRenderer>();
+		if (spriteRenderer != null)
 		{
-			component.color = color;
+			spriteRenderer.color = color;
 			return;
 		}
-		Image component2 = rpFill.GetComponent<Image>();
-		if (component2 != null)
+		Image image = rpFill.GetComponent<Image>();
+		if (image != null)
 		{
-			component2.color = color;
+			image.color = color;
 		}
 	}
 
 	private void SetCpBarColor(Color color)
 	{
-		Transform transform = ((cpFill != null) ? cpFill : rpFill);
-		if (transform == null)
+		Transform chargeFill = ((cpFill != null) ? cpFill : rpFill);
+		if (chargeFill == null)
 		{
 			return;
 		}
-		SpriteRenderer component = transform.GetComponent<SpriteRenderer>();
-		if (component != null)
+		SpriteRenderer spriteRenderer = chargeFill.GetComponent<SpriteRenderer>();
+		if (spriteRenderer != null)
 		{
-			component.color = color;
+			spriteRenderer.color = color;
 			return;
 		}
-		Image component2 = transform.GetComponent<Image>();
-		if (component2 != null)
+		Image image = chargeFill.GetComponent<Image>();
+		if (image != null)
 		{
-			component2.color = color;
+			image.color = color;
 		}
 	}
 
@@ -181,64 +181,64 @@ public class BattleUnitBars
 		{
 			return 0f;
 		}
-		float num = MasterSettings.Instance.internalSettings.readinessMax;
-		if (num <= 0f)
+		float readinessMax = MasterSettings.Instance.internalSettings.readinessMax;
+		if (readinessMax <= 0f)
 		{
 			return 0f;
 		}
 		// Remaining turns come from the status when it has them, and otherwise from the turn count
 		// shown on screen.
-		float num2 = ((!status.RemainingTurns.HasValue) ? ((float)Mathf.Max(displayedTurns, 0)) : ((float)Mathf.Max(status.RemainingTurns.Value, 0)));
-		float num3 = num2;
-		if (status.battleVariables.TryGetValue("duration_initial", out var value) && value.Type == DataType.Number)
+		float remainingTurns = ((!status.RemainingTurns.HasValue) ? ((float)Mathf.Max(displayedTurns, 0)) : ((float)Mathf.Max(status.RemainingTurns.Value, 0)));
+		float initialTurns = remainingTurns;
+		if (status.battleVariables.TryGetValue("duration_initial", out var cachedInitialTurns) && cachedInitialTurns.Type == DataType.Number)
 		{
-			num3 = (float)value.Number;
+			initialTurns = (float)cachedInitialTurns.Number;
 		}
 		else
 		{
-			if (status.persistentVariables.TryGetValue("initial_turns", out var value2) && value2.Type == DataType.Number)
+			if (status.persistentVariables.TryGetValue("initial_turns", out var storedInitialTurns) && storedInitialTurns.Type == DataType.Number)
 			{
-				num3 = (float)value2.Number;
+				initialTurns = (float)storedInitialTurns.Number;
 			}
 			else if (status.RemainingTurns.HasValue)
 			{
-				num3 = Mathf.Max(status.RemainingTurns.Value, 0);
+				initialTurns = Mathf.Max(status.RemainingTurns.Value, 0);
 			}
 			// A non-positive start would make the denominator zero, so it falls back to at least
 			// one turn.
-			if (num3 <= 0f)
+			if (initialTurns <= 0f)
 			{
-				num3 = Mathf.Max(num2, 1f);
+				initialTurns = Mathf.Max(remainingTurns, 1f);
 			}
-			status.battleVariables["duration_initial"] = DynValue.NewNumber(num3);
+			status.battleVariables["duration_initial"] = DynValue.NewNumber(initialTurns);
 		}
 		// When the duration has been extended past the cached start, the start is raised so the
 		// ratio never goes above 1.
-		if (num2 > num3)
+		if (remainingTurns > initialTurns)
 		{
-			num3 = num2;
-			status.battleVariables["duration_initial"] = DynValue.NewNumber(num3);
+			initialTurns = remainingTurns;
+			status.battleVariables["duration_initial"] = DynValue.NewNumber(initialTurns);
 		}
-		float num4 = num3 * num;
-		if (num4 <= 0f)
+		float initialTicks = initialTurns * readinessMax;
+		if (initialTicks <= 0f)
 		{
-			num4 = Mathf.Max(num2 * num, num);
+			initialTicks = Mathf.Max(remainingTurns * readinessMax, readinessMax);
 		}
-		status.battleVariables["duration_initial_ticks"] = DynValue.NewNumber(num4);
-		float num5 = Mathf.Clamp(unit.Rp, 0f, num);
+		status.battleVariables["duration_initial_ticks"] = DynValue.NewNumber(initialTicks);
+		float builtRp = Mathf.Clamp(unit.Rp, 0f, readinessMax);
 		// Ticks left equal the remaining turns times readinessMax, minus the readiness already
 		// built this turn. For example, with 2 turns, max 100 and Rp 30, that is 170 ticks;
 		// against a 3-turn start of 300 ticks the ratio is about 0.57.
-		float num6 = num2 * num - num5;
-		if (num6 < 0f)
+		float ticksLeft = remainingTurns * readinessMax - builtRp;
+		if (ticksLeft < 0f)
 		{
-			num6 = 0f;
+			ticksLeft = 0f;
 		}
-		if (num4 <= 0f)
+		if (initialTicks <= 0f)
 		{
 			return 0f;
 		}
-		return Mathf.Clamp01(num6 / num4);
+		return Mathf.Clamp01(ticksLeft / initialTicks);
 	}
 
 	private void UpdateHpBar(float lerpValue)
@@ -248,51 +248,51 @@ public class BattleUnitBars
 			return;
 		}
 		float maxHp = UiStatPoll.MaxHp(unit);
-		float num = ((maxHp > 0f) ? (unit.CurrHP / maxHp) : 0f);
+		float targetRatio = ((maxHp > 0f) ? (unit.CurrHP / maxHp) : 0f);
 		// The bar moves toward the target from the last drawn ratio, and the number shows the
 		// animated value, not the true HP.
-		float num2 = Mathf.Lerp(hpBarRatio, num, lerpValue);
+		float shownRatio = Mathf.Lerp(hpBarRatio, targetRatio, lerpValue);
 		// Snap when within 0.001, so the lerp does not creep forever.
-		if (Mathf.Abs(num2 - num) < 0.001f)
+		if (Mathf.Abs(shownRatio - targetRatio) < 0.001f)
 		{
-			num2 = num;
+			shownRatio = targetRatio;
 		}
-		num2 = Mathf.Clamp01(num2);
-		SetBarFill(hpFill, hpFiller, num2);
-		hpBarRatio = num2;
-		float num3 = num2 * maxHp;
-		hpValueText.text = Mathf.RoundToInt(num3).ToString();
+		shownRatio = Mathf.Clamp01(shownRatio);
+		SetBarFill(hpFill, hpFiller, shownRatio);
+		hpBarRatio = shownRatio;
+		float shownHp = shownRatio * maxHp;
+		hpValueText.text = Mathf.RoundToInt(shownHp).ToString();
 	}
 
 	private void UpdateRpBar()
 	{
-		bool flag = false;
+		bool hideEnemyReadiness = false;
 		// With instant enemy turns, enemy readiness is hidden: an empty bar and a blank value.
 		if (BattleController.Instance != null && MasterSettings.Instance != null && MasterSettings.Instance.gameplayOptions.instantEnemyTurns && unit.IsEnemy)
 		{
-			flag = true;
+			hideEnemyReadiness = true;
 		}
-		float num;
-		int num2;
-		if (flag)
+		float fill;
+		int ticks;
+		if (hideEnemyReadiness)
 		{
-			num = 0f;
-			num2 = 0;
+			fill = 0f;
+			ticks = 0;
 		}
 		else
 		{
 			// While charging, the readiness bar stays empty and the charge bar shows progress
 			// instead.
-			num = ((rpMax > 0f && !unit.IsCharging) ? Mathf.Clamp01(unit.Rp / rpMax) : 0f);
-			num2 = CalculateReadinessTicksRemaining();
+			fill = ((rpMax > 0f && !unit.IsCharging) ? Mathf.Clamp01(unit.Rp / rpMax) : 0f);
+			ticks = CalculateReadinessTicksRemaining();
 		}
-		SetBarFill(rpFill, rpFiller, num);
+		SetBarFill(rpFill, rpFiller, fill);
 		if (rpValueText == null)
 		{
 			return;
 		}
-		rpValueText.text = num2.ToString();
-		if (flag)
+		rpValueText.text = ticks.ToString();
+		if (hideEnemyReadiness)
 		{
 			rpValueText.text = "";
 		}
@@ -307,17 +307,17 @@ public class BattleUnitBars
 		// Anything that is not an enemy is treated as a BattlePlayer here.
 		BattlePlayer battlePlayer = (BattlePlayer)(object)unit;
 		float maxMp = UiStatPoll.MaxMp(battlePlayer);
-		float num = ((maxMp > 0f) ? (battlePlayer.CurrMP / maxMp) : 0f);
+		float targetRatio = ((maxMp > 0f) ? (battlePlayer.CurrMP / maxMp) : 0f);
 		// Unlike HP, MP smoothing starts from the bar's current X scale, so it relies on the scale
 		// fallback in SetBarFill.
-		float num2 = Mathf.Lerp(mpFill.localScale.x, num, lerpValue);
-		if (Mathf.Abs(num2 - num) < 0.001f)
+		float shownRatio = Mathf.Lerp(mpFill.localScale.x, targetRatio, lerpValue);
+		if (Mathf.Abs(shownRatio - targetRatio) < 0.001f)
 		{
-			num2 = num;
+			shownRatio = targetRatio;
 		}
-		SetBarFill(mpFill, null, num2);
-		float num3 = num2 * maxMp;
-		mpValueText.text = Mathf.RoundToInt(num3).ToString();
+		SetBarFill(mpFill, null, shownRatio);
+		float shownMp = shownRatio * maxMp;
+		mpValueText.text = Mathf.RoundToInt(shownMp).ToString();
 	}
 
 	private void UpdateChargeBars()
@@ -329,17 +329,17 @@ public class BattleUnitBars
 		StatusInstance statusInstance = null;
 		// Picks the duration-bar status with the most remaining turns. A status with no turn count
 		// counts as int.MaxValue, so it wins.
-		int num = int.MinValue;
-		foreach (StatusInstance item in unit.member.GetAllActiveStatuses())
+		int mostTurns = int.MinValue;
+		foreach (StatusInstance status in unit.member.GetAllActiveStatuses())
 		{
-			if (item.Header.Json.showDurationBar)
+			if (status.Header.Json.showDurationBar)
 			{
-				int? remainingTurns = item.RemainingTurns;
-				int num2 = (remainingTurns.HasValue ? remainingTurns.GetValueOrDefault() : int.MaxValue);
-				if (num2 > num)
+				int? remainingTurns = status.RemainingTurns;
+				int turns = (remainingTurns.HasValue ? remainingTurns.GetValueOrDefault() : int.MaxValue);
+				if (turns > mostTurns)
 				{
-					statusInstance = item;
-					num = num2;
+					statusInstance = status;
+					mostTurns = turns;
 				}
 			}
 		}
@@ -353,10 +353,10 @@ public class BattleUnitBars
 			rpInfoText.color = MasterSettings.Instance.colorSettings.ccTextColorOpaque;
 			int? remainingTurns = statusInstance.RemainingTurns;
 			// A status with no turn count shows 0.
-			int num3 = Mathf.RoundToInt(remainingTurns.GetValueOrDefault());
-			rpValueText.text = num3.ToString();
+			int shownTurns = Mathf.RoundToInt(remainingTurns.GetValueOrDefault());
+			rpValueText.text = shownTurns.ToString();
 			rpInfoText.text = statusInstance.Header.Json.displayName;
-			float ratio = (unit.IsEnemy ? CalculateCrowdControlBarRatio(statusInstance, num3) : 0f);
+			float ratio = (unit.IsEnemy ? CalculateCrowdControlBarRatio(statusInstance, shownTurns) : 0f);
 			SetBarFill((cpFill != null) ? cpFill : rpFill, cpFiller ?? rpFiller, ratio);
 			return;
 		}
@@ -364,20 +364,20 @@ public class BattleUnitBars
 		rpInfoText.color = MasterSettings.Instance.colorSettings.rpTextColorOpaque;
 		rpValueText.color = MasterSettings.Instance.colorSettings.rpTextColor;
 		ActionInstance pendingCharge = unit.PendingCharge;
-		bool flag = ShouldDisplayTickValues();
+		bool showTickValues = ShouldDisplayTickValues();
 		if (!unit.IsCharging || pendingCharge == null)
 		{
 			rpInfoText.text = "";
-			bool flag2 = false;
+			bool hideEnemyReadiness = false;
 			if (BattleController.Instance != null && MasterSettings.Instance != null && MasterSettings.Instance.gameplayOptions.instantEnemyTurns && unit.IsEnemy)
 			{
-				flag2 = true;
+				hideEnemyReadiness = true;
 			}
 			// Shows ticks left to full readiness when tick values are on, and otherwise the raw
 			// readiness floored at 0.
-			int num4 = (flag ? CalculateReadinessTicksRemaining() : Mathf.Max(0, Mathf.FloorToInt(unit.Rp)));
-			rpValueText.text = num4.ToString();
-			if (flag2)
+			int shownReadiness = (showTickValues ? CalculateReadinessTicksRemaining() : Mathf.Max(0, Mathf.FloorToInt(unit.Rp)));
+			rpValueText.text = shownReadiness.ToString();
+			if (hideEnemyReadiness)
 			{
 				rpValueText.text = "";
 			}
@@ -393,21 +393,21 @@ public class BattleUnitBars
 			rpValueText.color = ((pendingCharge.Type == ActionType.Spell) ? MasterSettings.Instance.colorSettings.spellTextColor : MasterSettings.Instance.colorSettings.combatArtTextColor);
 			rpInfoText.color = ((pendingCharge.Type == ActionType.Spell) ? MasterSettings.Instance.colorSettings.spellTextColor : MasterSettings.Instance.colorSettings.combatArtTextColor);
 			SetCpBarColor(color);
-			float num5 = UiStatPoll.ChargeTime(pendingCharge);
-			float num6 = Mathf.Max(num5 - unit.Cp, 0f);
+			float chargeTime = UiStatPoll.ChargeTime(pendingCharge);
+			float chargeLeft = Mathf.Max(chargeTime - unit.Cp, 0f);
 			// The charge bar empties as charge points build. For example, a charge time of 50 with
 			// Cp 20 gives a ratio of 0.6 and 30 left.
-			float ratio2 = ((num5 > 0f) ? Mathf.Clamp01((num5 - unit.Cp) / num5) : 0f);
-			SetBarFill((cpFill != null) ? cpFill : rpFill, cpFiller ?? rpFiller, ratio2);
+			float chargeRatio = ((chargeTime > 0f) ? Mathf.Clamp01((chargeTime - unit.Cp) / chargeTime) : 0f);
+			SetBarFill((cpFill != null) ? cpFill : rpFill, cpFiller ?? rpFiller, chargeRatio);
 			rpInfoText.text = pendingCharge.GetDisplayName();
-			if (flag)
+			if (showTickValues)
 			{
 				float speed = UiStatPoll.ChargeSpeed(unit, pendingCharge);
-				rpValueText.text = CalculateTickCost(num6, speed).ToString();
+				rpValueText.text = CalculateTickCost(chargeLeft, speed).ToString();
 			}
 			else
 			{
-				rpValueText.text = Mathf.RoundToInt(num6).ToString();
+				rpValueText.text = Mathf.RoundToInt(chargeLeft).ToString();
 			}
 		}
 	}
