@@ -8,9 +8,9 @@ public static class BattleUnitHover
 
 	public static bool IsCorpseSelectable()
 	{
-		BattleController instance = BattleController.Instance;
+		BattleController controller = BattleController.Instance;
 		// True only during target selection for an action whose targeting allows dead units.
-		return instance != null && instance.IsTargetSelecting && instance.currentAction != null && (instance.currentAction.Targeting == TargetingRule.AllyIncludingDead || instance.currentAction.Targeting == TargetingRule.AlliesIncludingDead || instance.currentAction.Targeting == TargetingRule.OptionalIncludingDead || instance.currentAction.Targeting == TargetingRule.OtherIncludingDeadAllies);
+		return controller != null && controller.IsTargetSelecting && controller.currentAction != null && (controller.currentAction.Targeting == TargetingRule.AllyIncludingDead || controller.currentAction.Targeting == TargetingRule.AlliesIncludingDead || controller.currentAction.Targeting == TargetingRule.OptionalIncludingDead || controller.currentAction.Targeting == TargetingRule.OtherIncludingDeadAllies);
 	}
 
 	/// <summary>
@@ -19,20 +19,20 @@ public static class BattleUnitHover
 	/// </summary>
 	public static bool CanLockStatusDisplay()
 	{
-		BattleController instance = BattleController.Instance;
-		if (instance == null)
+		BattleController controller = BattleController.Instance;
+		if (controller == null)
 		{
 			return false;
 		}
-		if (!instance.battleInProgress || instance.isEndingTurn)
+		if (!controller.battleInProgress || controller.isEndingTurn)
 		{
 			return false;
 		}
-		if (!instance.isTakingTurn || instance.IsTargetSelecting || instance.isActionInProgress)
+		if (!controller.isTakingTurn || controller.IsTargetSelecting || controller.isActionInProgress)
 		{
 			return false;
 		}
-		if (instance.currentUnit == null || instance.currentUnit.IsEnemy)
+		if (controller.currentUnit == null || controller.currentUnit.IsEnemy)
 		{
 			return false;
 		}
@@ -86,44 +86,44 @@ public static class BattleUnitHover
 
 	public static void ConfirmTarget(BattleUnit unit)
 	{
-		BattleController instance = BattleController.Instance;
+		BattleController controller = BattleController.Instance;
 		// Dead units, with CurrHP below 1, can be confirmed only when the current action allows
 		// targeting corpses.
-		if (instance.IsTargetSelecting && instance.currentAction != null && (!(unit.CurrHP < 1f) || IsCorpseSelectable()) && BattleTargeting.IsSelectable(unit))
+		if (controller.IsTargetSelecting && controller.currentAction != null && (!(unit.CurrHP < 1f) || IsCorpseSelectable()) && BattleTargeting.IsSelectable(unit))
 		{
-			instance.targetSelectorUI?.ConfirmSelection(unit);
+			controller.targetSelectorUI?.ConfirmSelection(unit);
 		}
 	}
 
 	public static void ToggleStatusDisplay(BattleUnit unit, bool requireLockable)
 	{
-		UnitStatusDisplay orFindInstance = UnitStatusDisplay.GetOrFindInstance();
-		if (!(orFindInstance == null) && unit != null)
+		UnitStatusDisplay statusDisplay = UnitStatusDisplay.GetOrFindInstance();
+		if (!(statusDisplay == null) && unit != null)
 		{
 			// While locked, clicking the locked unit unlocks the panel, and clicking another unit
 			// moves the lock to that unit.
-			if (orFindInstance.IsLocked)
+			if (statusDisplay.IsLocked)
 			{
-				if (orFindInstance.CurrentUnit == unit)
+				if (statusDisplay.CurrentUnit == unit)
 				{
-					orFindInstance.Unlock();
+					statusDisplay.Unlock();
 				}
 				else
 				{
-					orFindInstance.Lock(unit, true);
+					statusDisplay.Lock(unit, true);
 				}
 			}
 			else if (!requireLockable || CanLockStatusDisplay())
 			{
 				// While unlocked, clicking the unit already shown hides the panel, and any other
 				// click shows that unit.
-				if (orFindInstance.IsVisible && orFindInstance.CurrentUnit == unit)
+				if (statusDisplay.IsVisible && statusDisplay.CurrentUnit == unit)
 				{
-					orFindInstance.ShowForUnit(null);
+					statusDisplay.ShowForUnit(null);
 				}
 				else
 				{
-					orFindInstance.ShowForUnit(unit);
+					statusDisplay.ShowForUnit(unit);
 				}
 			}
 		}
@@ -137,10 +137,10 @@ public static class BattleUnitHover
 		{
 			return;
 		}
-		BattleController instance = BattleController.Instance;
+		BattleController controller = BattleController.Instance;
 		// Highlighting is allowed only during a player unit's turn. When no controller exists,
 		// this check is skipped.
-		if (instance != null && (!instance.isTakingTurn || instance.currentUnit == null || instance.currentUnit.IsEnemy))
+		if (controller != null && (!controller.isTakingTurn || controller.currentUnit == null || controller.currentUnit.IsEnemy))
 		{
 			return;
 		}
@@ -153,22 +153,22 @@ public static class BattleUnitHover
 		// its name when it has none, or else the enemy's own description.
 		if (!BattleController.Instance.IsTargetSelecting && unit.IsEnemy)
 		{
-			string text = null;
+			string hoverMessage = null;
 			if (unit.IsCharging && unit.PendingCharge != null)
 			{
-				text = unit.PendingCharge.GetDescription();
-				if (string.IsNullOrEmpty(text))
+				hoverMessage = unit.PendingCharge.GetDescription();
+				if (string.IsNullOrEmpty(hoverMessage))
 				{
-					text = unit.PendingCharge.GetDisplayName();
+					hoverMessage = unit.PendingCharge.GetDisplayName();
 				}
 			}
 			else if (unit is BattleEnemy battleEnemy && battleEnemy.enemyMember != null && battleEnemy.enemyMember.enemyHeader != null)
 			{
-				text = battleEnemy.enemyMember.enemyHeader.Json.description;
+				hoverMessage = battleEnemy.enemyMember.enemyHeader.Json.description;
 			}
-			if (!string.IsNullOrEmpty(text))
+			if (!string.IsNullOrEmpty(hoverMessage))
 			{
-				InfoBoxController.Instance?.SetHoverMessage(text);
+				InfoBoxController.Instance?.SetHoverMessage(hoverMessage);
 			}
 		}
 		battleUnitView.SetHoverTint(on: true);
@@ -180,9 +180,9 @@ public static class BattleUnitHover
 			List<TurnEntry> turnEntriesFor = BattleView.Instance?.GetTurnEntriesFor(unit);
 			if (turnEntriesFor != null)
 			{
-				foreach (TurnEntry item in turnEntriesFor)
+				foreach (TurnEntry entry in turnEntriesFor)
 				{
-					item.EnableHoverTint();
+					entry.EnableHoverTint();
 				}
 			}
 		}
@@ -203,12 +203,12 @@ public static class BattleUnitHover
 				}
 			}
 			BattleView.Instance?.ClearAllTurnEntryHoverTints();
-			List<TurnEntry> turnEntriesFor2 = BattleView.Instance?.GetTurnEntriesFor(unit);
-			if (turnEntriesFor2 != null)
+			List<TurnEntry> turnEntriesFor = BattleView.Instance?.GetTurnEntriesFor(unit);
+			if (turnEntriesFor != null)
 			{
-				foreach (TurnEntry item2 in turnEntriesFor2)
+				foreach (TurnEntry entry in turnEntriesFor)
 				{
-					item2.EnableHoverTint();
+					entry.EnableHoverTint();
 				}
 			}
 		}
@@ -242,9 +242,9 @@ public static class BattleUnitHover
 				List<TurnEntry> turnEntriesFor = BattleView.Instance?.GetTurnEntriesFor(unit);
 				if (turnEntriesFor != null)
 				{
-					foreach (TurnEntry item in turnEntriesFor)
+					foreach (TurnEntry entry in turnEntriesFor)
 					{
-						item.DisableHoverTint();
+						entry.DisableHoverTint();
 					}
 				}
 			}
@@ -263,12 +263,12 @@ public static class BattleUnitHover
 				{
 					BattleFingersManager.Instance.ClearAllFingers();
 				}
-				List<TurnEntry> turnEntriesFor2 = BattleView.Instance?.GetTurnEntriesFor(unit);
-				if (turnEntriesFor2 != null)
+				List<TurnEntry> turnEntriesFor = BattleView.Instance?.GetTurnEntriesFor(unit);
+				if (turnEntriesFor != null)
 				{
-					foreach (TurnEntry item2 in turnEntriesFor2)
+					foreach (TurnEntry entry in turnEntriesFor)
 					{
-						item2.DisableHoverTint();
+						entry.DisableHoverTint();
 					}
 				}
 			}
@@ -277,21 +277,21 @@ public static class BattleUnitHover
 
 	public static void ShowIntentFingers(ActionInstance action)
 	{
-		float? num = MasterSettings.Instance?.internalSettings?.intentWiggleAmplitude;
+		float? configured = MasterSettings.Instance?.internalSettings?.intentWiggleAmplitude;
 		// Falls back to an amplitude of 0.05 and a speed of 10 when no settings are available. The
 		// wiggle lasts indefinitely.
-		float value = (num.HasValue ? num.GetValueOrDefault() : 0.05f);
-		num = MasterSettings.Instance?.internalSettings?.intentWiggleSpeed;
-		float value2 = (num.HasValue ? num.GetValueOrDefault() : 10f);
-		float infinity = float.PositiveInfinity;
+		float amplitude = (configured.HasValue ? configured.GetValueOrDefault() : 0.05f);
+		configured = MasterSettings.Instance?.internalSettings?.intentWiggleSpeed;
+		float speed = (configured.HasValue ? configured.GetValueOrDefault() : 10f);
+		float duration = float.PositiveInfinity;
 		// Enemy casters get the enemy intent color, and others keep the default finger color.
 		Color? color = ((action.caster != null && action.caster.IsEnemy) ? new Color?(BattleFingersManager.EnemyIntentColor) : ((Color?)null));
 		foreach (BattleUnit target in action.targets)
 		{
-			Transform transform = BattleStage.HudAnchor(target, BattleAnchor.Finger);
-			if (!(transform == null))
+			Transform fingerAnchor = BattleStage.HudAnchor(target, BattleAnchor.Finger);
+			if (!(fingerAnchor == null))
 			{
-				BattleFingersManager.Instance.ShowFinger(transform, null, twoHands: true, pointerSide: false, action, placeOnLeft: false, string.Empty, color)?.StartWiggle(value, value2, infinity);
+				BattleFingersManager.Instance.ShowFinger(fingerAnchor, null, twoHands: true, pointerSide: false, action, placeOnLeft: false, string.Empty, color)?.StartWiggle(amplitude, speed, duration);
 			}
 		}
 	}
