@@ -2543,17 +2543,17 @@ public partial class BattleController : MonoBehaviour, IBattleController, IBattl
     #endregion
     public static List<Sigil> BuildSigilsFromIds(IEnumerable<string> ids)
     {
-        var list = new List<Sigil>();
+        var sigils = new List<Sigil>();
         foreach (var id in ids)
         {
             if (GameDatabase.Instance.GetAction(id) != null)
-                list.Add(new Sigil { Type = Sigil.SigilType.Active, SigilId = id });
+                sigils.Add(new Sigil { Type = Sigil.SigilType.Active, SigilId = id });
             else if (GameDatabase.Instance.GetPassive(id) != null)
-                list.Add(new Sigil { Type = Sigil.SigilType.Passive, SigilId = id });
+                sigils.Add(new Sigil { Type = Sigil.SigilType.Passive, SigilId = id });
             else
                 Debug.LogWarning($"Sigil '{id}' not found in ActionDb or PassiveDb");
         }
-        return list;
+        return sigils;
     }
 
     private IEnumerator HandleBattleEnd(bool victory)
