@@ -375,12 +375,12 @@ public static partial class HarnessScenarios
 
         yield return HarnessFlows.Activate(ctx, "SettingsButton", KeyBindingManager.GameAction.Confirm);
         yield return ctx.WaitUntil(() => PhotonConfigMenu.Instance != null
-            && ((Component)PhotonConfigMenu.Instance).gameObject.activeInHierarchy, 5f, "the config menu opens");
+            && PhotonConfigMenu.Instance.gameObject.activeInHierarchy, 5f, "the config menu opens");
         yield return HarnessFlows.Activate(ctx, "PhotonToggle", KeyBindingManager.GameAction.Confirm);
         yield return HarnessFlows.Activate(ctx, "CloseButton", KeyBindingManager.GameAction.NavigateDown, KeyBindingManager.GameAction.Confirm);
         yield return HarnessFlows.Activate(ctx, "SettingsButton", KeyBindingManager.GameAction.Confirm);
         yield return ctx.WaitUntil(() => PhotonConfigMenu.Instance != null
-            && ((Component)PhotonConfigMenu.Instance).gameObject.activeInHierarchy, 5f, "the config menu opens");
+            && PhotonConfigMenu.Instance.gameObject.activeInHierarchy, 5f, "the config menu opens");
         yield return HarnessFlows.Activate(ctx, "StagePlaceholderToggle", KeyBindingManager.GameAction.Confirm);
         StagePlaceholderView box = UnityEngine.Object.FindAnyObjectByType<StagePlaceholderView>();
         ctx.Check(box != null && box.gameObject.activeSelf, "the 3D stage is switched on");

@@ -42,8 +42,8 @@ public static partial class HarnessScenarios
                 Application.targetFrameRate = -1;    // as fast as the pipeline goes
                 yield return HarnessFlows.FightHeadless(ctx, formation, 20f, first);
                 Application.targetFrameRate = 30;    // the game's own clock
-                // The capped run gets 10 against 20 for the uncapped one; both limits are passed
-                // straight to FightHeadless.
+                // The capped run gets time scale 10 against 20 for the uncapped one; both scales
+                // are passed straight to FightHeadless.
                 yield return HarnessFlows.FightHeadless(ctx, formation, 10f, second);
                 int at = -1;
                 // Finds the first index where the logs differ, counting a log that runs out early
