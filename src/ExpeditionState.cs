@@ -222,16 +222,8 @@ public class ExpeditionState : MonoBehaviour
         // Tables are rebuilt key by key inside the target script, so the stored copy never aliases
         // a table that a script can still change. Nested tables are copied recursively, and a
         // table met again while copying maps to its existing copy.
-        if (val.Type == DataType.Table) {
-            var newTable = new Table(target);
-            var seen = new Dictionary<Table, Table> { [val.Table] = newTable };
-            foreach (var pair in val.Table.Pairs) {
-                var newKey = CloneTableValue(pair.Key, target, seen);
-                var newVal = CloneTableValue(pair.Value, target, seen);
-                newTable.Set(newKey, newVal);
-            }
-            return DynValue.NewTable(newTable);
-        } 
+        if (val.Type == DataType.Table)
+            return CloneTableValue(val, target, new Dictionary<Table, Table>());
             
         if (val.Type == DataType.Tuple && val.Tuple != null) {
             var t = val.Tuple;
