@@ -1706,8 +1706,6 @@ public partial class BattleController : MonoBehaviour, IBattleController, IBattl
             // Only invalid ones are replaced.
             if (IsTargetable(originalTarget) && (originalTarget.IsAlive() || allowDeadTargets))
                 return;
-
-            if (originalTarget.IsAlive() && IsTargetable(originalTarget)) return;
         }
         else
         {
