@@ -605,8 +605,8 @@ public abstract class BattleLua : ExpeditionLua
                                 LuaHookDispatcher.Defer(() => BattleSounds.PlayCrit(actionLua.instance));
                         }
 
-                        rawDamage = LuaPassiveHooks.ModifyDamage(caster.Source, rawDamage);
-                        rawDamage = LuaPassiveHooks.ModifyDamageAgainst(target.Source, caster.Source, rawDamage);
+                        rawDamage = LuaPassiveHooks.ModifyDamage(caster?.Source, rawDamage);
+                        rawDamage = LuaPassiveHooks.ModifyDamageAgainst(target.Source, caster?.Source, rawDamage);
                         BattleLog.Resolving--;
                         // The deal call sets ogPower to the damage actually dealt, which is what
                         // gets logged, queued and reported.
@@ -638,6 +638,8 @@ public abstract class BattleLua : ExpeditionLua
                 // results only affect status application, not the damage already dealt.
                 IEnumerator StatusChance(BattleUnitLua target)
                 {
+                    // A hit with no caster has no infusions to apply.
+                    if (caster == null) yield break;
                     LuaStatusHooks.BeforeHitModifiers mods = null;
                     bool done = false;
                     yield return LuaStatusHooks.ForModifyBeforeHit(LuaExecutor.Instance, caster.Source, target.Source, r => { mods = r; done = true; });
@@ -653,16 +655,17 @@ public abstract class BattleLua : ExpeditionLua
                         yield break;
 
                     // An unchecked hit can still apply statuses if a roll against "chanceonhit"
-                    // succeeds; for example, 25 means a 0.25 chance. The result is stored in the
-                    // shared checkhit, so it affects later targets as well.
-                    if (!checkhit) checkhit = ExpeditionRNG.Chance(ExpeditionRNG.RNGType.Combat, caster.Source.getFinalStat("chanceonhit") / 100f);
-                    if (checkhit)
+                    // succeeds; for example, 25 means a 0.25 chance. The result stays with this
+                    // target, so later targets' hit checks and crits go by the hit's own flag.
+                    bool statusHit = checkhit;
+                    if (!statusHit) statusHit = ExpeditionRNG.Chance(ExpeditionRNG.RNGType.Combat, caster.Source.getFinalStat("chanceonhit") / 100f);
+                    if (statusHit)
                     {
                         // A second hit check decides every infused status for this target at once.
-                        checkhit = caster.HitCheck(target);
+                        statusHit = caster.HitCheck(target);
                         foreach (var (statusId, powerVal) in caster.Source.InfuseStatusesOnHit)
                         {
-                            if (checkhit)
+                            if (statusHit)
                             {
                                 yield return LuaStatusHelpers.ApplyStatus(LuaExecutor.Instance, statusId, target.Source, caster.Source, powerVal);
                             }
@@ -670,17 +673,17 @@ public abstract class BattleLua : ExpeditionLua
                         // onStatusApplied fires whenever the check branch runs, even if nothing
                         // was applied.
                         yield return LuaHookDispatcher.Run("onStatusApplied", target.Source, caster.Source);
-                        if (!checkhit)
+                        if (!statusHit)
                             LogMiss(caster, target);
                     }
                 }
 
                 yield return StatusChance(target);
 
-                if (queue.Count > 0)
+                if (queue.Count > 0 && caster != null)
                 {
                     // The pull-back swap uses the last unit that took damage. With no damage this
-                    // pass, there is no swap.
+                    // pass, or no caster, there is no swap.
                     var (unit, applied) = queue[queue.Count - 1];
                     var direction = unit.FormationPosition.Column - caster.Source.FormationPosition.Column;
                     var pullBack = ExpeditionRNG.Chance(ExpeditionRNG.RNGType.Combat, caster.Source.getFinalStat("pullbackchance") / 100f);

@@ -950,8 +950,7 @@ public static class LuaHookDispatcher
                 {
                     bool skipResult = false;
                     // Results are OR-ed, so a single status asking to skip is enough to skip, and
-                    // a later false never clears it. This differs from ShouldSkipInputSteps, which
-                    // keeps only the last reported value.
+                    // a later false never clears it, as in ShouldSkipInputSteps.
                     yield return LuaStatusHooks.RunOnShouldSkipInputHooks(siUnit, result => skipResult |= result);
                     // The combined result goes back to the Lua caller as a yield request carrying
                     // one boolean, so a script that asked whether to skip input gets the answer as
@@ -1089,9 +1088,8 @@ public static class LuaHookDispatcher
     {
         bool skip = false;
         bool done = false;
-        // Only the last reported value is kept here, unlike the onShouldSkipInput case, which
-        // combines results with OR.
-        yield return LuaStatusHooks.RunOnShouldSkipInputHooks(unit, result => { skip = result; done = true; });
+        // Results are OR-ed, as in the onShouldSkipInput case, so a later false never clears a skip.
+        yield return LuaStatusHooks.RunOnShouldSkipInputHooks(unit, result => { skip |= result; done = true; });
         yield return new UnityEngine.WaitUntil(() => done);
         onComplete(skip);
     }

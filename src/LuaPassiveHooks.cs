@@ -50,7 +50,7 @@ public static class LuaPassiveHooks
         return value;
     }
 
-    private static float ModifyUnit(BattleUnit unit, string hook, float value) => Modify(unit.member, hook, value, unit);
+    private static float ModifyUnit(BattleUnit unit, string hook, float value) => Modify(unit?.member, hook, value, unit);
 
     private static bool Decide(BaseMember member, string hook, bool value, params object[] args)
     {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using MoonSharp.Interpreter;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -174,6 +175,52 @@ public class BattleTests
         GuardUntil(bc, () => Since(name + " uses Attack"), "the bunny never swung");
         Assert.True(Since(name + " hits " + other.UnitName) || Since(name + " misses " + other.UnitName));
         Assert.False(Since(name + " hits " + aimed.UnitName) || Since(name + " misses " + aimed.UnitName));
+    }
+
+    [Fact]
+    public void AStatusTickWithNoAttackerStillHitsItsHolder()
+    {
+        var bc = Fight(StartRun("fighter"), "bunny_pair");
+        BattlePlayer hero = AwaitPartyTurn(bc);
+        // A burn whose script passes no caster, as a tick from no one in particular does.
+        StatusHeader burn = GameDatabase.Instance.GetStatus("burn");
+        burn.Table["onTurnEnd"] = burn.Script.DoString(
+            "return function(status, unit) coroutine.yield(status:hitAttempt(10, {}, nil, { unit })) end");
+        bc.StartCoroutine(hero.member.BattleApplyStatus(new StatusInstance(burn), hero));
+        GuardUntil(bc, () => Logged(BattleLog.Kind.Damage, hero.UnitName + " takes"), "the burn did not tick");
+    }
+
+    [Fact]
+    public void ACleavesStatusCheckOnOneTargetLeavesTheNextTargetItsOwnHitCheck()
+    {
+        var state = StartRun("fighter");
+        state.party.PartyMembers[0].LearnActive("cleave");
+        var bc = Fight(state, "bunny_pair");
+        BattlePlayer hero = AwaitPartyTurn(bc);
+        // The hero's first hit check lands and every later one misses; the bunnies always land.
+        Script rules = LuaEnvironment.Instance.CoreScript;
+        Table core = rules.Globals.Get("core").Table;
+        DynValue rule = core.Get("hitCheck");
+        core["hitCheck"] = LuaEnvironment.Call(rules.DoString(@"return function(hero)
+            local checks = 0
+            return function(attacker, target)
+                if not attacker:isSameUnit(hero) then return true end
+                checks = checks + 1
+                return checks == 1
+            end
+        end"), rules, BattleUnitLua.For(hero));
+        try
+        {
+            Use(bc, "cleave", FirstLivingEnemy(bc));
+            GuardUntil(bc, () => Logged(BattleLog.Kind.Action, hero.UnitName + " uses Cleave") && !bc.isActionInProgress,
+                "the cleave never went off");
+        }
+        finally { core["hitCheck"] = rule; }
+
+        // One bunny takes the hit; the other gets its own check, which misses.
+        var bunnies = bc.enemyUnits.Select(e => Plain(BattleLog.Name(e))).ToList();
+        string struck = bunnies.Single(b => Logged(BattleLog.Kind.Damage, hero.UnitName + " hits " + b));
+        Assert.True(Logged(BattleLog.Kind.Miss, hero.UnitName + " misses " + bunnies.Single(b => b != struck)));
     }
 
     [Fact]
